@@ -154,7 +154,7 @@ namespace GardeVio.Plugin.Slack
             _btnHelp.Click += (s, e) => Process.Start("https://api.slack.com/messaging/webhooks");
 
             int controlY = curY + _lblUrlGroup.Height / 2 + 5;
-            _txtWebhookUrl = _uiHost.CreateTextBox(new Point(PAD, controlY), new Size(100, 30), asPassword: false);
+            _txtWebhookUrl = _uiHost.CreateTextBox(new Point(PAD, controlY), new Size(100, 30), isPassword: false);
             // The host may wrap the text box in a container kept in its Tag; the container is what
             // gets positioned and sized.
             _urlContainer = _txtWebhookUrl.Tag as Control ?? _txtWebhookUrl;
@@ -216,8 +216,8 @@ namespace GardeVio.Plugin.Slack
             _cooldownInput = _uiHost.CreateNumericInput(
                 new Point(cooldownX, _cmbRiskLevel.Top),
                 new Size(130, _cmbRiskLevel.Height),
-                toolTip: "Minimum seconds between consecutive alerts",
-                min: 0, max: 3600, value: 30, suffix: "seconds");
+                tooltip: "Minimum seconds between consecutive alerts",
+                min: 0, max: 3600, defaultValue: 30, unitLabel: "seconds");
             _cooldownInput.BindValueChanged(delegate {
                 if (_isLoading) return;
                 ApplyToConfig(); 
