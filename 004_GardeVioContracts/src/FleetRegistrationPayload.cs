@@ -13,7 +13,8 @@ namespace GardeVio.Contracts
         Approved,
         Blocked,
         Unreachable,
-        Removed
+        Removed,
+        Active
     }
 
     /// <summary>

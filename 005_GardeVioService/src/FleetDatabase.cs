@@ -5,6 +5,7 @@ using System.Data.SQLite;
 using System.Globalization;
 using System.IO;
 using GardeVio.Contracts;
+using GardeVio;
 using Newtonsoft.Json;
 
 namespace GardeVioService
