@@ -44,8 +44,8 @@ namespace GardeVio.UI
 
             var lblSub = new Label
             {
-                Text = "Enter the email address for your Login AlertX account. Your Microsoft Store " +
-                       "subscription is then linked to it, so it can be restored on other PCs.",
+                Text = "Enter the email of your Login AlertX account to link your Microsoft Store " +
+                       "subscription to it.",
                 Location = new Point(30, 60),
                 Size = new Size(440, 42),
                 Font = StyleHelper.DefaultFont,
