@@ -5,6 +5,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using GardeVio;
 using GardeVio.Contracts;
 using System.Linq;
 using Microsoft.Win32;
@@ -417,7 +418,7 @@ namespace GardeVioService
                                 var evt = new LoginEvent { EventType = "FleetMachineOffline", Username = machine, Timestamp = DateTime.UtcNow.ToString("o"), AnomalyScore = 0 };
                                 _outbox?.TryWrite(evt, adminMachine, canRetry: false, isFleetSafeEvent: true);
                             }
-                            _fleetDb.AppendAuditLog("offline_alert", machine, Environment.UserName);
+                            _fleetDb.AppendAuditLog("offline_alert", machine, Environment.UserName, null);
                             Logger.Log($"[FleetMonitor] Machine {machine} offline alert queued.");
                         }
                     }

@@ -34,7 +34,6 @@ namespace GardeVioService
                     File.AppendAllText(path, line + Environment.NewLine);
                 }
                 catch { }
-                if (Environment.UserInteractive) Console.WriteLine(line);
             }
         }
 

@@ -1,0 +1,246 @@
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using GardeVio;
+using GardeVio.Contracts;
+using Newtonsoft.Json;
+
+namespace GardeVioService
+{
+    /// <summary>
+    /// Durable queue of login events waiting for delivery, kept in outbox.db in the service state
+    /// folder. One outbox row per event (channel states for email, push and WhatsApp) and one
+    /// plugin_outbox row per event and plug-in.
+    /// </summary>
+    public class EventOutbox
+    {
+        /// <summary>Delivery attempts per channel; a row written without retry gets only the last one.</summary>
+        public const int MaxAttempts = 5;
+
+        private readonly string _dbPath;
+        private readonly AdminPolicyReader _policyReader;
+        private readonly object _lock = new object();
+
+        public EventOutbox(string stateDir, AdminPolicyReader policyReader)
+        {
+            Directory.CreateDirectory(stateDir);
+            _dbPath = Path.Combine(stateDir, "outbox.db");
+            _policyReader = policyReader;
+            using (var conn = OpenConnection())
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = @"
+                    CREATE TABLE IF NOT EXISTS outbox (
+                        id                       TEXT PRIMARY KEY,
+                        username                 TEXT,
+                        event_json               TEXT NOT NULL,
+                        is_premium_snapshot      INTEGER NOT NULL DEFAULT 0,
+                        capture_status           TEXT,
+                        capture_path             TEXT,
+                        email_enabled            INTEGER NOT NULL DEFAULT 0,
+                        email_status             TEXT,
+                        email_attempts           INTEGER NOT NULL DEFAULT 0,
+                        email_next_retry         TEXT,
+                        push_enabled             INTEGER NOT NULL DEFAULT 0,
+                        push_status              TEXT,
+                        push_attempts            INTEGER NOT NULL DEFAULT 0,
+                        push_next_retry          TEXT,
+                        whatsapp_enabled         INTEGER NOT NULL DEFAULT 0,
+                        whatsapp_status          TEXT,
+                        whatsapp_attempts        INTEGER NOT NULL DEFAULT 0,
+                        whatsapp_next_retry      TEXT,
+                        toast_status             TEXT,
+                        pipe_delivered           INTEGER NOT NULL DEFAULT 0,
+                        followup_email_status    TEXT,
+                        followup_push_status     TEXT,
+                        followup_whatsapp_status TEXT,
+                        email_body               TEXT,
+                        created_at               TEXT NOT NULL
+                    );
+                    CREATE TABLE IF NOT EXISTS plugin_outbox (
+                        outbox_id           TEXT NOT NULL,
+                        plugin_id           TEXT NOT NULL,
+                        status              TEXT,
+                        attempts            INTEGER NOT NULL DEFAULT 0,
+                        next_retry          TEXT,
+                        event_json          TEXT,
+                        username            TEXT,
+                        is_premium_snapshot INTEGER NOT NULL DEFAULT 0,
+                        PRIMARY KEY (outbox_id, plugin_id)
+                    );";
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        private SQLiteConnection OpenConnection()
+        {
+            var conn = new SQLiteConnection($"Data Source={_dbPath};Version=3;Journal Mode=WAL;");
+            conn.Open();
+            return conn;
+        }
+
+        /// <summary>
+        /// Queues one event for <paramref name="machine"/>. Unless the event is fleet-safe, a
+        /// disabled machine or user, or a blocked or removed machine, drops it. Channels are those
+        /// the user's settings enable and the policy allows; plug-in rows follow EnabledPlugins.
+        /// Returns false when nothing was written.
+        /// </summary>
+        public bool TryWrite(LoginEvent evt, string machine, bool canRetry, bool isFleetSafeEvent)
+        {
+            try
+            {
+                if (!isFleetSafeEvent && _policyReader != null)
+                {
+                    var status = _policyReader.GetMachineStatus(machine);
+                    if (!_policyReader.IsMachineEnabled() || !_policyReader.IsUserEnabled(evt.Username)
+                        || status == MachineStatus.Blocked || status == MachineStatus.Removed)
+                    {
+                        Logger.Log($"[EventOutbox] {evt.EventType} for {evt.Username} dropped by policy (machine status {status}).");
+                        return false;
+                    }
+                }
+
+                var settings = SettingsReader.Load(evt.Username)?.Raw;
+                var machineControls = _policyReader?.GetEffectiveChannelControls(machine) ?? new ChannelControls();
+                var userControls = _policyReader?.GetUserLocalControls(evt.Username) ?? new ChannelControls();
+                bool email = settings != null && settings.EmailEnabled && machineControls.Email && userControls.Email;
+                bool push = settings != null && settings.PushEnabled && machineControls.Push && userControls.Push;
+                bool whatsApp = settings != null && settings.WhatsAppEnabled && machineControls.WhatsApp && userControls.WhatsApp;
+                bool premium = settings?.IsPremium ?? false;
+                // Without retry a channel starts one attempt short of the limit, so it is tried once.
+                int attempts = canRetry ? 0 : MaxAttempts - 1;
+                string id = Guid.NewGuid().ToString("N");
+                string json = JsonConvert.SerializeObject(evt);
+                string now = DateTime.UtcNow.ToString("o");
+
+                lock (_lock)
+                {
+                    using (var conn = OpenConnection())
+                    using (var tx = conn.BeginTransaction())
+                    {
+                        using (var cmd = conn.CreateCommand())
+                        {
+                            cmd.CommandText = @"
+                                INSERT INTO outbox
+                                    (id, username, event_json, is_premium_snapshot, capture_status,
+                                     email_enabled, email_status, email_attempts, email_next_retry,
+                                     push_enabled, push_status, push_attempts, push_next_retry,
+                                     whatsapp_enabled, whatsapp_status, whatsapp_attempts, whatsapp_next_retry,
+                                     toast_status, pipe_delivered, email_body, created_at)
+                                VALUES
+                                    (@id, @u, @json, @prem, 'none',
+                                     @ee, @es, @att, @now,
+                                     @pe, @ps, @att, @now,
+                                     @we, @ws, @att, @now,
+                                     'pending', 0, @body, @now)";
+                            cmd.Parameters.AddWithValue("@id", id);
+                            cmd.Parameters.AddWithValue("@u", (object)evt.Username ?? DBNull.Value);
+                            cmd.Parameters.AddWithValue("@json", json);
+                            cmd.Parameters.AddWithValue("@prem", premium ? 1 : 0);
+                            cmd.Parameters.AddWithValue("@ee", email ? 1 : 0);
+                            cmd.Parameters.AddWithValue("@es", email ? "pending" : "disabled");
+                            cmd.Parameters.AddWithValue("@pe", push ? 1 : 0);
+                            cmd.Parameters.AddWithValue("@ps", push ? "pending" : "disabled");
+                            cmd.Parameters.AddWithValue("@we", whatsApp ? 1 : 0);
+                            cmd.Parameters.AddWithValue("@ws", whatsApp ? "pending" : "disabled");
+                            cmd.Parameters.AddWithValue("@att", attempts);
+                            cmd.Parameters.AddWithValue("@now", now);
+                            cmd.Parameters.AddWithValue("@body", BuildEmailBody(evt, machine));
+                            cmd.ExecuteNonQuery();
+                        }
+                        foreach (var pluginId in settings?.EnabledPlugins ?? new List<string>())
+                        {
+                            using (var cmd = conn.CreateCommand())
+                            {
+                                cmd.CommandText = @"
+                                    INSERT OR IGNORE INTO plugin_outbox
+                                        (outbox_id, plugin_id, status, attempts, next_retry, event_json, username, is_premium_snapshot)
+                                    VALUES (@id, @pid, 'pending', @att, @now, @json, @u, @prem)";
+                                cmd.Parameters.AddWithValue("@id", id);
+                                cmd.Parameters.AddWithValue("@pid", pluginId);
+                                cmd.Parameters.AddWithValue("@att", attempts);
+                                cmd.Parameters.AddWithValue("@now", now);
+                                cmd.Parameters.AddWithValue("@json", json);
+                                cmd.Parameters.AddWithValue("@u", (object)evt.Username ?? DBNull.Value);
+                                cmd.Parameters.AddWithValue("@prem", premium ? 1 : 0);
+                                cmd.ExecuteNonQuery();
+                            }
+                        }
+                        tx.Commit();
+                    }
+                }
+                Logger.Log($"[EventOutbox] Queued {evt.EventType} for {evt.Username} (email={email}, push={push}, whatsapp={whatsApp}).");
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"[EventOutbox] TryWrite failed for {evt?.EventType}: {ex.Message}");
+                return false;
+            }
+        }
+
+        private static string BuildEmailBody(LoginEvent evt, string machine)
+        {
+            var lines = new List<string>
+            {
+                $"{LoginEventLabels.FriendlyEventType(evt.EventType)} on {machine}",
+                $"User: {evt.Username}",
+                $"Time: {evt.TimestampDateTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? evt.Timestamp}"
+            };
+            if (!string.IsNullOrEmpty(evt.LogonType)) lines.Add($"Logon type: {LoginEventLabels.FriendlyLogonType(evt.LogonType)}");
+            if (!string.IsNullOrEmpty(evt.IpAddress)) lines.Add($"IP address: {evt.IpAddress}");
+            if (!string.IsNullOrEmpty(evt.FailureReason)) lines.Add($"Reason: {evt.FailureReason}");
+            if (!string.IsNullOrEmpty(evt.RiskLevel)) lines.Add($"Risk: {evt.RiskLevel} ({evt.AnomalyScore:F2}) {evt.Reasons}");
+            return string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>Rows with at least one enabled channel still pending, oldest first.</summary>
+        public List<OutboxRow> GetPendingRows()
+        {
+            return QueryRows(@"WHERE (email_enabled = 1 AND email_status = 'pending')
+                                  OR (push_enabled = 1 AND push_status = 'pending')
+                                  OR (whatsapp_enabled = 1 AND whatsapp_status = 'pending')
+                               ORDER BY created_at", null);
+        }
+
+        private List<OutboxRow> QueryRows(string whereAndOrder, Action<SQLiteCommand> addParameters)
+        {
+            var rows = new List<OutboxRow>();
+            lock (_lock)
+            {
+                using (var conn = OpenConnection())
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = @"SELECT id, username, event_json, is_premium_snapshot, capture_status, capture_path,
+                            email_enabled, email_status, email_attempts, email_next_retry,
+                            push_enabled, push_status, push_attempts, push_next_retry,
+                            whatsapp_enabled, whatsapp_status, whatsapp_attempts, whatsapp_next_retry,
+                            toast_status, pipe_delivered, followup_email_status, followup_push_status,
+                            followup_whatsapp_status, email_body
+                        FROM outbox " + whereAndOrder;
+                    addParameters?.Invoke(cmd);
+                    using (var r = cmd.ExecuteReader())
+                    {
+                        while (r.Read())
+                        {
+                            string S(int i) => r.IsDBNull(i) ? null : r.GetString(i);
+                            int I(int i) => r.IsDBNull(i) ? 0 : Convert.ToInt32(r.GetValue(i));
+                            rows.Add(new OutboxRow
+                            {
+                                Id = S(0), Username = S(1), EventJson = S(2), IsPremiumSnapshot = I(3) != 0,
+                                CaptureStatus = S(4), CapturePath = S(5),
+                                EmailEnabled = I(6) != 0, EmailStatus = S(7), EmailAttempts = I(8), EmailNextRetry = S(9),
+                                PushEnabled = I(10) != 0, PushStatus = S(11), PushAttempts = I(12), PushNextRetry = S(13),
+                                WhatsAppEnabled = I(14) != 0, WhatsAppStatus = S(15), WhatsAppAttempts = I(16), WhatsAppNextRetry = S(17),
+                                ToastStatus = S(18), PipeDelivered = I(19) != 0, FollowupEmailStatus = S(20),
+                                FollowupPushStatus = S(21), FollowupWhatsAppStatus = S(22), EmailBody = S(23)
+                            });
+                        }
+                    }
+                }
+            }
+            return rows;
+        }
+    }
+}
