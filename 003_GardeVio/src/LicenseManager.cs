@@ -1221,7 +1221,7 @@ namespace GardeVio
                     new KeyValuePair<string, string>("usage_deltas", WireEncrypt(JsonConvert.SerializeObject(deltas), machineName))
                 });
 
-                var response = await LicenseHttpClient.Instance.PostAsync("https://services.licensing.example/service-sync-usage-stats.php", requestKvPairs).ConfigureAwait(false);
+                var response = await LicenseHttpClient.Instance.PostAsync("service-sync-usage-stats.php", requestKvPairs).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
                     Logger.Log($"[DeltaSync] Server returned {(int)response.StatusCode}");
@@ -1306,7 +1306,7 @@ namespace GardeVio
                 string hwidEnc   = WireEncrypt(hwid,        machine);
                 string deltasEnc = WireEncrypt(usageDeltas, machine);
 
-                Logger.Log($"Validation URL: https://services.licensing.example/license-activator.php, machine={machine}, usageDeltas={usageDeltas}");
+                Logger.Log($"Validation URL: {LicenseHttpClient.Instance.BaseAddress}license-activator.php, machine={machine}, usageDeltas={usageDeltas}");
 
                 HttpResponseMessage httpResponse = null;
                 for (int attempt = 1; attempt <= 2; attempt++)
@@ -1322,7 +1322,7 @@ namespace GardeVio
 
                     try
                     {
-                        httpResponse = await LicenseHttpClient.Instance.PostAsync("https://services.licensing.example/license-activator.php", requestKvPairs).ConfigureAwait(false);
+                        httpResponse = await LicenseHttpClient.Instance.PostAsync("license-activator.php", requestKvPairs).ConfigureAwait(false);
                         break;
                     }
                     catch (TaskCanceledException) when (attempt == 1)
@@ -1473,7 +1473,7 @@ namespace GardeVio
                 string hwid = GetHardwareFingerprint();
                 string machine = Environment.MachineName;
 
-                Logger.Log($"Trial activation URL: https://services.licensing.example/trial-activator.php, machine={machine}");
+                Logger.Log($"Trial activation URL: {LicenseHttpClient.Instance.BaseAddress}trial-activator.php, machine={machine}");
 
                 HttpResponseMessage httpResponse = null;
                 for (int attempt = 1; attempt <= 2; attempt++)
@@ -1487,7 +1487,7 @@ namespace GardeVio
 
                     try
                     {
-                        httpResponse = await LicenseHttpClient.Instance.PostAsync("https://services.licensing.example/trial-activator.php", requestKvPairs).ConfigureAwait(false);
+                        httpResponse = await LicenseHttpClient.Instance.PostAsync("trial-activator.php", requestKvPairs).ConfigureAwait(false);
                         break;
                     }
                     catch (TaskCanceledException) when (attempt == 1)
@@ -1869,7 +1869,7 @@ namespace GardeVio
                 var payload = JsonConvert.SerializeObject(new { email, receipt = receiptPayload, hwid });
                 var content = new StringContent(payload, Encoding.UTF8, "application/json");
 
-                var response = await LicenseHttpClient.Instance.PostAsync("https://services.licensing.example/service-store-link.php", content).ConfigureAwait(false);
+                var response = await LicenseHttpClient.Instance.PostAsync("service-store-link.php", content).ConfigureAwait(false);
                 string resultJson = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
                 Logger.Log($"[LinkStore] HTTP {(int)response.StatusCode}: {resultJson}");
