@@ -10,6 +10,8 @@ using System.Drawing.Drawing2D;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using GardeVio.Contracts;
+using GardeVio.UI;
+using EventTierConfig = GardeVioService.EventTierConfig;
 
 namespace GardeVio
 {

@@ -13,6 +13,7 @@ using System.Threading;
 using System.Management;
 using System.Runtime.InteropServices;
 using GardeVio.Contracts;
+using GardeVio.UI;
 using AForge.Video.DirectShow;
 using NAudio.CoreAudioApi;
 using NAudio.Wave;

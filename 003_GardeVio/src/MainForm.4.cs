@@ -11,6 +11,7 @@ using ControlExtensions = GardeVio.UI.ControlExtensions;
 using GraphicsExtensions = GardeVio.UI.GraphicsExtensions;
 using DoubleBufferedPanel = GardeVio.UI.DoubleBufferedPanel;
 using DoubleBufferedFlowLayoutPanel = GardeVio.UI.DoubleBufferedFlowLayoutPanel;
+using EventTierConfig = GardeVioService.EventTierConfig;
 
 namespace GardeVio
 {

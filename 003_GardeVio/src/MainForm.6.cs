@@ -18,6 +18,7 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.ServiceProcess;
+using GardeVio.UI;
 
 namespace GardeVio
 {

@@ -20,6 +20,9 @@ using Newtonsoft.Json.Linq;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using GardeVio.Contracts;
+using GardeVio.UI;
+using GardeVio.Services;
+using GardeVio.Integrations;
 
 namespace GardeVio
 {
