@@ -39,11 +39,17 @@ namespace GardeVio.Integrations
     /// appSettings of the app's .exe.config: GoogleClientId / GoogleClientSecret (the app's OAuth
     /// client); GoogleSignInBaseUrl (empty = Google's own endpoints; else a sign-in server serving
     /// o/oauth2/v2/auth, token and revoke under that address); BrowserCommand (empty = the
-    /// system's default browser; else a program run with the sign-in address).
+    /// system's default browser; else a program, with arguments, run with the sign-in address).
     /// </summary>
     public class Authenticator
     {
         private static readonly string[] GoogleScopes = { "openid", "email", GmailService.Scope.GmailSend };
+
+        // Read once, on first use, so every later call (on any thread) sees the same values.
+        private static readonly string SignInBaseUrl = ConfigurationManager.AppSettings["GoogleSignInBaseUrl"];
+        private static readonly string ClientId = ConfigurationManager.AppSettings["GoogleClientId"] ?? "";
+        private static readonly string ClientSecret = ConfigurationManager.AppSettings["GoogleClientSecret"] ?? "";
+        private static readonly string BrowserCommand = ConfigurationManager.AppSettings["BrowserCommand"];
 
         public async Task<OAuthToken?> AuthenticateAsync(OAuthProvider provider, IWin32Window owner, CancellationToken cancellationToken)
         {
@@ -111,15 +117,10 @@ namespace GardeVio.Integrations
 
         private static GoogleAuthorizationCodeFlow.Initializer CreateGoogleInitializer()
         {
-            string baseUrl = ConfigurationManager.AppSettings["GoogleSignInBaseUrl"];
-            var initializer = string.IsNullOrWhiteSpace(baseUrl)
+            var initializer = string.IsNullOrWhiteSpace(SignInBaseUrl)
                 ? new GoogleAuthorizationCodeFlow.Initializer()
-                : new SignInServerInitializer(baseUrl.TrimEnd('/') + "/");
-            initializer.ClientSecrets = new ClientSecrets
-            {
-                ClientId = ConfigurationManager.AppSettings["GoogleClientId"] ?? "",
-                ClientSecret = ConfigurationManager.AppSettings["GoogleClientSecret"] ?? ""
-            };
+                : new SignInServerInitializer(SignInBaseUrl.TrimEnd('/') + "/");
+            initializer.ClientSecrets = new ClientSecrets { ClientId = ClientId, ClientSecret = ClientSecret };
             return initializer;
         }
 
@@ -154,9 +155,14 @@ namespace GardeVio.Integrations
         {
             protected override bool OpenBrowser(string url)
             {
-                string browser = ConfigurationManager.AppSettings["BrowserCommand"];
+                string browser = BrowserCommand;
                 if (string.IsNullOrWhiteSpace(browser)) return base.OpenBrowser(url);
-                Process.Start(new ProcessStartInfo(browser, "\"" + url + "\"") { UseShellExecute = false });
+                // "program [arguments]": the address is added as the last argument.
+                browser = browser.Trim();
+                int split = browser.IndexOf(' ');
+                string program = split > 0 ? browser.Substring(0, split) : browser;
+                string arguments = split > 0 ? browser.Substring(split + 1) + " " : "";
+                Process.Start(new ProcessStartInfo(program, arguments + "\"" + url + "\"") { UseShellExecute = false });
                 return true;
             }
         }
