@@ -1,11 +1,12 @@
+extern alias app;
 using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using GardeVio;
-using GardeVio.Integrations;
-using GardeVio.Services;
+using app::GardeVio;
+using app::GardeVio.Integrations;
+using app::GardeVio.Services;
 using GoogleSignInStandIn;
 using Microsoft.Win32;
 using netDumbster.smtp;
