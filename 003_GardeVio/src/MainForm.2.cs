@@ -187,7 +187,7 @@ namespace GardeVio
                         // This local isPremium shadows the form field, and the field is left
                         // unchanged.
                         bool isPremium = LicenseManager.IsPremiumOrTrialActive();
-                        Nullable<DateTime> resolvedExpiry = LicenseManager.GetEffectiveLicenseExpiry();
+                        string resolvedExpiry = LicenseManager.GetEffectiveLicenseExpiry();
                         var licEmail = LicenseManager.GetLicenseEmail();
                         var serialKey = LicenseManager.GetSerialKey();
                         SettingsWriter.Write(settings, registrySource, isPremium, resolvedExpiry, licEmail, serialKey);

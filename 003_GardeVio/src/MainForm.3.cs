@@ -42,7 +42,7 @@ namespace GardeVio
         /// exception, or a non-empty list with no events for this user, leads to another attempt
         /// after a one-second pause.
         /// </summary>
-        private async Task<List<LoginEvent>> FetchLatestEventsFromServiceAsync(CancellationToken cancellationToken)
+        internal async Task<List<LoginEvent>> FetchLatestEventsFromServiceAsync(CancellationToken cancellationToken)
         {
             const int maxRetries = 5;
             int retry = 0;

@@ -906,7 +906,7 @@ namespace GardeVio.UI.Setup.Pages
             }
         }
 
-        private bool ConfirmDeactivate(string detail)
+        internal static bool ConfirmDeactivate(string detail)
         {
             return MessageBox.Show(detail + "\n\nContinue?",
                 "Confirm",
@@ -1187,7 +1187,7 @@ namespace GardeVio.UI.Setup.Pages
         //  HELPERS
         // ═══════════════════════════════════════════════
 
-        private static string MaskKey(string key)
+        internal static string MaskKey(string key)
         {
             // Masking rule: null or empty gives "(not set)"; a key in four dash-separated parts
             // keeps only the first part, e.g. "ABCD-1234-5678-9XYZ" becomes "ABCD-••••-••••-••••";

@@ -277,7 +277,7 @@ namespace GardeVio.UI.Setup.Pages
             return pnl;
         }
 
-        private static async Task NotifyServiceSettingsUpdated(string username)
+        internal static async Task NotifyServiceSettingsUpdated(string username)
         {
             try
             {

@@ -1,0 +1,829 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
+using System.IO.Pipes;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using AForge.Video.DirectShow;
+using Microsoft.Win32;
+using NAudio.Wave;
+using GardeVio.Contracts;
+using GardeVio.UI;
+using GardeVio.UI.Helpers;
+using GardeVio.UI.Setup.Pages;
+
+namespace GardeVio
+{
+    /// <summary>
+    /// The window itself: construction, the single-instance guard, the tray icon, the header,
+    /// navigation, content and footer, and the state refreshers LoadSettings calls.
+    /// </summary>
+    public partial class MainForm : Form
+    {
+        // Palette: the names shared with ColorScheme take its values; the accents have no twin there.
+        private readonly Color transparentColor = ColorScheme.TransparentColor;
+        private readonly Color primaryColor = ColorScheme.PrimaryColor;
+        private readonly Color secondaryColor = ColorScheme.SecondaryColor;
+        private readonly Color successColor = ColorScheme.SuccessColor;
+        private readonly Color warningColor = ColorScheme.WarningColor;
+        private readonly Color dangerColor = ColorScheme.DangerColor;
+        private readonly Color infoColor = ColorScheme.InfoColor;
+        private readonly Color lightColorHover = ColorScheme.LightColorHover;
+        private readonly Color lightColorActive = ColorScheme.LightColorActive;
+        private readonly Color backgroundColor = ColorScheme.BackgroundColor;
+        private readonly Color backgroundSecondaryColor = ColorScheme.BackgroundSecondaryColor;
+        private readonly Color surfaceColor = ColorScheme.SurfaceColor;
+        private readonly Color textColor = ColorScheme.TextColor;
+        private readonly Color textSecondaryColor = ColorScheme.TextSecondaryColor;
+        private readonly Color textMutedColor = ColorScheme.TextMutedColor;
+        private readonly Color textOnDarkColor = ColorScheme.TextOnDarkColor;
+        private readonly Color whiteColor = ColorScheme.WhiteColor;
+        private readonly Color blackColor = ColorScheme.BlackColor;
+        private readonly Color pinkColor = Color.FromArgb(236, 72, 153);
+        private readonly Color violetColor = Color.FromArgb(139, 92, 246);
+        private readonly Color tealColor = Color.FromArgb(20, 184, 166);
+        private readonly Color skyColor = Color.FromArgb(14, 165, 233);
+        private readonly Color roseColor = Color.FromArgb(244, 63, 94);
+        private readonly Color orchidColor = Color.FromArgb(192, 38, 211);
+        private readonly Color orangeColor = Color.FromArgb(249, 115, 22);
+        private readonly Color limeColor = Color.FromArgb(132, 204, 22);
+        private readonly Color indigoColor = Color.FromArgb(79, 70, 229);
+
+        private readonly Font labelFont = StyleHelper.LabelFont;
+        private readonly Font captionFont = StyleHelper.CaptionFont;
+        private readonly Font sectionTitleFont = StyleHelper.SectionTitleFont;
+        private readonly Font headerFont = StyleHelper.HeaderFont;
+        private readonly Font navFont = new Font("Segoe UI", 10F, FontStyle.Regular);
+        private readonly Font inputFont = new Font("Segoe UI", 10F, FontStyle.Regular);
+        private readonly Font _navBoldFont = new Font("Segoe UI", 10F, FontStyle.Bold);
+        private readonly Font _upgradeIconFont = new Font("Segoe UI Emoji", 14F);
+        private readonly Font _upgradeTitleFont = new Font("Segoe UI", 9F, FontStyle.Bold);
+        private readonly Font _upgradeDescFont = new Font("Segoe UI", 7.5F);
+        private readonly Font _upgradeButtonFont = new Font("Segoe UI", 8F, FontStyle.Bold);
+
+        private DateTime lastEmailSent = DateTime.MinValue;
+        private DateTime lastLockTime = DateTime.MinValue;
+        private readonly SemaphoreSlim pipeSemaphore = new SemaphoreSlim(1, 1);
+        private List<LoginEvent> cachedEvents = new List<LoginEvent>();
+        private readonly Dictionary<string, CheckBox> _pluginToggleCards = new Dictionary<string, CheckBox>();
+        private readonly List<(CheckBox toggle, string typeId)> _eventTypeToggles = new List<(CheckBox, string)>();
+        private readonly List<Panel> _systemStatusDots = new List<Panel>();
+        private readonly List<Label> _systemStatusLabels = new List<Label>();
+        private readonly Dictionary<Panel, (string iconKey, Color iconColor, Color bgColor, int padding, bool hover)> _iconPanelData
+            = new Dictionary<Panel, (string, Color, Color, int, bool)>();
+
+        private Mutex singleInstanceMutex;
+        private bool isExiting;
+        private Panel activePanel;
+        private Button activeNavButton;
+        private List<(Button button, Panel panel)> navItems;
+
+        private const int HWND_BROADCAST = 0xffff;
+        private const string ShowInstanceMessageName = "GardeVio_ShowRunningInstance";
+        private int showInstanceMessage;
+        private static readonly string InstanceName = "GardeVio_SingleInstance_" + System.Text.RegularExpressions.Regex.Replace(Environment.UserName, @"[^\w-]", "_");
+
+        public MainForm()
+        {
+            // One window per user: a later start brings the running window forward and ends.
+            singleInstanceMutex = new Mutex(true, InstanceName, out bool createdNew);
+            isMutexOwned = createdNew;
+            if (!isMutexOwned || SignalRunningInstance())
+            {
+                Logger.Log("[Startup] Login AlertX is already running; bringing it forward.");
+                Environment.Exit(0);
+            }
+
+            settingsManager = new SettingsManager();
+            settings = settingsManager.LoadSettings();
+            authenticator = new Authenticator();
+            systemInfoCollector = new SystemInfoCollector();
+            networkMonitor = new NetworkMonitor();
+            webcamCapture = new WebcamCapture();
+            audioRecorder = new AudioRecorder();
+            emailSender = new GardeVio.Services.EmailSender(this, settingsManager, authenticator);
+            firebaseListener = new GardeVio.Services.FirebaseSignalListener();
+            _pluginUIHost = new PluginUIHostImpl(this);
+            pipeCancellationSource = new CancellationTokenSource();
+
+            // Status colour -> (badge background, badge text).
+            _colorMap = new Dictionary<Color, (Color backgroundColor, Color foregroundColor)>
+            {
+                { successColor, (Color.FromArgb(220, 252, 231), Color.FromArgb(21, 128, 61)) },
+                { warningColor, (Color.FromArgb(254, 243, 199), Color.FromArgb(180, 83, 9)) },
+                { dangerColor, (Color.FromArgb(254, 226, 226), Color.FromArgb(185, 28, 28)) },
+                { infoColor, (Color.FromArgb(207, 250, 254), Color.FromArgb(14, 116, 144)) },
+                { primaryColor, (Color.FromArgb(219, 234, 254), Color.FromArgb(29, 78, 216)) },
+                { secondaryColor, (Color.FromArgb(243, 244, 246), Color.FromArgb(55, 65, 81)) }
+            };
+            // Fallback glyphs (symbol, colour) for icon keys IconHelper cannot draw.
+            _iconMap = new Dictionary<string, (string symbol, string color)>
+            {
+                { "login-alertx", ("🛡", "#4F46E5") },
+                { "dashboard", ("▦", "#3B82F6") },
+                { "email", ("✉", "#3B82F6") },
+                { "whatsapp", ("✆", "#22C55E") },
+                { "notification", ("🔔", "#F59E0B") },
+                { "plugin", ("⧉", "#8B5CF6") },
+                { "users", ("👥", "#06B6D4") },
+                { "diamond", ("◆", "#F59E0B") },
+                { "chart", ("▤", "#9333EA") },
+                { "privacy", ("🔒", "#6B7280") },
+                { "info", ("ℹ", "#06B6D4") },
+                { "fleet", ("⌂", "#14B8A6") },
+                { "windows", ("⊞", "#0EA5E9") },
+                { "bug", ("✱", "#EF4444") },
+                { "message", ("✉", "#3B82F6") },
+                { "alarm-clock", ("⏰", "#F59E0B") }
+            };
+
+            InitializeComponent();
+            InitializeTray();
+            LoadSettings();
+
+            this.FormClosing += MainForm_FormClosing;
+            this.FormClosed += (s, e) => ReleaseSingleInstance();
+            StartInstanceListener(pipeCancellationSource.Token);
+        }
+
+        /// <summary>
+        /// Tells an already running window to come forward. Returns true when one answered.
+        /// The window-message broadcast serves Windows; the per-user pipe serves everywhere,
+        /// including runtimes whose named mutexes are not shared between processes.
+        /// </summary>
+        private bool SignalRunningInstance()
+        {
+            if (!isMutexOwned)
+            {
+                try
+                {
+                    SendMessage((IntPtr)HWND_BROADCAST, RegisterWindowMessage(ShowInstanceMessageName), 0, null);
+                }
+                catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)
+                {
+                    Logger.Log("[Startup] Window-message broadcast not available: " + ex.Message);
+                }
+            }
+            try
+            {
+                using (var client = new NamedPipeClientStream(".", InstanceName, PipeDirection.Out))
+                {
+                    client.Connect(300);
+                    using (var writer = new StreamWriter(client) { AutoFlush = true })
+                        writer.WriteLine("SHOW");
+                }
+                return true;
+            }
+            catch (Exception)
+            {
+                // No window answered: this start is the only one, unless the mutex said otherwise.
+                return !isMutexOwned;
+            }
+        }
+
+        private void StartInstanceListener(CancellationToken token)
+        {
+            try { showInstanceMessage = RegisterWindowMessage(ShowInstanceMessageName); }
+            catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException) { }
+
+            Task.Run(async () =>
+            {
+                while (!token.IsCancellationRequested)
+                {
+                    try
+                    {
+                        using (var server = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                        {
+                            await server.WaitForConnectionAsync(token);
+                            using (var reader = new StreamReader(server))
+                            {
+                                string line = await reader.ReadLineAsync();
+                                if (line == "SHOW" && IsHandleCreated && !IsDisposed)
+                                    BeginInvoke((MethodInvoker)ShowFromTray);
+                            }
+                        }
+                    }
+                    catch (OperationCanceledException) { return; }
+                    catch (Exception ex)
+                    {
+                        Logger.Log("[Instance] Listener error: " + ex.Message);
+                        await Task.Delay(1000);
+                    }
+                }
+            });
+        }
+
+        protected override void WndProc(ref Message m)
+        {
+            if (showInstanceMessage != 0 && m.Msg == showInstanceMessage)
+                ShowFromTray();
+            base.WndProc(ref m);
+        }
+
+        private void ReleaseSingleInstance()
+        {
+            pipeCancellationSource?.Cancel();
+            if (trayIcon != null) trayIcon.Visible = false;
+            if (isMutexOwned)
+            {
+                singleInstanceMutex.ReleaseMutex();
+                isMutexOwned = false;
+            }
+            singleInstanceMutex?.Dispose();
+        }
+
+        private void InitializeTray()
+        {
+            var menu = new ContextMenuStrip();
+            menu.Items.Add("Open Login AlertX", null, (s, e) => ShowFromTray());
+            menu.Items.Add("Exit", null, (s, e) => ExitApplication());
+            trayIcon = new NotifyIcon(components)
+            {
+                Icon = this.Icon ?? SystemIcons.Shield,
+                Text = "Login AlertX",
+                ContextMenuStrip = menu,
+                Visible = true
+            };
+            trayIcon.DoubleClick += (s, e) => ShowFromTray();
+
+            trayRefreshTimer = new System.Windows.Forms.Timer { Interval = 30000 };
+            trayRefreshTimer.Tick += (s, e) => RefreshTrayStatus();
+            trayRefreshTimer.Start();
+        }
+
+        /// <summary>Keeps the tray tooltip on the monitoring state (NotifyIcon text is capped at 63 characters).</summary>
+        private void RefreshTrayStatus()
+        {
+            if (trayIcon == null) return;
+            bool enabled = settingsManager.LoadSettings().AppEnabled;
+            bool premium = LicenseManager.IsPremiumActive() || LicenseManager.IsTrialActive();
+            string text = "Login AlertX - " + (enabled ? "Monitoring" : "Paused") + (premium ? " (Premium)" : "");
+            trayIcon.Text = text.Length > 63 ? text.Substring(0, 63) : text;
+        }
+
+        private void ShowFromTray()
+        {
+            Show();
+            if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+            ShowInTaskbar = true;
+            BringToFront();
+            Activate();
+        }
+
+        private void ExitApplication()
+        {
+            isExiting = true;
+            Close();
+        }
+
+        /// <summary>Closing the window from the title bar keeps the app running in the tray.</summary>
+        private void MainForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (!isExiting && e.CloseReason == CloseReason.UserClosing)
+            {
+                e.Cancel = true;
+                Hide();
+                trayIcon?.ShowBalloonTip(2000, "Login AlertX", "Still watching sign-ins from the tray.", ToolTipIcon.Info);
+            }
+        }
+
+        private void InitializeHeader()
+        {
+            headerPanel = new Panel
+            {
+                Dock = DockStyle.Top,
+                Height = 64,
+                BackColor = surfaceColor
+            };
+            headerPanel.SetDoubleBuffered(true);
+            headerPanel.Paint += (s, e) =>
+            {
+                using (var pen = new Pen(ColorScheme.BorderColor))
+                    e.Graphics.DrawLine(pen, 0, headerPanel.Height - 1, headerPanel.Width, headerPanel.Height - 1);
+            };
+
+            Panel logo = CreateIconPanel(new Point(16, 12), new Size(40, 40), "login-alertx", primaryColor, transparentColor, 4);
+            var title = new Label
+            {
+                Text = "Login AlertX",
+                Font = sectionTitleFont,
+                ForeColor = textColor,
+                Location = new Point(64, 8),
+                AutoSize = true,
+                BackColor = transparentColor
+            };
+            sessionInfoLabel = new Label
+            {
+                Text = $"Signed in as {Environment.UserName} on {Environment.MachineName}",
+                Font = captionFont,
+                ForeColor = textMutedColor,
+                Location = new Point(66, 38),
+                AutoSize = true,
+                BackColor = transparentColor
+            };
+            Panel status = CreateStatusPanel(new Point(ClientSize.Width - 170, 22), new Size(150, 20), null);
+            status.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+
+            headerPanel.Controls.AddRange(new Control[] { logo, title, sessionInfoLabel, status });
+        }
+
+        private void InitializeNavigation()
+        {
+            navigationPanel = new Panel
+            {
+                Dock = DockStyle.Left,
+                Width = 200,
+                BackColor = ColorScheme.NavColor,
+                Padding = new Padding(0, 10, 0, 0)
+            };
+            navigationPanel.SetDoubleBuffered(true);
+
+            btnDashboard = CreateNavButton("Dashboard");
+            btnNavEmailSettings = CreateNavButton("Email");
+            btnNavWhatsAppSettings = CreateNavButton("WhatsApp & Push");
+            btnNavNotificationPreferences = CreateNavButton("Preferences");
+            btnNavPlugins = CreateNavButton("Plugins");
+            btnNavManagedAccounts = CreateNavButton("Managed Accounts");
+            btnNavFleetStatus = CreateNavButton("Fleet Status");
+            btnNavFleetManagement = CreateNavButton("Fleet Management");
+            btnNavLicense = CreateNavButton("License");
+            btnNavStats = CreateNavButton("Statistics");
+            btnNavPrivacy = CreateNavButton("Privacy");
+            btnNavAbout = CreateNavButton("About");
+
+            // Fleet entries stay hidden until RefreshAdminMode finds an enterprise role.
+            btnNavFleetStatus.Visible = false;
+            btnNavFleetManagement.Visible = false;
+        }
+
+        private Button CreateNavButton(string text)
+        {
+            var btn = new Button
+            {
+                Text = "   " + text,
+                Font = navFont,
+                ForeColor = textOnDarkColor,
+                BackColor = ColorScheme.NavColor,
+                FlatStyle = FlatStyle.Flat,
+                TextAlign = ContentAlignment.MiddleLeft,
+                Size = new Size(200, 40),
+                Cursor = Cursors.Hand,
+                TabStop = false
+            };
+            btn.FlatAppearance.BorderSize = 0;
+            btn.FlatAppearance.MouseOverBackColor = ColorScheme.NavHoverColor;
+            navigationPanel.Controls.Add(btn);
+            return btn;
+        }
+
+        private void InitializeContent()
+        {
+            contentPanel = new Panel
+            {
+                Dock = DockStyle.Fill,
+                BackColor = backgroundSecondaryColor
+            };
+            contentPanel.SetDoubleBuffered(true);
+
+            panelDashboard = CreateTabPanel("panelDashboard");
+            panelEmailSettings = CreateTabPanel("panelEmailSettings");
+            panelWhatsAppSettings = CreateTabPanel("panelWhatsAppSettings");
+            panelNotificationPreferences = CreateTabPanel("panelNotificationPreferences");
+            panelPlugins = CreateTabPanel("panelPlugins");
+            panelManagedAccounts = CreateTabPanel("panelManagedAccounts");
+            panelClientFleetStatus = CreateTabPanel("panelClientFleetStatus");
+            panelFleetManagement = CreateTabPanel("panelFleetManagement");
+
+            InitializeLicensePanel();
+            InitializePrivacyPanel();
+            InitializeAboutPanel();
+            InitializeStatsPanel();
+            RebuildNotificationPreferencesPanel();
+
+            // The controls InitializeControls created sit on their tabs until those tabs get
+            // their own builders.
+            PlaceControls(panelDashboard, chkAppEnabled, lblPremiumStatus, lblCredits);
+            chkAppEnabled.Text = "Login alerts enabled";
+            PlaceControls(panelEmailSettings, chkEmailNotification, rbAuthOAuth, rbAuthSmtp, btnGoogleSignIn, btnOutlookSignIn,
+                btnSignOut, btnGoogleSignOut, btnOutlookSignOut, lblAuthStatus, btnSmtpGmail, btnSmtpOutlook, btnSmtpYahoo,
+                btnSmtpCustom, txtSmtpServer, txtSmtpPort, chkSsl, txtSenderEmail, txtSenderPassword, txtRecipientEmail,
+                txtEmailSubject, btnTestEmail, btnSaveSettings, btnCancelSettings);
+            chkEmailNotification.Text = "Email alerts";
+            rbAuthOAuth.Text = "Google sign-in";
+            rbAuthSmtp.Text = "SMTP";
+            btnGoogleSignIn.Text = "Sign in with Google";
+            btnOutlookSignIn.Text = "Sign in with Outlook";
+            btnSignOut.Text = btnGoogleSignOut.Text = btnOutlookSignOut.Text = "Sign out";
+            btnSmtpGmail.Text = "Gmail";
+            btnSmtpOutlook.Text = "Outlook";
+            btnSmtpYahoo.Text = "Yahoo";
+            btnSmtpCustom.Text = "Custom";
+            chkSsl.Text = "SSL/TLS";
+            txtSenderPassword.UseSystemPasswordChar = true;
+            btnTestEmail.Text = "Test Email";
+            btnSaveSettings.Text = "Save";
+            btnCancelSettings.Text = "Cancel";
+
+            // RefreshAdminMode looks up the channel cards by these names.
+            var configPanel = new Panel { Name = "configPanel", Dock = DockStyle.Fill, AutoScroll = true, BackColor = transparentColor };
+            var whatsAppConfigCard = new Panel { Name = "whatsAppConfigCard", Location = new Point(20, 20), Size = new Size(700, 120), BackColor = surfaceColor };
+            var pushConfigCard = new Panel { Name = "pushConfigCard", Location = new Point(20, 160), Size = new Size(700, 80), BackColor = surfaceColor };
+            chkWhatsAppNotification.Text = "WhatsApp alerts";
+            chkPushNotification.Text = "Push alerts";
+            PlaceControls(whatsAppConfigCard, chkWhatsAppNotification, txtRecipientNumber, lblPremiumOnly);
+            PlaceControls(pushConfigCard, chkPushNotification);
+            configPanel.Controls.AddRange(new Control[] { whatsAppConfigCard, pushConfigCard });
+            panelWhatsAppSettings.Controls.Add(configPanel);
+
+            navItems = new List<(Button, Panel)>
+            {
+                (btnDashboard, panelDashboard),
+                (btnNavEmailSettings, panelEmailSettings),
+                (btnNavWhatsAppSettings, panelWhatsAppSettings),
+                (btnNavNotificationPreferences, panelNotificationPreferences),
+                (btnNavPlugins, panelPlugins),
+                (btnNavManagedAccounts, panelManagedAccounts),
+                (btnNavFleetStatus, panelClientFleetStatus),
+                (btnNavFleetManagement, panelFleetManagement),
+                (btnNavLicense, panelLicense),
+                (btnNavStats, panelStats),
+                (btnNavPrivacy, panelPrivacy),
+                (btnNavAbout, panelAbout)
+            };
+            foreach (var (button, panel) in navItems)
+            {
+                panel.Visible = false;
+                contentPanel.Controls.Add(panel);
+                var target = (button, panel);
+                button.Click += (s, e) => ShowTab(target.button, target.panel);
+            }
+            RefreshNavFleetButtons();
+        }
+
+        private Panel CreateTabPanel(string name)
+        {
+            var panel = new Panel
+            {
+                Name = name,
+                Dock = DockStyle.Fill,
+                AutoScroll = true,
+                BackColor = backgroundSecondaryColor,
+                Visible = false
+            };
+            panel.SetDoubleBuffered(true);
+            return panel;
+        }
+
+        /// <summary>Stacks controls down a tab in a plain column, the host panel of a modern text box included.</summary>
+        private static void PlaceControls(Control parent, params Control[] controls)
+        {
+            int y = 20;
+            foreach (var c in controls)
+            {
+                Control placed = c.Tag as Control ?? c;
+                placed.Location = new Point(20, y);
+                if (placed is TextBox tb) tb.Width = 320;
+                if (placed is CheckBox || placed is RadioButton || placed is Label) placed.AutoSize = true;
+                parent.Controls.Add(placed);
+                y += Math.Max(placed.Height, 24) + 8;
+            }
+        }
+
+        private void ShowTab(Button button, Panel panel)
+        {
+            if (activePanel != null && activePanel != panel) activePanel.Visible = false;
+            panel.Visible = true;
+            panel.BringToFront();
+            activePanel = panel;
+
+            if (activeNavButton != null)
+            {
+                activeNavButton.BackColor = ColorScheme.NavColor;
+                activeNavButton.Font = navFont;
+            }
+            button.BackColor = ColorScheme.NavActiveColor;
+            button.Font = _navBoldFont;
+            activeNavButton = button;
+        }
+
+        /// <summary>Stacks the visible navigation buttons, so hidden fleet entries leave no gap.</summary>
+        private void RefreshNavFleetButtons()
+        {
+            if (navItems == null) return;
+            int y = navigationPanel.Padding.Top;
+            foreach (var (button, panel) in navItems)
+            {
+                if (!button.Visible) continue;
+                button.Location = new Point(0, y);
+                y += button.Height;
+            }
+            // A tab whose entry just disappeared gives way to the dashboard.
+            if (activeNavButton != null && !activeNavButton.Visible)
+                ShowTab(btnDashboard, panelDashboard);
+        }
+
+        private void InitializeFooter()
+        {
+            footerPanel = new Panel
+            {
+                Dock = DockStyle.Bottom,
+                Height = 28,
+                BackColor = surfaceColor
+            };
+            footerPanel.Paint += (s, e) =>
+            {
+                using (var pen = new Pen(ColorScheme.BorderColor))
+                    e.Graphics.DrawLine(pen, 0, 0, footerPanel.Width, 0);
+            };
+            monitoringStatusLabel = new Label { Font = captionFont, ForeColor = textMutedColor, Location = new Point(12, 6), AutoSize = true, BackColor = transparentColor };
+            configStatusLabel = new Label { Font = captionFont, ForeColor = textMutedColor, Location = new Point(230, 6), AutoSize = true, BackColor = transparentColor };
+            lastLockTimeLabel = new Label { Font = captionFont, ForeColor = textMutedColor, Location = new Point(480, 6), AutoSize = true, BackColor = transparentColor };
+            var versionLabel = new Label
+            {
+                Text = "Login AlertX v3.7.6",
+                Font = captionFont,
+                ForeColor = textMutedColor,
+                AutoSize = true,
+                Location = new Point(ClientSize.Width - 130, 6),
+                Anchor = AnchorStyles.Top | AnchorStyles.Right,
+                BackColor = transparentColor
+            };
+            footerPanel.Controls.AddRange(new Control[] { monitoringStatusLabel, configStatusLabel, lastLockTimeLabel, versionLabel });
+        }
+
+        /// <summary>Drags the borderless window by its title bar, header and title label.</summary>
+        private void EnableFormDragging()
+        {
+            Point dragStart = Point.Empty;
+            bool dragging = false;
+            MouseEventHandler down = (s, e) =>
+            {
+                if (e.Button != MouseButtons.Left) return;
+                dragging = true;
+                dragStart = e.Location;
+            };
+            MouseEventHandler move = (s, e) =>
+            {
+                if (!dragging) return;
+                Location = new Point(Location.X + e.X - dragStart.X, Location.Y + e.Y - dragStart.Y);
+            };
+            MouseEventHandler up = (s, e) => dragging = false;
+            foreach (Control c in new Control[] { titleBarPanel, lblTitleBar, headerPanel })
+            {
+                c.MouseDown += down;
+                c.MouseMove += move;
+                c.MouseUp += up;
+            }
+        }
+
+        /// <summary>
+        /// Shared painter of every CreateIconPanel: the icon drawn by IconHelper in the requested
+        /// colour, or the fallback glyph from _iconMap.
+        /// </summary>
+        private void IconPanel_Paint(object sender, PaintEventArgs e)
+        {
+            var panel = (Panel)sender;
+            if (!_iconPanelData.TryGetValue(panel, out var data)) return;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+
+            bool hovered = data.hover && panel.ClientRectangle.Contains(panel.PointToClient(Cursor.Position));
+            Color bg = hovered ? lightColorHover : data.bgColor;
+            if (bg.A > 0)
+                using (var brush = new SolidBrush(bg))
+                    e.Graphics.FillRoundedRectangle(brush, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 6);
+
+            int size = Math.Max(1, Math.Min(panel.Width, panel.Height) - data.padding * 2);
+            Image icon = IconHelper.GetTintedIcon(data.iconKey, data.iconColor, size);
+            if (icon != null)
+            {
+                e.Graphics.DrawImage(icon, (panel.Width - size) / 2, (panel.Height - size) / 2, size, size);
+                return;
+            }
+            if (_iconMap.TryGetValue(data.iconKey ?? "", out var glyph))
+            {
+                using (var font = new Font("Segoe UI Symbol", Math.Max(6f, size * 0.6f)))
+                using (var brush = new SolidBrush(ColorTranslator.FromHtml(glyph.color)))
+                using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                    e.Graphics.DrawString(glyph.symbol, font, brush, panel.ClientRectangle, format);
+            }
+        }
+
+        /// <summary>Covers the window with a spinner and a message while a long call runs.</summary>
+        private void ShowLoader(string message, string subtitle = null)
+        {
+            if (fullScreenLoader == null)
+            {
+                fullScreenLoader = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(245, 248, 250, 252) };
+                fullScreenLoader.SetDoubleBuffered(true);
+                fullScreenLoader.Paint += FullScreenLoader_Paint;
+                messageLabel = new Label { Font = _navBoldFont, ForeColor = textColor, AutoSize = true, BackColor = transparentColor };
+                loaderSubtitleLabel = new Label { Font = captionFont, ForeColor = textMutedColor, AutoSize = true, BackColor = transparentColor };
+                fullScreenLoader.Controls.AddRange(new Control[] { messageLabel, loaderSubtitleLabel });
+                fullScreenLoader.Resize += (s, e) => LayoutLoaderLabels();
+                animationTimer = new System.Windows.Forms.Timer { Interval = 30 };
+                animationTimer.Tick += (s, e) =>
+                {
+                    rotationAngle = (rotationAngle + 8f) % 360f;
+                    fullScreenLoader.Invalidate(new Rectangle(fullScreenLoader.Width / 2 - SpinnerRadius - SpinnerThickness,
+                        fullScreenLoader.Height / 2 - 60 - SpinnerRadius - SpinnerThickness,
+                        (SpinnerRadius + SpinnerThickness) * 2, (SpinnerRadius + SpinnerThickness) * 2));
+                };
+                Controls.Add(fullScreenLoader);
+            }
+            messageLabel.Text = message;
+            loaderSubtitleLabel.Text = subtitle ?? "";
+            LayoutLoaderLabels();
+            isLoaderActive = true;
+            fullScreenLoader.Visible = true;
+            fullScreenLoader.BringToFront();
+            animationTimer.Start();
+        }
+
+        private void LayoutLoaderLabels()
+        {
+            int cy = fullScreenLoader.Height / 2;
+            messageLabel.Location = new Point((fullScreenLoader.Width - messageLabel.PreferredWidth) / 2, cy - 20);
+            loaderSubtitleLabel.Location = new Point((fullScreenLoader.Width - loaderSubtitleLabel.PreferredWidth) / 2, cy + 6);
+        }
+
+        private void HideLoader()
+        {
+            if (fullScreenLoader == null) return;
+            isLoaderActive = false;
+            animationTimer.Stop();
+            fullScreenLoader.Visible = false;
+        }
+
+        private void FullScreenLoader_Paint(object sender, PaintEventArgs e)
+        {
+            if (!isLoaderActive) return;
+            e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
+            var center = new Point(fullScreenLoader.Width / 2, fullScreenLoader.Height / 2 - 60);
+            var ring = new Rectangle(center.X - SpinnerRadius, center.Y - SpinnerRadius, SpinnerRadius * 2, SpinnerRadius * 2);
+            using (var track = new Pen(lightColorHover, SpinnerThickness))
+                e.Graphics.DrawEllipse(track, ring);
+            using (var arc = new Pen(primaryColor, SpinnerThickness) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+                e.Graphics.DrawArc(arc, ring, rotationAngle, 100f);
+        }
+
+        /// <summary>
+        /// Lists the cameras; a null settings (the 5 s refresh) keeps the user's current choice,
+        /// otherwise the stored index is selected.
+        /// </summary>
+        private void RefreshWebcamDevices(AppSettings source)
+        {
+            if (cmbWebcamDevices == null || cmbWebcamDevices.IsDisposed) return;
+            var names = new List<string>();
+            try
+            {
+                var devices = new FilterInfoCollection(FilterCategory.VideoInputDevice);
+                for (int i = 0; i < devices.Count; i++) names.Add(devices[i].Name);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[Devices] Webcam enumeration failed: " + ex.Message);
+            }
+            FillDeviceList(cmbWebcamDevices, names, source?.SelectedWebcamDeviceIndex, "No camera found");
+        }
+
+        private void RefreshAudioDevices(AppSettings source)
+        {
+            if (cmbAudioDevices == null || cmbAudioDevices.IsDisposed) return;
+            var names = new List<string>();
+            try
+            {
+                for (int i = 0; i < WaveInEvent.DeviceCount; i++) names.Add(WaveInEvent.GetCapabilities(i).ProductName);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[Devices] Microphone enumeration failed: " + ex.Message);
+            }
+            FillDeviceList(cmbAudioDevices, names, source?.SelectedAudioDeviceIndex, "No microphone found");
+        }
+
+        private static void FillDeviceList(ComboBox combo, List<string> names, int? storedIndex, string emptyText)
+        {
+            int selected = storedIndex ?? combo.SelectedIndex;
+            bool same = combo.Items.Count == names.Count && names.Select((n, i) => (string)combo.Items[i] == n).All(b => b);
+            if (!same)
+            {
+                combo.BeginUpdate();
+                combo.Items.Clear();
+                combo.Items.AddRange(names.Count > 0 ? names.ToArray() : new object[] { emptyText });
+                combo.EndUpdate();
+            }
+            combo.Enabled = names.Count > 0 && combo.Tag as string != "admin_disabled";
+            if (names.Count > 0)
+                combo.SelectedIndex = selected >= 0 && selected < names.Count ? selected : 0;
+            else
+                combo.SelectedIndex = 0;
+        }
+
+        /// <summary>Adds or removes the app from the current user's Run key.</summary>
+        private void UpdateStartupRegistry(bool startOnLogin)
+        {
+            try
+            {
+                using (var key = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                {
+                    if (startOnLogin)
+                        key.SetValue("GardeVio", "\"" + Application.ExecutablePath + "\"");
+                    else if (key.GetValue("GardeVio") != null)
+                        key.DeleteValue("GardeVio");
+                }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log("[Startup] Could not update the Run key: " + ex.Message);
+            }
+        }
+
+        /// <summary>Shows which email sign-in is in force and enables the controls that go with it.</summary>
+        private void UpdateAuthControls()
+        {
+            bool smtp = settings.AuthMethod == AuthMethod.Smtp;
+            rbAuthSmtp.Checked = smtp;
+            rbAuthOAuth.Checked = !smtp;
+
+            bool googleSignedIn = !string.IsNullOrEmpty(settings.GoogleAccessToken) || !string.IsNullOrEmpty(settings.GoogleRefreshToken);
+            bool outlookSignedIn = !string.IsNullOrEmpty(settings.OutlookAccessToken) || !string.IsNullOrEmpty(settings.OutlookRefreshToken);
+            btnGoogleSignIn.Visible = !smtp && !googleSignedIn;
+            btnGoogleSignOut.Visible = !smtp && googleSignedIn;
+            btnOutlookSignIn.Visible = !smtp && !outlookSignedIn;
+            btnOutlookSignOut.Visible = !smtp && outlookSignedIn;
+            btnSignOut.Visible = !smtp && (googleSignedIn || outlookSignedIn);
+
+            foreach (Control c in new Control[] { txtSmtpServer, txtSmtpPort, txtSenderPassword, chkSsl, btnSmtpGmail, btnSmtpOutlook, btnSmtpYahoo, btnSmtpCustom })
+                c.Enabled = smtp;
+
+            if (smtp)
+                lblAuthStatus.Text = string.IsNullOrEmpty(settings.SenderEmail) ? "SMTP: not configured" : "SMTP: " + settings.SenderEmail;
+            else
+                lblAuthStatus.Text = googleSignedIn ? "Signed in with Google" : outlookSignedIn ? "Signed in with Outlook" : "Not signed in";
+            lblAuthStatus.ForeColor = smtp || googleSignedIn || outlookSignedIn ? successColor : warningColor;
+        }
+
+        /// <summary>
+        /// Unlocks what only premium (or a trial) may use: webcam and audio capture, the
+        /// system-information attachments and the WhatsApp and Push channels.
+        /// </summary>
+        private void UpdatePremiumFeaturesUI()
+        {
+            bool premium = LicenseManager.IsPremiumActive() || LicenseManager.IsTrialActive();
+            foreach (var c in new Control[] { chkAttachPhoto, chkAttachAudio, cmbWebcamDevices, cmbAudioDevices, pnlAudioDurationInput,
+                chkAttachOperatingSystemInfo, chkAttachSystemHardwareInfo, chkAttachCpuMemoryInfo, chkAttachStorageDrivesInfo,
+                chkAttachDisplayGraphicsInfo, chkAttachNetworkSystemActivityInfo, txtRecipientNumber })
+            {
+                if (c == null || c.Tag as string == "admin_disabled") continue;
+                c.Enabled = premium;
+                if (!premium && c is CheckBox cb) cb.Checked = false;
+            }
+            lblPremiumOnly.Text = "WhatsApp and Push alerts need Premium.";
+            lblPremiumOnly.ForeColor = warningColor;
+            lblPremiumOnly.Visible = !premium;
+
+            int? wa = LicenseManager.CachedWhatsAppRemainingQuota;
+            int? push = LicenseManager.CachedPushRemainingQuota;
+            lblCredits.Text = premium ? $"Credits: WhatsApp {wa?.ToString() ?? "—"} · Push {push?.ToString() ?? "—"}" : "Credits: none (free plan)";
+        }
+
+        /// <summary>Fills the status bar: whether alerts are on, the service runs and email is set up.</summary>
+        private void CheckApplicationStatus()
+        {
+            bool serviceRunning = false;
+            try
+            {
+                using (var sc = new ServiceController("GardeVioService"))
+                    serviceRunning = sc.Status == ServiceControllerStatus.Running;
+            }
+            catch { }
+
+            bool emailConfigured = settings.AuthMethod == AuthMethod.Smtp
+                ? !string.IsNullOrEmpty(settings.SmtpServer) && !string.IsNullOrEmpty(settings.SenderEmail)
+                : !string.IsNullOrEmpty(settings.GoogleAccessToken) || !string.IsNullOrEmpty(settings.GoogleRefreshToken);
+
+            monitoringStatusLabel.Text = !settings.AppEnabled ? "● Alerts paused"
+                : serviceRunning ? "● Monitoring active" : "● Service not running";
+            monitoringStatusLabel.ForeColor = settings.AppEnabled && serviceRunning ? successColor : settings.AppEnabled ? dangerColor : warningColor;
+            configStatusLabel.Text = !settings.EnableEmailNotification ? "Email alerts off"
+                : emailConfigured ? "Email: configured" : "Email: not configured";
+            configStatusLabel.ForeColor = settings.EnableEmailNotification && !emailConfigured ? warningColor : textMutedColor;
+            lastLockTimeLabel.Text = "Last lock: " + (lastLockTime == DateTime.MinValue ? "Never" : lastLockTime.ToString("MMM dd, HH:mm"));
+            RefreshTrayStatus();
+        }
+
+        /// <summary>Tells the user's service pipe to reload the settings just written.</summary>
+        private static Task NotifyServiceSettingsUpdated(string username) => ManagedAccountsPage.NotifyServiceSettingsUpdated(username);
+
+        private static float GetTextWidthUsingTextRenderer(string text, Font font)
+        {
+            return TextRenderer.MeasureText(text, font, new Size(int.MaxValue, int.MaxValue), TextFormatFlags.NoPadding).Width;
+        }
+    }
+}
