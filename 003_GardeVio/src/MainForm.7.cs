@@ -79,6 +79,7 @@ namespace GardeVio
             = new Dictionary<Panel, (string, Color, Color, int, bool)>();
 
         private Mutex singleInstanceMutex;
+        private bool isDuplicateInstance;
         private bool isExiting;
         private Panel activePanel;
         private Button activeNavButton;
@@ -97,7 +98,9 @@ namespace GardeVio
             if (!isMutexOwned || SignalRunningInstance())
             {
                 Logger.Log("[Startup] Login AlertX is already running; bringing it forward.");
-                Environment.Exit(0);
+                isDuplicateInstance = true;
+                this.FormClosed += (s, e) => ReleaseSingleInstance();
+                return;
             }
 
             settingsManager = new SettingsManager();
@@ -217,6 +220,18 @@ namespace GardeVio
                     }
                 }
             });
+        }
+
+        /// <summary>A second start never shows its window: it closes as soon as its message loop runs.</summary>
+        protected override void SetVisibleCore(bool value)
+        {
+            if (isDuplicateInstance && value)
+            {
+                if (!IsHandleCreated) CreateHandle();
+                BeginInvoke((MethodInvoker)Close);
+                value = false;
+            }
+            base.SetVisibleCore(value);
         }
 
         protected override void WndProc(ref Message m)
