@@ -1,3 +1,4 @@
+extern alias app;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -5,8 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using GardeVio;
-using GardeVio.UI.Setup;
+using app::GardeVio;
+using app::GardeVio.UI.Setup;
 using Xunit;
 
 namespace GardeVio.Tests
@@ -19,7 +20,7 @@ namespace GardeVio.Tests
     public class MainWindowTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-mainwindow-" + Guid.NewGuid().ToString("N"));
-        private readonly Dictionary<string, string> _savedEnv = new Dictionary<string, string>();
+        private static readonly string[] EnvNames = { "XDG_CONFIG_HOME", "ProgramData" };
 
         public MainWindowTests()
         {
@@ -28,16 +29,16 @@ namespace GardeVio.Tests
             SetEnv("ProgramData", Path.Combine(_root, "programdata"));
         }
 
-        private void SetEnv(string name, string value)
+        private static void SetEnv(string name, string value)
         {
-            _savedEnv[name] = Environment.GetEnvironmentVariable(name);
             Directory.CreateDirectory(value);
             Environment.SetEnvironmentVariable(name, value);
         }
 
+        // The variables stay pointed at the temporary folders: the app's background writes may
+        // still run after a test and must not land in the working directory.
         public void Dispose()
         {
-            foreach (var kv in _savedEnv) Environment.SetEnvironmentVariable(kv.Key, kv.Value);
             try { Directory.Delete(_root, true); } catch { }
         }
 
@@ -130,7 +131,8 @@ namespace GardeVio.Tests
             s.EnableEmailNotification = false;
             mgr.SaveSettings(s);
 
-            string exe = typeof(MainForm).Assembly.Location;
+            // The build output next to the tests (the loaded copy may be a shadow copy without its libraries).
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GardeVio.exe");
             Process first = Start(exe), second = null;
             try
             {
@@ -138,11 +140,11 @@ namespace GardeVio.Tests
                 var deadline = DateTime.UtcNow.AddSeconds(60);
                 while (!PipeAnswers() && DateTime.UtcNow < deadline && !first.HasExited)
                     System.Threading.Thread.Sleep(500);
-                Assert.False(first.HasExited, "the first start ended");
+                Assert.False(first.HasExited, "the first start ended: " + (first.HasExited ? first.ExitCode + first.StandardError.ReadToEnd() + first.StandardOutput.ReadToEnd() : ""));
 
                 second = Start(exe);
                 Assert.True(second.WaitForExit(30000), "the second start opened and stayed");
-                Assert.Equal(0, second.ExitCode);
+                Assert.True(second.ExitCode == 0, "the second start ended with code " + second.ExitCode);
                 Assert.False(first.HasExited, "the first window went away");
             }
             finally
@@ -169,8 +171,8 @@ namespace GardeVio.Tests
 
         private Process Start(string exe)
         {
-            var psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false };
-            foreach (var kv in _savedEnv.Keys) psi.EnvironmentVariables[kv] = Environment.GetEnvironmentVariable(kv);
+            var psi = new ProcessStartInfo("mono", "\"" + exe + "\"") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+            foreach (var name in EnvNames) psi.EnvironmentVariables[name] = Environment.GetEnvironmentVariable(name);
             return Process.Start(psi);
         }
     }

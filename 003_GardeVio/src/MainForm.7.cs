@@ -14,6 +14,7 @@ using AForge.Video.DirectShow;
 using Microsoft.Win32;
 using NAudio.Wave;
 using GardeVio.Contracts;
+using GardeVio.Integrations;
 using GardeVio.UI;
 using GardeVio.UI.Helpers;
 using GardeVio.UI.Setup.Pages;
@@ -79,6 +80,7 @@ namespace GardeVio
             = new Dictionary<Panel, (string, Color, Color, int, bool)>();
 
         private Mutex singleInstanceMutex;
+        private NamedPipeServerStream instanceServer;
         private bool isDuplicateInstance;
         private bool isExiting;
         private Panel activePanel;
@@ -128,25 +130,34 @@ namespace GardeVio
             // Fallback glyphs (symbol, colour) for icon keys IconHelper cannot draw.
             _iconMap = new Dictionary<string, (string symbol, string color)>
             {
-                { "login-alertx", ("🛡", "#4F46E5") },
-                { "dashboard", ("▦", "#3B82F6") },
-                { "email", ("✉", "#3B82F6") },
-                { "whatsapp", ("✆", "#22C55E") },
-                { "notification", ("🔔", "#F59E0B") },
-                { "plugin", ("⧉", "#8B5CF6") },
-                { "users", ("👥", "#06B6D4") },
-                { "diamond", ("◆", "#F59E0B") },
-                { "chart", ("▤", "#9333EA") },
-                { "privacy", ("🔒", "#6B7280") },
-                { "info", ("ℹ", "#06B6D4") },
-                { "fleet", ("⌂", "#14B8A6") },
-                { "windows", ("⊞", "#0EA5E9") },
-                { "bug", ("✱", "#EF4444") },
+                { "login-alertx", ("◈", "#4F46E5") },
+                { "notification", ("⚑", "#F59E0B") },
                 { "message", ("✉", "#3B82F6") },
-                { "alarm-clock", ("⏰", "#F59E0B") }
+                { "chart", ("▤", "#9333EA") },
+                { "windows", ("▣", "#0EA5E9") },
+                { "bug", ("✱", "#EF4444") },
+                { "alarm-clock", ("◷", "#F59E0B") },
+                { "attachment", ("✎", "#3B82F6") },
+                { "poweron", ("☀", "#22C55E") },
+                { "unlock", ("✔", "#22C55E") },
+                { "first", ("★", "#F59E0B") },
+                { "wrongpass", ("✖", "#EF4444") },
+                { "bruteforce", ("⚡", "#EF4444") },
+                { "remoteaccess", ("⇄", "#0EA5E9") },
+                { "shutdown", ("☾", "#6B7280") },
+                { "logoff", ("↩", "#6B7280") },
+                { "refresh", ("↺", "#F59E0B") },
+                { "cpu", ("▦", "#3B82F6") },
+                { "ram", ("▤", "#06B6D4") },
+                { "hdd", ("◉", "#22C55E") },
+                { "os", ("▣", "#F59E0B") },
+                { "internet", ("⇄", "#22C55E") },
+                { "time", ("◷", "#EF4444") }
             };
 
             InitializeComponent();
+            // InitializeComponent's PerformClick needs a shown window; until then the first tab opens here.
+            if (activePanel == null) ShowTab(btnNavWhatsAppSettings, panelWhatsAppSettings);
             InitializeTray();
             LoadSettings();
 
@@ -201,7 +212,7 @@ namespace GardeVio
                 {
                     try
                     {
-                        using (var server = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                        using (var server = instanceServer = new NamedPipeServerStream(InstanceName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                         {
                             await server.WaitForConnectionAsync(token);
                             using (var reader = new StreamReader(server))
@@ -212,7 +223,7 @@ namespace GardeVio
                             }
                         }
                     }
-                    catch (OperationCanceledException) { return; }
+                    catch (Exception) when (token.IsCancellationRequested) { return; }
                     catch (Exception ex)
                     {
                         Logger.Log("[Instance] Listener error: " + ex.Message);
@@ -244,6 +255,8 @@ namespace GardeVio
         private void ReleaseSingleInstance()
         {
             pipeCancellationSource?.Cancel();
+            // Disposing the listening pipe ends a wait that does not heed the token.
+            instanceServer?.Dispose();
             if (trayIcon != null) trayIcon.Visible = false;
             if (isMutexOwned)
             {
@@ -313,7 +326,7 @@ namespace GardeVio
             headerPanel = new Panel
             {
                 Dock = DockStyle.Top,
-                Height = 64,
+                Size = new Size(ClientSize.Width, 64),
                 BackColor = surfaceColor
             };
             headerPanel.SetDoubleBuffered(true);
@@ -361,7 +374,7 @@ namespace GardeVio
 
             btnDashboard = CreateNavButton("Dashboard");
             btnNavEmailSettings = CreateNavButton("Email");
-            btnNavWhatsAppSettings = CreateNavButton("WhatsApp & Push");
+            btnNavWhatsAppSettings = CreateNavButton("WhatsApp && Push");
             btnNavNotificationPreferences = CreateNavButton("Preferences");
             btnNavPlugins = CreateNavButton("Plugins");
             btnNavManagedAccounts = CreateNavButton("Managed Accounts");
@@ -504,7 +517,7 @@ namespace GardeVio
                 Control placed = c.Tag as Control ?? c;
                 placed.Location = new Point(20, y);
                 if (placed is TextBox tb) tb.Width = 320;
-                if (placed is CheckBox || placed is RadioButton || placed is Label) placed.AutoSize = true;
+                if (placed is CheckBox || placed is RadioButton || placed is Label || placed is Button) placed.AutoSize = true;
                 parent.Controls.Add(placed);
                 y += Math.Max(placed.Height, 24) + 8;
             }
@@ -548,7 +561,7 @@ namespace GardeVio
             footerPanel = new Panel
             {
                 Dock = DockStyle.Bottom,
-                Height = 28,
+                Size = new Size(ClientSize.Width, 28),
                 BackColor = surfaceColor
             };
             footerPanel.Paint += (s, e) =>
@@ -614,19 +627,24 @@ namespace GardeVio
                     e.Graphics.FillRoundedRectangle(brush, new Rectangle(0, 0, panel.Width - 1, panel.Height - 1), 6);
 
             int size = Math.Max(1, Math.Min(panel.Width, panel.Height) - data.padding * 2);
-            Image icon = IconHelper.GetTintedIcon(data.iconKey, data.iconColor, size);
+            DrawIcon(e.Graphics, data.iconKey, data.iconColor, new Rectangle((panel.Width - size) / 2, (panel.Height - size) / 2, size, size));
+        }
+
+        /// <summary>IconHelper's drawing of key in color, else the key's glyph from _iconMap.</summary>
+        private void DrawIcon(Graphics g, string key, Color color, Rectangle bounds)
+        {
+            Image icon = IconHelper.GetTintedIcon(key, color, bounds.Width);
             if (icon != null)
             {
-                e.Graphics.DrawImage(icon, (panel.Width - size) / 2, (panel.Height - size) / 2, size, size);
+                g.DrawImage(icon, bounds);
                 return;
             }
-            if (_iconMap.TryGetValue(data.iconKey ?? "", out var glyph))
-            {
-                using (var font = new Font("Segoe UI Symbol", Math.Max(6f, size * 0.6f)))
-                using (var brush = new SolidBrush(ColorTranslator.FromHtml(glyph.color)))
-                using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
-                    e.Graphics.DrawString(glyph.symbol, font, brush, panel.ClientRectangle, format);
-            }
+            if (key == null || !_iconMap.TryGetValue(key, out var glyph)) return;
+            Color tint = color.A == 0 ? ColorTranslator.FromHtml(glyph.color) : color;
+            using (var font = new Font("DejaVu Sans", Math.Max(6f, bounds.Height * 0.6f), GraphicsUnit.Pixel))
+            using (var brush = new SolidBrush(tint))
+            using (var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
+                g.DrawString(glyph.symbol, font, brush, bounds, format);
         }
 
         /// <summary>Covers the window with a spinner and a message while a long call runs.</summary>
@@ -725,19 +743,16 @@ namespace GardeVio
         private static void FillDeviceList(ComboBox combo, List<string> names, int? storedIndex, string emptyText)
         {
             int selected = storedIndex ?? combo.SelectedIndex;
-            bool same = combo.Items.Count == names.Count && names.Select((n, i) => (string)combo.Items[i] == n).All(b => b);
-            if (!same)
+            var shown = names.Count > 0 ? names : new List<string> { emptyText };
+            if (!combo.Items.Cast<object>().Select(i => i.ToString()).SequenceEqual(shown))
             {
                 combo.BeginUpdate();
                 combo.Items.Clear();
-                combo.Items.AddRange(names.Count > 0 ? names.ToArray() : new object[] { emptyText });
+                combo.Items.AddRange(shown.ToArray<object>());
                 combo.EndUpdate();
             }
             combo.Enabled = names.Count > 0 && combo.Tag as string != "admin_disabled";
-            if (names.Count > 0)
-                combo.SelectedIndex = selected >= 0 && selected < names.Count ? selected : 0;
-            else
-                combo.SelectedIndex = 0;
+            combo.SelectedIndex = selected >= 0 && selected < shown.Count ? selected : 0;
         }
 
         /// <summary>Adds or removes the app from the current user's Run key.</summary>
