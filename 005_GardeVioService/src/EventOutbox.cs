@@ -204,6 +204,162 @@ namespace GardeVioService
                                ORDER BY created_at", null);
         }
 
+        /// <summary>
+        /// The newest <paramref name="count"/> events (oldest first) as the app's event pipe
+        /// returns them; their rows are marked as delivered over the pipe.
+        /// </summary>
+        public List<LoginEvent> GetRecentEvents(int count)
+        {
+            var rows = QueryRows("WHERE id IN (SELECT id FROM outbox ORDER BY created_at DESC LIMIT @n) ORDER BY created_at",
+                cmd => cmd.Parameters.AddWithValue("@n", count));
+            var events = new List<LoginEvent>();
+            foreach (var row in rows)
+            {
+                var evt = JsonConvert.DeserializeObject<LoginEvent>(row.EventJson);
+                if (evt != null) events.Add(evt);
+            }
+            lock (_lock)
+            {
+                using (var conn = OpenConnection())
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "UPDATE outbox SET pipe_delivered = 1 WHERE pipe_delivered = 0 AND id IN (SELECT id FROM outbox ORDER BY created_at DESC LIMIT @n)";
+                    cmd.Parameters.AddWithValue("@n", count);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+            return events;
+        }
+
+        /// <summary>
+        /// Records that the app delivered the event with this timestamp on the given channels
+        /// ("email", "push", "whatsapp" or a plug-in id). Returns the number of rows matched.
+        /// </summary>
+        public int Acknowledge(string eventTimestamp, IEnumerable<string> channels)
+        {
+            var matched = new List<string>();
+            foreach (var row in QueryRows("ORDER BY created_at DESC LIMIT 500", null))
+            {
+                var evt = JsonConvert.DeserializeObject<LoginEvent>(row.EventJson);
+                if (evt != null && evt.Timestamp == eventTimestamp) matched.Add(row.Id);
+            }
+            lock (_lock)
+            {
+                using (var conn = OpenConnection())
+                using (var tx = conn.BeginTransaction())
+                {
+                    foreach (var id in matched)
+                    {
+                        using (var cmd = conn.CreateCommand())
+                        {
+                            cmd.CommandText = "UPDATE outbox SET pipe_delivered = 1 WHERE id = @id";
+                            cmd.Parameters.AddWithValue("@id", id);
+                            cmd.ExecuteNonQuery();
+                        }
+                        foreach (var raw in channels)
+                        {
+                            string channel = raw.Trim().ToLowerInvariant();
+                            if (channel.Length == 0) continue;
+                            using (var cmd = conn.CreateCommand())
+                            {
+                                switch (channel)
+                                {
+                                    case "email": cmd.CommandText = "UPDATE outbox SET email_status = 'acked' WHERE id = @id"; break;
+                                    case "push": cmd.CommandText = "UPDATE outbox SET push_status = 'acked' WHERE id = @id"; break;
+                                    case "whatsapp": cmd.CommandText = "UPDATE outbox SET whatsapp_status = 'acked' WHERE id = @id"; break;
+                                    default:
+                                        cmd.CommandText = "UPDATE plugin_outbox SET status = 'acked' WHERE outbox_id = @id AND plugin_id = @pid";
+                                        cmd.Parameters.AddWithValue("@pid", raw.Trim());
+                                        break;
+                                }
+                                cmd.Parameters.AddWithValue("@id", id);
+                                cmd.ExecuteNonQuery();
+                            }
+                        }
+                    }
+                    tx.Commit();
+                }
+            }
+            return matched.Count;
+        }
+
+        /// <summary>
+        /// Rows whose email is still pending (not ACKed by the app) at least
+        /// <paramref name="ackWait"/> after they were written, and whose retry time has come.
+        /// </summary>
+        public List<OutboxRow> GetEmailRowsDue(TimeSpan ackWait)
+        {
+            return QueryRows("WHERE email_enabled = 1 AND email_status = 'pending' AND created_at <= @cutoff AND (email_next_retry IS NULL OR email_next_retry <= @now) ORDER BY created_at",
+                cmd =>
+                {
+                    cmd.Parameters.AddWithValue("@cutoff", DateTime.UtcNow.Subtract(ackWait).ToString("o"));
+                    cmd.Parameters.AddWithValue("@now", DateTime.UtcNow.ToString("o"));
+                });
+        }
+
+        /// <summary>
+        /// Counts one email attempt on the row: sent, or pending again after a growing delay until
+        /// MaxAttempts is reached, then failed.
+        /// </summary>
+        public void RecordEmailAttempt(OutboxRow row, bool sent)
+        {
+            int attempts = row.EmailAttempts + 1;
+            string status = sent ? "sent" : attempts >= MaxAttempts ? "failed" : "pending";
+            lock (_lock)
+            {
+                using (var conn = OpenConnection())
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "UPDATE outbox SET email_status = @s, email_attempts = @a, email_next_retry = @n WHERE id = @id";
+                    cmd.Parameters.AddWithValue("@s", status);
+                    cmd.Parameters.AddWithValue("@a", attempts);
+                    cmd.Parameters.AddWithValue("@n", status == "pending" ? (object)DateTime.UtcNow.AddMinutes(attempts * 2).ToString("o") : DBNull.Value);
+                    cmd.Parameters.AddWithValue("@id", row.Id);
+                    cmd.ExecuteNonQuery();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Logon times of a user's logon events still in the outbox, for the frequency monitor.
+        /// </summary>
+        public List<DateTime> GetLogonTimes(string username)
+        {
+            var times = new List<DateTime>();
+            foreach (var row in QueryRows("WHERE username = @u ORDER BY created_at", cmd => cmd.Parameters.AddWithValue("@u", username)))
+            {
+                var evt = JsonConvert.DeserializeObject<LoginEvent>(row.EventJson);
+                if (evt?.TimestampDateTime != null && evt.EventType != null
+                    && (evt.EventType.EndsWith("Login") || evt.EventType.StartsWith("RDP") && evt.EventType.EndsWith("Connect") || evt.EventType == "SessionLogon"))
+                    times.Add(evt.TimestampDateTime.Value);
+            }
+            return times;
+        }
+
+        /// <summary>
+        /// Drops the user's rows that are still waiting on a channel or plug-in, so nothing stale is
+        /// retried. Returns the number of rows removed.
+        /// </summary>
+        public int ResetUser(string username)
+        {
+            lock (_lock)
+            {
+                using (var conn = OpenConnection())
+                using (var tx = conn.BeginTransaction())
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = @"
+                        DELETE FROM plugin_outbox WHERE username = @u AND status IN ('pending', 'failed');
+                        DELETE FROM outbox WHERE username = @u AND (email_status IN ('pending', 'failed')
+                            OR push_status IN ('pending', 'failed') OR whatsapp_status IN ('pending', 'failed'));";
+                    cmd.Parameters.AddWithValue("@u", username);
+                    int removed = cmd.ExecuteNonQuery();
+                    tx.Commit();
+                    return removed;
+                }
+            }
+        }
+
         private List<OutboxRow> QueryRows(string whereAndOrder, Action<SQLiteCommand> addParameters)
         {
             var rows = new List<OutboxRow>();

@@ -17,6 +17,9 @@ namespace GardeVioService
         private SessionManager _sessionManager;
         private EventOutbox _outbox;
         private FleetRegistrationService _fleetService;
+        private LoginMonitor _loginMonitor;
+        private PipeServer _pipeServer;
+        private OutboxEmailSender _emailSender;
 
         public GardeVioService()
         {
@@ -56,9 +59,16 @@ namespace GardeVioService
             _cts = new CancellationTokenSource();
             _fleetDb = new FleetDatabase(StateDir, isAdmin);
             _policyReader = new AdminPolicyReader(_fleetDb);
-            _sessionManager = new SessionManager();
+            _sessionManager = new SessionManager(StateDir);
             _outbox = new EventOutbox(StateDir, _policyReader);
             _fleetService = new FleetRegistrationService(_sessionManager, _outbox, _policyReader, _fleetDb);
+            _pipeServer = new PipeServer(_outbox);
+            _loginMonitor = new LoginMonitor(_sessionManager, _outbox);
+            _emailSender = new OutboxEmailSender(_outbox, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(15));
+
+            _pipeServer.Start(_cts.Token);
+            _loginMonitor.Start();
+            _emailSender.Start(_cts.Token);
 
             _fleetService.Start(_cts.Token);
             _fleetService.StartAdminMonitor(_cts.Token);
@@ -70,6 +80,8 @@ namespace GardeVioService
         {
             Logger.Log("[GardeVioService] Stopping.");
             _cts?.Cancel();
+            _loginMonitor?.Stop();
+            _pipeServer?.Stop();
             _fleetService?.Stop();
             Logger.Log("[GardeVioService] Stopped.");
         }

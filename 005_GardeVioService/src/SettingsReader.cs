@@ -145,6 +145,27 @@ namespace GardeVioService
             }
         }
 
+        /// <summary>The users that have a settings_&lt;user&gt;.json file, i.e. the users the app set up.</summary>
+        public static List<string> GetUsersWithSettings()
+        {
+            var users = new List<string>();
+            try
+            {
+                string dir = Path.GetDirectoryName(GetSettingsPathForUser("x"));
+                if (Directory.Exists(dir))
+                    foreach (var file in Directory.GetFiles(dir, "settings_*.json"))
+                    {
+                        string name = Path.GetFileNameWithoutExtension(file).Substring("settings_".Length);
+                        if (name.Length > 0) users.Add(name);
+                    }
+            }
+            catch (Exception ex)
+            {
+                Logger.Log($"[SettingsReader] Failed to list users: {ex.Message}");
+            }
+            return users;
+        }
+
         public static DecryptedNotificationSettings Load(string username)
         {
             lock (_cacheLock)
