@@ -66,7 +66,9 @@ namespace GardeVio.UI.Setup.Pages
         {
             // EM_SETCUEBANNER shows grey hint text while the box is empty. Reading Handle forces
             // the native window to be created, so this works even before the page is shown.
-            SendMessage(textBox.Handle, EM_SETCUEBANNER, 0, placeholder);
+            // Where user32 is absent (Mono), the box simply shows no hint.
+            try { SendMessage(textBox.Handle, EM_SETCUEBANNER, 0, placeholder); }
+            catch (DllNotFoundException) { }
         }
 
         private void InitializeControls()
