@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.Threading.Tasks;
+using GardeVio.Services.Licensing;
+using Windows.Services.Store;
+using Xunit;
+
+namespace GardeVio.Tests
+{
+    public class AccountStoreWebcamTests
+    {
+        static void Run(string file, string args, string input = null)
+        {
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardInput = true };
+            using (var p = Process.Start(psi))
+            {
+                if (input != null) p.StandardInput.WriteLine(input);
+                p.StandardInput.Close();
+                p.WaitForExit();
+                Assert.True(p.ExitCode == 0, file + " " + args + " exited " + p.ExitCode);
+            }
+        }
+
+        [Fact]
+        public void AccountCredentialValidator_AcceptsTheAccountsPasswordOnly()
+        {
+            string user = "gvt" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Run("useradd", "-M -s /bin/sh " + user);
+            try
+            {
+                Run("chpasswd", "", user + ":Right-Pa55word");
+                Assert.True(AccountCredentialValidator.ValidateCredentials(user, "Right-Pa55word"));
+                Assert.False(AccountCredentialValidator.ValidateCredentials(user, "right-pa55word"));
+                Assert.False(AccountCredentialValidator.ValidateCredentials(user + "x", "Right-Pa55word"));
+            }
+            finally
+            {
+                Run("userdel", user);
+            }
+        }
+
+        [Fact]
+        public async Task Store_UnpaidByDefault_PluginAddOnOnlyWhenOwned()
+        {
+            // An unpackaged desktop app gets the key-and-email provider; the Store itself says not premium.
+            Assert.False(LicenseProviderFactory.GetProvider().IsStoreContext);
+            var store = await new StoreLicenseProvider().ValidateLicenseAsync();
+            Assert.False(store.IsPremium);
+
+            const string addOn = "TEST_PLUGIN_ADDON";
+            Assert.False(await LicenseManager.IsPluginEntitledAsync("testplugin", addOn));
+            Assert.False(await LicenseManager.RequestPluginPurchaseAsync(addOn));
+            StoreStandIn.GrantAddOn(addOn);
+            try
+            {
+                Assert.True(await LicenseManager.IsPluginEntitledAsync("testplugin", addOn));
+            }
+            finally
+            {
+                StoreStandIn.Reset();
+            }
+        }
+
+        [Fact]
+        public void WebcamCapture_UnsetIndexTakesAJpegFromTheFirstCamera()
+        {
+            byte[] photo = new WebcamCapture().CapturePhoto(-1);
+            Assert.NotNull(photo);
+            Assert.Equal(new byte[] { 0xFF, 0xD8 }, new[] { photo[0], photo[1] });
+        }
+    }
+}
