@@ -1,7 +1,9 @@
+extern alias app;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
-using GardeVio.Services.Licensing;
+using app::GardeVio;
+using app::GardeVio.Services.Licensing;
 using Windows.Services.Store;
 using Xunit;
 
