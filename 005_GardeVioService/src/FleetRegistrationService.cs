@@ -37,6 +37,9 @@ namespace GardeVioService
 
         public void Start(CancellationToken cancellationToken)
         {
+            // setup.ini may be what makes this machine a client, so it is applied before the role check.
+            ApplySetupIni();
+
             // IMPORTANT: Only Client role does outbound registration.
             if (!AdminRoleDetector.IsClientRole())
             {
@@ -49,7 +52,6 @@ namespace GardeVioService
                 Logger.Log("[FleetRegistrationService] WARNING: FleetNetworkKey not configured. Fleet communication will fail.");
             }
 
-            ApplySetupIni();
             ConfigureClientRegistry();
 
             _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
@@ -394,7 +396,7 @@ namespace GardeVioService
 
                 await RegisterWithAdminOnce(adminMachine);
 
-                var heartbeatMins = _fleetDb != null ? _fleetDb.GetHeartbeatInterval() : 5;
+                var heartbeatMins = _policyReader?.GetPolicy()?.HeartbeatIntervalMinutes ?? 5;
                 try { await DelayOrWakeAsync(TimeSpan.FromMinutes(heartbeatMins), ct); } catch (OperationCanceledException) { break; }
             }
         }

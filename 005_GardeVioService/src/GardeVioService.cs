@@ -20,6 +20,7 @@ namespace GardeVioService
         private LoginMonitor _loginMonitor;
         private PipeServer _pipeServer;
         private OutboxEmailSender _emailSender;
+        private FleetAdminListener _adminListener;
 
         public GardeVioService()
         {
@@ -72,6 +73,11 @@ namespace GardeVioService
 
             _fleetService.Start(_cts.Token);
             _fleetService.StartAdminMonitor(_cts.Token);
+            if (isAdmin)
+            {
+                _adminListener = new FleetAdminListener(_fleetDb);
+                _adminListener.Start(_cts.Token);
+            }
 
             Logger.Log($"[GardeVioService] Started in {role} role.");
         }
@@ -83,6 +89,7 @@ namespace GardeVioService
             _loginMonitor?.Stop();
             _pipeServer?.Stop();
             _fleetService?.Stop();
+            _adminListener?.Stop();
             Logger.Log("[GardeVioService] Stopped.");
         }
     }
