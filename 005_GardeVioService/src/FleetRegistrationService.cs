@@ -235,6 +235,8 @@ namespace GardeVioService
             {
                 listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Any, 28029);
                 listener.Start();
+                // Stop ends the pending accept, so the listener task ends and the port is freed.
+                ct.Register(() => { try { listener.Stop(); } catch { } });
                 Logger.Log("[FleetRegistrationService] Enrollment listener started on port 28029.");
 
                 while (!ct.IsCancellationRequested)
