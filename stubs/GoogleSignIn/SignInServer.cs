@@ -11,7 +11,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Web;
 using Newtonsoft.Json;
 
 namespace GoogleSignInStandIn
@@ -71,7 +70,16 @@ namespace GoogleSignInStandIn
             // Parameters come in the query string or, for POST, the form body.
             var form = new NameValueCollection(ctx.Request.QueryString);
             if (ctx.Request.HttpMethod == "POST")
-                form.Add(HttpUtility.ParseQueryString(new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd()));
+            {
+                // Parsed here rather than with System.Web's HttpUtility: under Mono, loading System.Web
+                // swaps the process's configuration system, and the host's appSettings read empty after it.
+                foreach (string pair in new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd().Split('&'))
+                {
+                    int eq = pair.IndexOf('=');
+                    if (eq > 0)
+                        form.Add(Uri.UnescapeDataString(pair.Substring(0, eq).Replace('+', ' ')), Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')));
+                }
+            }
 
             if (path.EndsWith("/o/oauth2/v2/auth"))
             {
