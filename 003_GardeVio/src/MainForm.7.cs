@@ -160,6 +160,7 @@ namespace GardeVio
             if (activePanel == null) ShowTab(btnNavWhatsAppSettings, panelWhatsAppSettings);
             InitializeTray();
             LoadSettings();
+            StartPluginLoading();
 
             this.FormClosing += MainForm_FormClosing;
             this.FormClosed += (s, e) => ReleaseSingleInstance();
