@@ -141,7 +141,7 @@ namespace SlackWebhookStandIn
             do { left = Outages; } while (left > 0 && Interlocked.CompareExchange(ref _outages, left - 1, left) != left);
             if (left > 0)
             {
-                Console.WriteLine($"[slack stand-in] post {post} to {path}: 503 (outage)");
+                Console.WriteLine($"[slack stand-in] post {post} to {BaseUrl}{path.Substring(1)}: 503 (outage)");
                 return (503, "Service Unavailable", "service_unavailable");
             }
 
@@ -154,7 +154,7 @@ namespace SlackWebhookStandIn
             lock (_received) _received.Add(body);
             string file = Path.Combine(ReceivedFolder, $"{DateTime.UtcNow:yyyyMMdd-HHmmss-fff}-{post}.json");
             File.WriteAllText(file, message.ToString(), Encoding.UTF8);
-            Console.WriteLine($"[slack stand-in] post {post} to {path}: ok, kept as {Path.GetFileName(file)}");
+            Console.WriteLine($"[slack stand-in] post {post} to {BaseUrl}{path.Substring(1)}: ok, kept as {Path.GetFileName(file)}");
             return (200, "OK", "ok");
         }
 
