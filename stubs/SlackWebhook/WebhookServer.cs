@@ -201,7 +201,7 @@ namespace SlackWebhookStandIn
         /// <summary>
         /// Adds the certificate to this machine's trusted roots, so the https clients of every run
         /// here accept it: the X509 store, and under Mono also the hashed store its TLS stack reads
-        /// (&lt;CommonApplicationData&gt;/.mono/new-certs/Trust/&lt;subject hash&gt;.0, as cert-sync lays it out).
+        /// (&lt;CommonApplicationData&gt;/.mono/new-certs/Trust/&lt;subject hash&gt;.&lt;n&gt;, as cert-sync lays it out).
         /// </summary>
         public static void Trust(X509Certificate2 certificate)
         {
@@ -219,7 +219,15 @@ namespace SlackWebhookStandIn
             File.WriteAllText(pemFile, pem.Replace("\r\n", "\n"));
             string hash = OpenSsl($"x509 -hash -noout -in \"{pemFile}\"").Trim();
             File.Delete(pemFile);
-            File.WriteAllText(Path.Combine(folder, hash + ".0"), pem.Replace("\r\n", "\n"));
+            // Certificates whose subjects hash alike take the suffixes .0, .1, ... in turn.
+            pem = pem.Replace("\r\n", "\n");
+            for (int n = 0; ; n++)
+            {
+                string file = Path.Combine(folder, hash + "." + n);
+                if (File.Exists(file) && File.ReadAllText(file) != pem) continue;
+                File.WriteAllText(file, pem);
+                return;
+            }
         }
     }
 }
