@@ -12,7 +12,7 @@ namespace GardeVio
     /// </summary>
     public static class AdminPolicyClientReader
     {
-        private static string StateDir => Path.Combine(
+        internal static string StateDir => Path.Combine(
             Environment.GetEnvironmentVariable("ProgramData") ?? @"C:\ProgramData", "GardeVio");
 
         /// <summary>"Admin", "Client", ... or null for a standalone install.</summary>

@@ -433,6 +433,8 @@ namespace GardeVio
             InitializePrivacyPanel();
             InitializeAboutPanel();
             InitializeStatsPanel();
+            InitializeClientFleetStatusPanel();
+            InitializeFleetManagementPanel();
             RebuildNotificationPreferencesPanel();
 
             // The controls InitializeControls created sit on their tabs until those tabs get
