@@ -26,7 +26,7 @@ namespace GardeVio
         {
             var title = StyleHelper.CreateSectionTitle("Fleet Management");
             title.Location = new Point(20, 10);
-            var sections = new TabControl { Location = new Point(20, 50), Size = new Size(740, 560), Anchor = AnchorStyles.Top | AnchorStyles.Left };
+            var sections = new TabControl { Location = new Point(20, 50), Size = new Size(740, 510), Anchor = AnchorStyles.Top | AnchorStyles.Left };
             sections.TabPages.AddRange(new[] { BuildMachinesPage(), BuildTokensPage(), BuildGroupsPage(), BuildFleetEventsPage(), BuildAuditPage(), BuildPolicyPage() });
             panelFleetManagement.Controls.AddRange(new Control[] { title, sections });
 
@@ -93,11 +93,11 @@ namespace GardeVio
             AddFleetButton(page, "Add Endpoint", primaryColor, new Point(380, 8), 130, AddFleetEndpoint);
             AddFleetButton(page, "Refresh", secondaryColor, new Point(520, 8), 90, RefreshFleetMachines);
 
-            dgvFleetTable = CreateFleetGrid(new Point(10, 54), new Size(710, 420), "Machine", "Status", "Group", "IP address", "OS", "Version", "Last seen", "Pending events", "Users");
+            dgvFleetTable = CreateFleetGrid(new Point(10, 54), new Size(710, 360), "Machine", "Status", "Group", "IP address", "OS", "Version", "Last seen", "Pending events", "Users");
             page.Controls.Add(dgvFleetTable);
-            AddFleetButton(page, "Approve", successColor, new Point(10, 484), 100, () => SetSelectedMachineStatus(MachineStatus.Approved));
-            AddFleetButton(page, "Block", warningColor, new Point(120, 484), 100, () => SetSelectedMachineStatus(MachineStatus.Blocked));
-            AddFleetButton(page, "Remove", dangerColor, new Point(230, 484), 100, () => SetSelectedMachineStatus(MachineStatus.Removed));
+            AddFleetButton(page, "Approve", successColor, new Point(10, 424), 100, () => SetSelectedMachineStatus(MachineStatus.Approved));
+            AddFleetButton(page, "Block", warningColor, new Point(120, 424), 100, () => SetSelectedMachineStatus(MachineStatus.Blocked));
+            AddFleetButton(page, "Remove", dangerColor, new Point(230, 424), 100, () => SetSelectedMachineStatus(MachineStatus.Removed));
             return page;
         }
 
@@ -235,7 +235,7 @@ namespace GardeVio
                 RefreshFleetTokens();
                 RefreshFleetAudit();
             });
-            _dgvTokens = CreateFleetGrid(new Point(10, 54), new Size(710, 460), "Token", "Group", "Created", "Expires", "Used", "Used by");
+            _dgvTokens = CreateFleetGrid(new Point(10, 54), new Size(710, 400), "Token", "Group", "Created", "Expires", "Used", "Used by");
             page.Controls.Add(_dgvTokens);
             return page;
         }
@@ -280,7 +280,7 @@ namespace GardeVio
             page.Controls.Add(new Label { Text = "Description", Location = new Point(220, 18), AutoSize = true, BackColor = transparentColor });
             var txtDescription = new TextBox { Location = new Point(300, 14), Width = 200, BorderStyle = BorderStyle.FixedSingle };
             page.Controls.AddRange(new Control[] { txtName, txtDescription });
-            _dgvGroups = CreateFleetGrid(new Point(10, 54), new Size(710, 420), "Group", "Description", "Machines");
+            _dgvGroups = CreateFleetGrid(new Point(10, 54), new Size(710, 360), "Group", "Description", "Machines");
             _dgvGroups.SelectionChanged += (s, e) =>
             {
                 if (_dgvGroups.SelectedRows.Count == 0) return;
@@ -298,14 +298,14 @@ namespace GardeVio
                 db.UpsertGroup(name, txtDescription.Text.Trim(), existing?.ChannelOverridesJson);
                 AuditFleetAction(db, "group_saved", null, new { group = name });
             }));
-            AddFleetButton(page, "Rename", secondaryColor, new Point(10, 484), 100, () => ChangeFleetGroup(db =>
+            AddFleetButton(page, "Rename", secondaryColor, new Point(10, 424), 100, () => ChangeFleetGroup(db =>
             {
                 string selected = SelectedCell(_dgvGroups), name = txtName.Text.Trim();
                 if (selected == null || name.Length == 0 || name == selected) return;
                 db.RenameGroup(selected, name);
                 AuditFleetAction(db, "group_renamed", null, new { from = selected, to = name });
             }));
-            AddFleetButton(page, "Delete", dangerColor, new Point(120, 484), 100, () => ChangeFleetGroup(db =>
+            AddFleetButton(page, "Delete", dangerColor, new Point(120, 424), 100, () => ChangeFleetGroup(db =>
             {
                 string selected = SelectedCell(_dgvGroups);
                 if (selected == null || selected == "Default") return;
@@ -358,7 +358,7 @@ namespace GardeVio
             cbFleetEventType.SelectionChangeCommitted += (s, e) => RefreshFleetEvents();
             page.Controls.AddRange(new Control[] { txtFleetEventSearch, cbFleetEventMachine, cbFleetEventType });
             AddFleetButton(page, "Refresh", secondaryColor, new Point(560, 8), 90, RefreshFleetEvents);
-            dgvFleetEvents = CreateFleetGrid(new Point(10, 54), new Size(710, 460), "Time", "User", "Event", "IP address", "Risk", "Country");
+            dgvFleetEvents = CreateFleetGrid(new Point(10, 54), new Size(710, 400), "Time", "User", "Event", "IP address", "Risk", "Country");
             page.Controls.Add(dgvFleetEvents);
             return page;
         }
@@ -403,7 +403,7 @@ namespace GardeVio
         private TabPage BuildAuditPage()
         {
             var page = new TabPage("Audit Log") { BackColor = surfaceColor };
-            _dgvAuditLogs = CreateFleetGrid(new Point(10, 14), new Size(710, 500), "Time", "Action", "Machine", "By", "Details");
+            _dgvAuditLogs = CreateFleetGrid(new Point(10, 14), new Size(710, 440), "Time", "Action", "Machine", "By", "Details");
             page.Controls.Add(_dgvAuditLogs);
             return page;
         }
@@ -443,8 +443,8 @@ namespace GardeVio
             txtPolicyVersion = (TextBox)row("Policy version", new TextBox { Width = 120, BorderStyle = BorderStyle.FixedSingle });
             cbRegistrationMode = (ComboBox)row("New machines", new ComboBox { Width = 200, DropDownStyle = ComboBoxStyle.DropDownList });
             cbRegistrationMode.Items.AddRange(Enum.GetNames(typeof(RegistrationMode)));
-            txtForceBruteForceCount = (TextBox)row("Brute force: failed logons (empty: user's own)", new TextBox { Width = 80, BorderStyle = BorderStyle.FixedSingle });
-            txtForceBruteForceWindow = (TextBox)row("Brute force: within minutes (empty: user's own)", new TextBox { Width = 80, BorderStyle = BorderStyle.FixedSingle });
+            txtForceBruteForceCount = (TextBox)row("Forced brute-force count", new TextBox { Width = 80, BorderStyle = BorderStyle.FixedSingle });
+            txtForceBruteForceWindow = (TextBox)row("Forced brute-force window (minutes)", new TextBox { Width = 80, BorderStyle = BorderStyle.FixedSingle });
             _nudHeartbeatInterval = (NumericUpDown)row("Heartbeat (minutes)", new NumericUpDown { Width = 80, Minimum = 1, Maximum = 30, Value = 5 });
             _lblTlsStatusAdmin = (Label)row("TLS (port 28028)", new Label { Size = new Size(450, 20), BackColor = transparentColor, UseMnemonic = false, AutoEllipsis = true });
             AddFleetButton(page, "Save Policy", successColor, new Point(250, y + 10), 140, SaveFleetPolicy);
