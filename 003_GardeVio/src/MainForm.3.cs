@@ -288,8 +288,10 @@ namespace GardeVio
                     await pipe.ConnectAsync(2000);
                     if (pipe.IsConnected)
                     {
-                        using (var writer = new StreamWriter(pipe) { AutoFlush = true })
+                        // The writer is disposed first: the reader closes the pipe, and a writer flushed after that
+                        // throws, which would lose the answer already read.
                         using (var reader = new StreamReader(pipe))
+                        using (var writer = new StreamWriter(pipe) { AutoFlush = true })
                         {
                             await writer.WriteLineAsync("GET_LAST_SHUTDOWN");
                             string response = await reader.ReadLineAsync();

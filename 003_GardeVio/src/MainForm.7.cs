@@ -165,6 +165,7 @@ namespace GardeVio
             this.FormClosing += MainForm_FormClosing;
             this.FormClosed += (s, e) => ReleaseSingleInstance();
             StartInstanceListener(pipeCancellationSource.Token);
+            InitializeAlerts();
         }
 
         /// <summary>
@@ -437,10 +438,9 @@ namespace GardeVio
             InitializeFleetManagementPanel();
             RebuildNotificationPreferencesPanel();
 
+            InitializeDashboardPanel();
             // The controls InitializeControls created sit on their tabs until those tabs get
             // their own builders.
-            PlaceControls(panelDashboard, chkAppEnabled, lblPremiumStatus, lblCredits);
-            chkAppEnabled.Text = "Login alerts enabled";
             PlaceControls(panelEmailSettings, chkEmailNotification, rbAuthOAuth, rbAuthSmtp, btnGoogleSignIn, btnOutlookSignIn,
                 btnSignOut, btnGoogleSignOut, btnOutlookSignOut, lblAuthStatus, btnSmtpGmail, btnSmtpOutlook, btnSmtpYahoo,
                 btnSmtpCustom, txtSmtpServer, txtSmtpPort, chkSsl, txtSenderEmail, txtSenderPassword, txtRecipientEmail,

@@ -238,10 +238,11 @@ namespace GardeVioService
         public int Acknowledge(string eventTimestamp, IEnumerable<string> channels)
         {
             var matched = new List<string>();
+            var users = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (var row in QueryRows("ORDER BY created_at DESC LIMIT 500", null))
             {
                 var evt = JsonConvert.DeserializeObject<LoginEvent>(row.EventJson);
-                if (evt != null && evt.Timestamp == eventTimestamp) matched.Add(row.Id);
+                if (evt != null && evt.Timestamp == eventTimestamp) { matched.Add(row.Id); users.Add(row.Username); }
             }
             lock (_lock)
             {
@@ -280,7 +281,29 @@ namespace GardeVioService
                     tx.Commit();
                 }
             }
+            // The last send of each built-in channel, as the app's DispatchStatsReader reads it.
+            foreach (var user in users)
+                foreach (var channel in channels)
+                    RecordLastSent(user, channel);
             return matched.Count;
+        }
+
+        /// <summary>
+        /// Stores now as the user's LastEmailSentUtc, LastWhatsAppSentUtc or LastPushSentUtc
+        /// (HKLM\SOFTWARE\GardeVio\Users\&lt;user&gt;, "o" format); plug-in channels have none.
+        /// </summary>
+        public static void RecordLastSent(string username, string channel)
+        {
+            string name;
+            switch (channel.Trim().ToLowerInvariant())
+            {
+                case "email": name = "LastEmailSentUtc"; break;
+                case "whatsapp": name = "LastWhatsAppSentUtc"; break;
+                case "push": name = "LastPushSentUtc"; break;
+                default: return;
+            }
+            try { ChannelUsage.SetUserValue(username, name, DateTime.UtcNow.ToString("o")); }
+            catch (Exception ex) { Logger.Log($"[EventOutbox] {name} not recorded for {username}: {ex.Message}"); }
         }
 
         /// <summary>

@@ -57,6 +57,7 @@ namespace GardeVioService
                 {
                     try { ChannelUsage.AddUnsynced(row.Username, "email", 1); }
                     catch (Exception ex) { Logger.Log($"[OutboxEmailSender] Usage counter not updated: {ex.Message}"); }
+                    EventOutbox.RecordLastSent(row.Username, "email");
                 }
             }
         }
