@@ -11,10 +11,6 @@ using app::GardeVio;
 using netDumbster.smtp;
 using Xunit;
 
-// The service and the window each exist once per process (named pipes, the single-instance
-// guard, the ProgramData variable), so the test collections run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace GardeVio.Tests
 {
     /// <summary>
