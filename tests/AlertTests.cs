@@ -1,5 +1,6 @@
 extern alias app;
 using System;
+using System.Collections.Concurrent;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
@@ -47,12 +48,29 @@ namespace GardeVio.Tests
         private static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
-        private static bool PumpUntil(Func<bool> condition, int seconds)
+        /// <summary>
+        /// Runs the window's await continuations on the test thread. (Mono's WinForms context
+        /// posts to the thread that first made one, which may be another test's.)
+        /// </summary>
+        private sealed class TestThreadContext : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<(SendOrPostCallback, object)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
+            public void RunPosted()
+            {
+                while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
+            }
+        }
+
+        private readonly TestThreadContext _context = new TestThreadContext();
+
+        private bool PumpUntil(Func<bool> condition, int seconds)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < deadline)
             {
                 Application.DoEvents();
+                _context.RunPosted();
                 Thread.Sleep(50);
             }
             return condition();
@@ -113,7 +131,7 @@ namespace GardeVio.Tests
             host.Begin();
             try
             {
-                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                SynchronizationContext.SetSynchronizationContext(_context);
                 using (var form = new MainForm())
                 {
                     form.Show();
