@@ -49,8 +49,9 @@ namespace GardeVio.Tests
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
         /// <summary>
-        /// Runs the window's await continuations on the test thread. (Mono's WinForms context
-        /// posts to the thread that first made one, which may be another test's.)
+        /// Runs the window's await continuations on the test thread. (Mono's WinForms context,
+        /// which each new control installs unless AutoInstall is off, posts to the thread that
+        /// first made one, which may be another test's.)
         /// </summary>
         private sealed class TestThreadContext : SynchronizationContext
         {
@@ -128,9 +129,11 @@ namespace GardeVio.Tests
 
             var host = new ServiceHost();
             var previousContext = SynchronizationContext.Current;
+            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
             host.Begin();
             try
             {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
                 SynchronizationContext.SetSynchronizationContext(_context);
                 using (var form = new MainForm())
                 {
@@ -150,6 +153,7 @@ namespace GardeVio.Tests
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previousContext);
+                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
                 host.End();
             }
         }
