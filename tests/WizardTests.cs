@@ -32,6 +32,7 @@ namespace GardeVio.Tests
             using (var wizard = new SetupWizardForm(new AppSettings()))
             {
                 server.Start();
+                app::GardeVio.Logger.IsEnabled = true;
                 var settings = wizard.GetSettings();
                 wizard.Show();
                 Press(wizard, "Next");
@@ -49,7 +50,8 @@ namespace GardeVio.Tests
                     PumpUntil(() => status.Text != "");
                 });
 
-                Assert.Contains("license-activator.php", server.Requests);
+                File.AppendAllText("/tmp/wiz-debug.txt", System.Configuration.ConfigurationManager.AppSettings["LicenseServerBaseUrl"] + " | " + System.Configuration.ConfigurationManager.AppSettings["GoogleClientId"] + " | " + AppDomain.CurrentDomain.SetupInformation.ConfigurationFile + " | " + LicenseHttpClient.Instance.BaseAddress + "\n");
+                Assert.True(server.Requests.Contains("license-activator.php"), status.Text + " / " + string.Join("; ", boxes));
                 Assert.Equal("✗ Invalid", status.Text);
                 Assert.Equal(new[] { "Validation failed: License not found" }, boxes);
                 Assert.False(LicenseManager.IsPremiumOrTrialActive());

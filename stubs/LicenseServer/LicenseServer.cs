@@ -12,7 +12,6 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
-using System.Web;
 using Newtonsoft.Json;
 
 namespace LicenseServerStandIn
@@ -72,8 +71,7 @@ namespace LicenseServerStandIn
                 case "trial-activator.php":
                 case "service-sync-usage-stats.php":
                     // Form posts: key/email (encrypted), machine, hwid, usage deltas. None matches a licence here.
-                    NameValueCollection form = HttpUtility.ParseQueryString(body);
-                    Console.WriteLine($"[licence stand-in] {endpoint} from machine '{form["machine"]}': License not found");
+                    Console.WriteLine($"[licence stand-in] {endpoint} from machine '{ParseForm(body)["machine"]}': License not found");
                     Reply(ctx, 200, new { status = "invalid", message = "License not found" });
                     break;
 
@@ -90,6 +88,19 @@ namespace LicenseServerStandIn
                     Reply(ctx, 404, new { status = "invalid", message = "Unknown endpoint" });
                     break;
             }
+        }
+
+        // Not System.Web's HttpUtility: in a test host loading System.Web swaps the process's
+        // configuration system, and the app's appSettings (LicenseServerBaseUrl, ...) read empty.
+        internal static NameValueCollection ParseForm(string body)
+        {
+            var form = new NameValueCollection();
+            foreach (string pair in (body ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int eq = pair.IndexOf('=');
+                form.Add(WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq)), WebUtility.UrlDecode(eq < 0 ? "" : pair.Substring(eq + 1)));
+            }
+            return form;
         }
 
         private static void Reply(HttpListenerContext ctx, int status, object body)
