@@ -21,13 +21,15 @@ namespace GardeVio.Tests
     /// The first-run setup wizard, driven through its own buttons and its pages' own controls: the
     /// plan step against the licence stand-in, the email step's test email, Finish and Skip.
     /// </summary>
-    [Collection("Wizard")]
+    // Same collection as the main window tests: both point XDG_CONFIG_HOME/ProgramData (process-wide) at folders of their own.
+    [Collection("MainWindow")]
     public class WizardTests
     {
         [Fact]
         public void PlanStep_SerialKeyIsRefusedByTheLicenceServer_AndTheUserStaysFree()
         {
             // tests/App.config points LicenseServerBaseUrl at this stand-in.
+            using (new UiThread())
             using (var server = new LicenseServer(47833))
             using (var wizard = new SetupWizardForm(new AppSettings()))
             {
@@ -70,6 +72,7 @@ namespace GardeVio.Tests
         public void EmailStep_SendTestEmail_ReachesTheSmtpReceiver_AndShowsThePagesErrors()
         {
             int port = 47700 + new Random().Next(90);
+            using (new UiThread())
             using (var smtp = SimpleSmtpServer.Start(port))
             using (var wizard = new SetupWizardForm(new AppSettings()))
             {
@@ -188,6 +191,40 @@ namespace GardeVio.Tests
                 Environment.SetEnvironmentVariable("ProgramData", _oldProgramData);
                 SettingsReader.InvalidateCache();
                 try { Directory.Delete(_root, true); } catch { }
+            }
+        }
+
+        /// <summary>
+        /// The test thread as the app's UI thread: the pages' async handlers resume on it (as under
+        /// Application.Run) when it pumps messages. Mono's WindowsFormsSynchronizationContext posts
+        /// to whichever thread first touched it, which may be another test's, and each new control
+        /// puts one in place; so while this is current, new controls keep it, and it posts through
+        /// a control made on this thread.
+        /// </summary>
+        private sealed class UiThread : SynchronizationContext, IDisposable
+        {
+            private readonly SynchronizationContext _old = Current;
+            private readonly bool _oldAutoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            private readonly Control _marshal = new Control();
+
+            public UiThread()
+            {
+                _marshal.CreateControl();
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SetSynchronizationContext(this);
+            }
+
+            public override void Post(SendOrPostCallback d, object state) => _marshal.BeginInvoke(d, state);
+
+            public override void Send(SendOrPostCallback d, object state) => _marshal.Invoke(d, state);
+
+            public override SynchronizationContext CreateCopy() => this;
+
+            public void Dispose()
+            {
+                SetSynchronizationContext(_old);
+                WindowsFormsSynchronizationContext.AutoInstall = _oldAutoInstall;
+                _marshal.Dispose();
             }
         }
 
