@@ -30,7 +30,7 @@ namespace GardeVio.Tests
         {
             // tests/App.config points LicenseServerBaseUrl at this stand-in.
             using (new UiThread())
-            using (var server = new LicenseServer(47833))
+            using (var server = new LicenseServer(47834))
             using (var wizard = new SetupWizardForm(new AppSettings()))
             {
                 server.Start();

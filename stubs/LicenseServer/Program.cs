@@ -1,5 +1,5 @@
 // Stand-in for the licence server (see LicenseServer.cs).
-//   LicenseServerStandIn.exe [port]   listens on 127.0.0.1 (default 47833); Ctrl+C stops it
+//   LicenseServerStandIn.exe [port]   listens on 127.0.0.1 (default 47834); Ctrl+C stops it
 using System;
 using System.Threading;
 
@@ -9,7 +9,7 @@ namespace LicenseServerStandIn
     {
         public static int Main(string[] args)
         {
-            int port = args.Length > 0 ? int.Parse(args[0]) : 47833;
+            int port = args.Length > 0 ? int.Parse(args[0]) : 47834;
             using (var server = new LicenseServer(port))
             {
                 server.Start();
