@@ -46,6 +46,13 @@ namespace GardeVio.Tests
                 Field(plan, "License Email").Text = "buyer@example.com";
                 var status = All(plan).OfType<Label>().Single(l => l.Location == new System.Drawing.Point(16, 198));
 
+                // Below the plan cards the key card is taller than the room left: it scrolls to Activate.
+                var activate = All(plan).OfType<Button>().Single(b => b.Text == "Activate ▸");
+                var scroller = Ancestors(activate).OfType<ScrollableControl>().First(c => c.AutoScroll);
+                scroller.AutoScrollPosition = new System.Drawing.Point(0, 1000);   // scrolled to the end
+                Application.DoEvents();
+                Assert.True(plan.ClientRectangle.Contains(plan.RectangleToClient(activate.RectangleToScreen(activate.ClientRectangle))));
+
                 var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
                 {
                     Press(plan, "Activate ▸");
@@ -257,6 +264,11 @@ namespace GardeVio.Tests
 
         private static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        private static IEnumerable<Control> Ancestors(Control c)
+        {
+            for (var p = c.Parent; p != null; p = p.Parent) yield return p;
+        }
 
         private static WizardPage Current(Form wizard) => All(wizard).OfType<WizardPage>().Single();
 

@@ -318,11 +318,14 @@ namespace GardeVio.UI.Setup.Pages
         // ── NOT LICENSED (configure section) ─────────────
         private void BuildNotLicensedPanel()
         {
+            // It scrolls: below the plan cards the wizard page leaves less height than the
+            // 215 px cards, and their Activate/Subscribe buttons sit at the bottom.
             _pnlNotLicensed = new Panel
             {
                 Dock = DockStyle.Fill,
                 Visible = false,
-                BackColor = Color.Transparent
+                BackColor = Color.Transparent,
+                AutoScroll = true
             };
 
             // ── CARD 1: Microsoft Store (subscribe via Store) ──
@@ -498,7 +501,8 @@ namespace GardeVio.UI.Setup.Pages
                 };
             }
 
-            _pnlNotLicensed.Resize += (s, e) =>
+            // ClientSizeChanged also follows the scroll bar coming and going.
+            _pnlNotLicensed.ClientSizeChanged += (s, e) =>
             {
                 _applyCardLayout?.Invoke();
             };
