@@ -47,6 +47,7 @@ namespace GardeVio
                 txtSenderPassword.Text = EncryptionHelper.DecryptText(settings.SenderPassword);
                 txtRecipientEmail.Text = settings.RecipientEmail;
                 txtEmailSubject.Text = settings.EmailSubject;
+                txtRecipientNumber.Text = settings.RecipientNumber;
 
                 // Populate Premium settings
                 txtSerialKey.Text = settings.SerialKey;
@@ -55,6 +56,7 @@ namespace GardeVio
                 // Populate Advanced settings
                 chkStartOnLogin.Checked = settings.StartOnLogin;
                 chkAppEnabled.Checked = settings.AppEnabled;
+                chkAttachLoginDetails.Checked = settings.AttachLoginDetails;
                 chkAttachScreenshot.Checked = settings.AttachScreenshot;
                 chkAttachPhoto.Checked = settings.AttachPhoto;
                 chkAttachAudio.Checked = settings.AttachAudio;

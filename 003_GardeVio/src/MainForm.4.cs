@@ -574,6 +574,8 @@ namespace GardeVio
 
             // Initial render driven by LicenseManager state.
             RenderInAppLicenseState();
+            // Drawn again each time the tab opens, from the licence state in force then.
+            panelLicense.VisibleChanged += (s, e) => { if (panelLicense.Visible && !_licenseEditMode) RenderInAppLicenseState(); };
         }
 
         /// <summary>

@@ -461,16 +461,7 @@ namespace GardeVio
             btnSaveSettings.Text = "Save";
             btnCancelSettings.Text = "Cancel";
 
-            // RefreshAdminMode looks up the channel cards by these names.
-            var configPanel = new Panel { Name = "configPanel", Dock = DockStyle.Fill, AutoScroll = true, BackColor = transparentColor };
-            var whatsAppConfigCard = new Panel { Name = "whatsAppConfigCard", Location = new Point(20, 20), Size = new Size(700, 120), BackColor = surfaceColor };
-            var pushConfigCard = new Panel { Name = "pushConfigCard", Location = new Point(20, 160), Size = new Size(700, 80), BackColor = surfaceColor };
-            chkWhatsAppNotification.Text = "WhatsApp alerts";
-            chkPushNotification.Text = "Push alerts";
-            PlaceControls(whatsAppConfigCard, chkWhatsAppNotification, txtRecipientNumber, lblPremiumOnly);
-            PlaceControls(pushConfigCard, chkPushNotification);
-            configPanel.Controls.AddRange(new Control[] { whatsAppConfigCard, pushConfigCard });
-            panelWhatsAppSettings.Controls.Add(configPanel);
+            InitializeWhatsAppPanel();
 
             navItems = new List<(Button, Panel)>
             {
@@ -754,7 +745,9 @@ namespace GardeVio
                 combo.Items.AddRange(shown.ToArray<object>());
                 combo.EndUpdate();
             }
-            combo.Enabled = names.Count > 0 && combo.Tag as string != "admin_disabled";
+            // Capture devices are premium (UpdatePremiumFeaturesUI): the refresh must not unlock them.
+            combo.Enabled = names.Count > 0 && combo.Tag as string != "admin_disabled"
+                && (LicenseManager.IsPremiumActive() || LicenseManager.IsTrialActive());
             combo.SelectedIndex = selected >= 0 && selected < shown.Count ? selected : 0;
         }
 

@@ -7,12 +7,18 @@ using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using System.Configuration;
 
 namespace GardeVio.Services
 {
     public class QrLinkingService
     {
-        private const string ServiceUrl = "https://api.notify-backend.example/service-app-push-notification.php";
+        private const string DefaultServiceUrl = "https://api.notify-backend.example/service-app-push-notification.php";
+
+        // The notify backend's address: the appSettings key "NotifyBackendUrl" of the app's
+        // .exe.config, else the backend's own.
+        private static readonly string ServiceUrl = string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["NotifyBackendUrl"])
+            ? DefaultServiceUrl : ConfigurationManager.AppSettings["NotifyBackendUrl"].Trim();
 
         public class QrSessionResult
         {
