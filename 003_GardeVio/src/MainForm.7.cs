@@ -545,8 +545,9 @@ namespace GardeVio
                 button.Location = new Point(0, y);
                 y += button.Height;
             }
-            // A tab whose entry just disappeared gives way to the dashboard.
-            if (activeNavButton != null && !activeNavButton.Visible)
+            // A fleet tab whose entry just disappeared gives way to the dashboard. (Before the window
+            // is shown every button reads as hidden, so only the fleet entries are asked.)
+            if ((activeNavButton == btnNavFleetStatus || activeNavButton == btnNavFleetManagement) && !activeNavButton.Visible)
                 ShowTab(btnDashboard, panelDashboard);
         }
 

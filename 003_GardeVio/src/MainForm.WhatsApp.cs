@@ -106,13 +106,17 @@ namespace GardeVio
             qrPollTimer = new System.Windows.Forms.Timer(components) { Interval = 2000 };
             qrPollTimer.Tick += async (s, e) => await PollQrSessionAsync();
 
-            // Each time the tab opens it shows the credits and linked phones as they are now.
-            panelWhatsAppSettings.VisibleChanged += async (s, e) =>
-            {
-                if (!panelWhatsAppSettings.Visible) return;
-                RefreshWhatsAppCredits();
-                await RefreshLinkedDevicesAsync();
-            };
+            // Each time the tab opens (it is the first one shown) it shows the credits and linked
+            // phones as they are now.
+            panelWhatsAppSettings.VisibleChanged += async (s, e) => await RefreshWhatsAppTabAsync();
+            Shown += async (s, e) => await RefreshWhatsAppTabAsync();
+        }
+
+        private async Task RefreshWhatsAppTabAsync()
+        {
+            if (!panelWhatsAppSettings.Visible) return;
+            RefreshWhatsAppCredits();
+            await RefreshLinkedDevicesAsync();
         }
 
         /// <summary>The credits card under the buttons, rebuilt for the licence in force now.</summary>

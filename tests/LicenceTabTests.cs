@@ -1,0 +1,294 @@
+extern alias app;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using app::GardeVio;
+using app::GardeVio.Services;
+using app::GardeVio.Services.Licensing;
+using app::GardeVio.UI;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using NotifyBackendStandIn;
+using Windows.Services.Store;
+using Xunit;
+
+namespace GardeVio.Tests
+{
+    /// <summary>
+    /// The main window's licence tab against the licence stand-in (it refuses everything), the
+    /// WhatsApp and Push tab with the Store stand-in made paid by the test itself, and the
+    /// notification preferences saved for the service.
+    /// </summary>
+    [Collection("MainWindow")]
+    public class LicenceTabTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-licence-" + Guid.NewGuid().ToString("N"));
+
+        public LicenceTabTests()
+        {
+            foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
+            {
+                Directory.CreateDirectory(Path.Combine(_root, folder));
+                Environment.SetEnvironmentVariable(name, Path.Combine(_root, folder));
+            }
+            var settings = new SettingsManager().LoadSettings();
+            settings.IsSetupCompleted = true;
+            new SettingsManager().SaveSettings(settings);
+            StoreStandIn.Reset();
+            LicenseManager.SetPremiumActive(false);
+        }
+
+        public void Dispose()
+        {
+            StoreStandIn.Reset();
+            LicenseManager.SetPremiumActive(false);
+            try { Directory.Delete(_root, true); } catch { }
+        }
+
+        [Fact]
+        public void StoreMadePaid_RestoreUnlocksThePremiumToggles_AndTheSavedWhatsAppNumberReachesTheServiceFile()
+        {
+            StoreStandIn.Packaged = true;
+            StoreStandIn.GrantAddOn(LicenseManager.PremiumAddOnStoreId);
+            using (var window = new Window())
+            {
+                var form = window.Form;
+                var whatsApp = Field<CheckBox>(form, "chkWhatsAppNotification");
+                Assert.False(whatsApp.Enabled);
+
+                Click(Field<Button>(form, "btnNavLicense"));
+                var linkFormSeen = false;
+                var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
+                {
+                    Click(Field<Button>(form, "btnRestorePurchases"));
+                    PumpUntil(() => whatsApp.Enabled);
+                }, () =>
+                {
+                    // The Store account link form comes first; "Later" closes it.
+                    var link = Application.OpenForms.OfType<StoreAccountLinkForm>().FirstOrDefault();
+                    if (link != null) { linkFormSeen = true; link.DialogResult = DialogResult.Cancel; }
+                });
+                Assert.True(linkFormSeen);
+                Assert.Contains("License restored successfully!", boxes);
+                Assert.True(LicenseManager.IsPremiumActive());
+                Assert.True(Field<CheckBox>(form, "chkPushNotification").Enabled);
+
+                Click(Field<Button>(form, "btnNavWhatsAppSettings"));
+                whatsApp.Checked = true;
+                Field<TextBox>(form, "txtRecipientNumber").Text = " +44 7700 900123 ";
+                Click(Field<Button>(form, "btnSaveWhatsApp"));
+
+                var service = ServiceFile();
+                Assert.True((bool)service["WhatsAppEnabled"]);
+                Assert.Equal("+44 7700 900123", (string)service["WhatsAppRecipientNumber"]);
+                Assert.True((bool)service["IsPremium"]);
+                Assert.Equal("+44 7700 900123", new SettingsManager().LoadSettings().RecipientNumber);
+            }
+        }
+
+        [Fact]
+        public void FreeUser_PremiumEventTogglesAreLocked_AndSavingKeepsOnlyTheFreeTypes()
+        {
+            // A list saved back when the user had premium.
+            var stored = new SettingsManager().LoadSettings();
+            stored.EnabledEventTypes = new List<string> { "SessionLogon", "FirstTimeLogin", "FailedLogon", "BruteForce" };
+            new SettingsManager().SaveSettings(stored);
+
+            using (var window = new Window())
+            {
+                var form = window.Form;
+                var toggles = Field<List<(CheckBox toggle, string typeId)>>(form, "_eventTypeToggles");
+                foreach (var (toggle, typeId) in toggles)
+                {
+                    bool free = typeId == "SessionLogon" || typeId == "FirstTimeLogin";
+                    Assert.True(free == toggle.Enabled, typeId);
+                    Assert.True(free == toggle.Checked, typeId);
+                }
+
+                toggles.Single(t => t.typeId == "FirstTimeLogin").toggle.Checked = false;
+
+                Assert.Equal(new[] { "SessionLogon" }, new SettingsManager().LoadSettings().EnabledEventTypes);
+                Assert.Equal(new[] { "SessionLogon" }, ServiceFile()["EnabledEventTypes"].ToObject<string[]>());
+            }
+        }
+
+        [Fact]
+        public void Preferences_EachChangeIsSavedForTheService_AndStartWithTheSystemSetsTheRunKey()
+        {
+            using (var window = new Window())
+            {
+                var form = window.Form;
+                Click(Field<Button>(form, "btnNavNotificationPreferences"));
+                // Webcam capture is premium: locked for this free user.
+                Assert.False(Field<CheckBox>(form, "chkAttachPhoto").Enabled);
+
+                Field<CheckBox>(form, "chkAttachScreenshot").Checked = true;
+                Assert.True(new SettingsManager().LoadSettings().AttachScreenshot);
+                Assert.True((bool)ServiceFile()["AttachScreenshot"]);
+
+                Field<DateTimePicker>(form, "dtpEmailStartTime").Value = DateTime.Today.AddHours(8).AddMinutes(30);
+                Assert.Equal(new TimeSpan(8, 30, 0), new SettingsManager().LoadSettings().EmailStartTime);
+                Assert.Equal("08:30:00", (string)ServiceFile()["EmailStartTime"]);
+
+                var startup = Field<CheckBox>(form, "chkStartOnLogin");
+                try
+                {
+                    startup.Checked = true;
+                    Assert.True(new SettingsManager().LoadSettings().StartOnLogin);
+                    Assert.NotNull(RunValue());
+                }
+                finally
+                {
+                    startup.Checked = false;
+                }
+                Assert.Null(RunValue());
+            }
+        }
+
+        [Fact]
+        public void StoreMadePaid_QrLinking_ShowsTheCodeOfTheBackendsSession_AndListsTheLinkedPhone()
+        {
+            var stored = new SettingsManager().LoadSettings();
+            stored.LicenseEmail = "owner@example.com";
+            new SettingsManager().SaveSettings(stored);
+            StoreStandIn.Packaged = true;
+            StoreStandIn.GrantAddOn(LicenseManager.PremiumAddOnStoreId);
+            Assert.True(LicenseProviderFactory.GetProvider().ValidateLicenseAsync().GetAwaiter().GetResult().IsValid);
+
+            // tests/App.config points NotifyBackendUrl at this stand-in.
+            using (var backend = new NotifyBackend(47836))
+            using (var window = new Window())
+            {
+                var form = window.Form;
+                Start(backend.Start);
+                var count = Field<Label>(form, "lblLinkedDeviceCount");
+                PumpUntil(() => count.Text == "0 of 5 phones linked");
+                Assert.Equal("0 of 5 phones linked", count.Text);
+
+                var qr = Field<PictureBox>(form, "picQrCode");
+                Click(Field<Button>(form, "btnLinkPhone"));
+                PumpUntil(() => qr.Visible);
+
+                string sessionId = Assert.Single(backend.SessionIds);
+                using (var expected = new QrLinkingService().GenerateQrCode("owner@example.com", KeyManager.GetKey(), sessionId))
+                    Assert.True(SamePixels(expected, (Bitmap)qr.Image), "the shown code is not the backend session's");
+
+                Assert.Contains("success", NotifyBackendStandIn.Program.Scan(backend.ServiceUrl, sessionId, "Pixel 8"));
+                PumpUntil(() => count.Text == "1 of 5 phones linked");
+
+                Assert.Equal("1 of 5 phones linked", count.Text);
+                Assert.False(qr.Visible);
+                var rows = Field<FlowLayoutPanel>(form, "pnlLinkedDevicesList").Controls.Cast<Control>().ToList();
+                Assert.Contains("Pixel 8", Assert.Single(rows).Controls.OfType<Label>().Single().Text);
+            }
+        }
+
+        // ── helpers ──
+
+        /// <summary>The main window, shown; disposing it exits through the tray.</summary>
+        private sealed class Window : IDisposable
+        {
+            public readonly MainForm Form = OpenMainForm();
+            public void Dispose() { Exit(Form); Form.Dispose(); }
+        }
+
+        private static MainForm OpenMainForm()
+        {
+            var form = new MainForm();
+            form.Show();
+            Application.DoEvents();
+            return form;
+        }
+
+        /// <summary>Ends the window as the user does (tray, Exit), so the next test's window is the only one.</summary>
+        private static void Exit(MainForm form)
+        {
+            if (form.IsDisposed) return;
+            var tray = Field<NotifyIcon>(form, "trayIcon");
+            tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Starts a stand-in on the port tests/App.config names; another worktree's test run may
+        /// hold that port for a while, so this waits for it.
+        /// </summary>
+        private static void Start(Action start)
+        {
+            var sw = Stopwatch.StartNew();
+            while (true)
+            {
+                try { start(); return; }
+                catch (System.Net.Sockets.SocketException) when (sw.Elapsed < TimeSpan.FromMinutes(3)) { Thread.Sleep(500); }
+            }
+        }
+
+        private JObject ServiceFile() =>
+            JObject.Parse(File.ReadAllText(Path.Combine(_root, "programdata", "GardeVio", "settings_" + Environment.UserName + ".json")));
+
+        private static object RunValue()
+        {
+            using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+                return key?.GetValue("GardeVio");
+        }
+
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+
+        private static void Click(Button button) => button.PerformClick();
+
+        private static bool IsInside(Control control, Control ancestor)
+        {
+            for (var c = control.Parent; c != null; c = c.Parent)
+                if (c == ancestor) return true;
+            return false;
+        }
+
+        private static bool SamePixels(Bitmap a, Bitmap b)
+        {
+            if (a.Size != b.Size) return false;
+            for (int x = 0; x < a.Width; x += 5)
+                for (int y = 0; y < a.Height; y += 5)
+                    if (a.GetPixel(x, y).ToArgb() != b.GetPixel(x, y).ToArgb()) return false;
+            return true;
+        }
+
+        private static void PumpUntil(Func<bool> done, int timeoutMs = 20000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < timeoutMs)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
+
+        /// <summary>Runs the action, answering every message box it opens; returns the boxes' texts.</summary>
+        private static List<string> AnsweringMessageBoxes(DialogResult answer, Action action, Action onTick = null)
+        {
+            var texts = new List<string>();
+            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+                    {
+                        texts.Add(box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(box) as string);
+                        box.DialogResult = answer;
+                    }
+                    onTick?.Invoke();
+                };
+                timer.Start();
+                action();
+                PumpUntil(() => Application.OpenForms.Cast<Form>().All(f => f.GetType().Name != "MessageBoxForm"), 5000);
+            }
+            return texts;
+        }
+    }
+}
