@@ -191,6 +191,7 @@ namespace GardeVio.Tests
 
         // ── helpers ──
 
+
         /// <summary>The main window, shown; disposing it exits through the tray.</summary>
         private sealed class Window : IDisposable
         {
@@ -200,6 +201,12 @@ namespace GardeVio.Tests
 
         private static MainForm OpenMainForm()
         {
+            // Mono's WindowsFormsSynchronizationContext posts every await's continuation through one
+            // control, made on the first thread that used it; another test class may have run on
+            // another thread, whose queue nobody pumps now. The control is made anew on this thread.
+            var invoker = new Control();
+            invoker.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, invoker);
             var form = new MainForm();
             form.Show();
             Application.DoEvents();
