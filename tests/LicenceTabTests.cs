@@ -12,6 +12,7 @@ using app::GardeVio;
 using app::GardeVio.Services;
 using app::GardeVio.Services.Licensing;
 using app::GardeVio.UI;
+using LicenseServerStandIn;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using NotifyBackendStandIn;
@@ -21,7 +22,8 @@ using Xunit;
 namespace GardeVio.Tests
 {
     /// <summary>
-    /// The main window's licence tab against the licence stand-in (it refuses everything), the
+    /// The main window's licence tab against the licence stand-in (tests/App.config points
+    /// LicenseServerBaseUrl at it; it refuses everything), the
     /// WhatsApp and Push tab with the Store stand-in made paid by the test itself, and the
     /// notification preferences saved for the service.
     /// </summary>
@@ -49,6 +51,59 @@ namespace GardeVio.Tests
             StoreStandIn.Reset();
             LicenseManager.SetPremiumActive(false);
             try { Directory.Delete(_root, true); } catch { }
+        }
+
+        [Fact]
+        public void SerialKey_RefusedByTheLicenceServer_LeavesTheUserFree_AndTheTabShowsWhy()
+        {
+            using (var server = new LicenseServer(47834))
+            using (var window = new Window())
+            {
+                var form = window.Form;
+                Start(server.Start);
+                Click(Field<Button>(form, "btnNavLicense"));
+                Field<TextBox>(form, "txtLicenseEmail").Text = "buyer@example.com";
+                Field<TextBox>(form, "txtSerialKey").Text = "ABCD-1234-EFGH-5678";
+
+                var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
+                {
+                    Click(Field<Button>(form, "btnValidateKey"));
+                    PumpUntil(() => Field<Label>(form, "lblPremiumStatus").Text.StartsWith("✗"));
+                });
+
+                var status = Field<Label>(form, "lblPremiumStatus");
+                Assert.Contains("license-activator.php", server.Requests);
+                Assert.Equal("✗ Invalid: License not found", status.Text);
+                Assert.True(IsInside(status, Field<Panel>(form, "panelLicense")));
+                Assert.Equal(new[] { "Validation failed: License not found" }, boxes);
+                Assert.False(LicenseManager.IsPremiumOrTrialActive());
+                Assert.False(Field<CheckBox>(form, "chkWhatsAppNotification").Enabled);
+            }
+        }
+
+        [Fact]
+        public void Trial_RefusedByTheLicenceServer_ShowsTheServersReason_AndNoTrialStarts()
+        {
+            using (var server = new LicenseServer(47834))
+            using (var window = new Window())
+            {
+                var form = window.Form;
+                Start(server.Start);
+                Click(Field<Button>(form, "btnNavLicense"));
+                Field<TextBox>(form, "txtLicenseEmail").Text = "buyer@example.com";
+                var trial = Field<Button>(form, "btnActivateTrial");
+
+                var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
+                {
+                    Click(trial);
+                    PumpUntil(() => trial.Enabled);
+                });
+
+                Assert.Contains("trial-activator.php", server.Requests);
+                Assert.Equal(new[] { "Trial activation failed: License not found" }, boxes);
+                Assert.False(LicenseManager.IsTrialActive());
+                Assert.False(LicenseManager.IsPremiumOrTrialActive());
+            }
         }
 
         [Fact]
