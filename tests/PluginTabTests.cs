@@ -26,8 +26,8 @@ namespace GardeVio.Tests
     public class PluginTabTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-plugintab-" + Guid.NewGuid().ToString("N"));
-        // One certificate for every run, so the machine trusts a single stand-in certificate.
-        private static readonly string CertFolder = Path.Combine(Path.GetTempPath(), "gv-slack-webhook-stand-in");
+        // One certificate per build output (not per temporary folder), so runs do not pile up trusted certificates.
+        private static readonly string CertFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "slack-webhook-stand-in");
 
         public PluginTabTests()
         {
