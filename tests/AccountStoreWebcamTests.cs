@@ -11,7 +11,7 @@ namespace GardeVio.Tests
 {
     public class AccountStoreWebcamTests
     {
-        static void Run(string file, string args, string input = null)
+        internal static void Run(string file, string args, string input = null)
         {
             var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardInput = true };
             using (var p = Process.Start(psi))

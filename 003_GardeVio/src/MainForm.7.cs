@@ -429,6 +429,7 @@ namespace GardeVio
             panelManagedAccounts = CreateTabPanel("panelManagedAccounts");
             panelClientFleetStatus = CreateTabPanel("panelClientFleetStatus");
             panelFleetManagement = CreateTabPanel("panelFleetManagement");
+            InitializeManagedAccountsPanel();
 
             InitializeLicensePanel();
             InitializePrivacyPanel();

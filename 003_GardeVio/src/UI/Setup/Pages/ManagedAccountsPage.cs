@@ -83,12 +83,21 @@ namespace GardeVio.UI.Setup.Pages
             // The container is created in the constructor. This guard only matters if the method
             // is called before construction has finished.
             if (_accountsContainer == null) return;
+            FillAccountList(_accountsContainer, NotifyServiceSettingsUpdated);
+        }
 
+        /// <summary>
+        /// Fills a container with one card per local account, for this page and for the main
+        /// window's Managed Accounts tab. After each saved change to the watch list,
+        /// accountsChanged runs for the account.
+        /// </summary>
+        internal static void FillAccountList(FlowLayoutPanel container, Func<string, Task> accountsChanged)
+        {
             // Layout is suspended while the cards are rebuilt so the panel lays out once, not once
             // for every card added.
-            _accountsContainer.SuspendLayout();
+            container.SuspendLayout();
             // Controls.Clear removes the old cards but does not dispose them.
-            _accountsContainer.Controls.Clear();
+            container.Controls.Clear();
 
             var localAccounts = ManagedAccountsHelper.GetLocalAccounts();
 
@@ -105,25 +114,25 @@ namespace GardeVio.UI.Setup.Pages
                     BackColor = Color.Transparent,
                     Location = new Point(10, 20)
                 };
-                _accountsContainer.Controls.Add(lblEmpty);
-                _accountsContainer.ResumeLayout(true);
+                container.Controls.Add(lblEmpty);
+                container.ResumeLayout(true);
                 return;
             }
 
             foreach (var account in localAccounts)
             {
-                Panel card = CreateAccountCard(account);
-                _accountsContainer.Controls.Add(card);
+                Panel card = CreateAccountCard(account, container, accountsChanged);
+                container.Controls.Add(card);
             }
 
-            _accountsContainer.ResumeLayout(true);
+            container.ResumeLayout(true);
         }
 
         /// <summary>
         /// Builds one card in one of three states: primary (locked on), known (toggle plus Remove),
         /// or unknown (Add Account).
         /// </summary>
-        private Panel CreateAccountCard(LocalAccountInfo account)
+        private static Panel CreateAccountCard(LocalAccountInfo account, FlowLayoutPanel container, Func<string, Task> accountsChanged)
         {
             Panel pnl = StyleHelper.CreateCardPanel();
             pnl.Size = new Size(720, 70);
@@ -202,7 +211,7 @@ namespace GardeVio.UI.Setup.Pages
                     // were told first, it could reload the old settings.
                     if (TrustedAccountsManager.ToggleAccount(account.Username, toggleNotify.Checked))
                     {
-                        await NotifyServiceSettingsUpdated(account.Username);
+                        await accountsChanged(account.Username);
                     }
                     else
                     {
@@ -223,11 +232,11 @@ namespace GardeVio.UI.Setup.Pages
                     {
                         if (TrustedAccountsManager.RemoveAccount(account.Username))
                         {
-                            await NotifyServiceSettingsUpdated(account.Username);
+                            await accountsChanged(account.Username);
                             // The list is rebuilt only after a successful removal, so the card
                             // moves back to the "Add to watchlist" state. If the removal fails,
                             // nothing changes and no message is shown.
-                            RefreshAccountList();
+                            FillAccountList(container, accountsChanged);
                         }
                     }
                 };
@@ -253,7 +262,7 @@ namespace GardeVio.UI.Setup.Pages
                 {
                     using (var dlg = new AccountCredentialDialog(account.Username))
                     {
-                        if (dlg.ShowDialog(this.FindForm()) == DialogResult.OK)
+                        if (dlg.ShowDialog(container.FindForm()) == DialogResult.OK)
                         {
                             string currentUser = WindowsIdentity.GetCurrent().Name.Split('\\').Last();
                             // The account is added only after the credential dialog returns OK.
@@ -261,11 +270,11 @@ namespace GardeVio.UI.Setup.Pages
                             // one card ever shows the locked primary state.
                             if (TrustedAccountsManager.AddAccount(account.Username, account.DisplayName, false, currentUser))
                             {
-                                await NotifyServiceSettingsUpdated(account.Username);
-                                // RefreshAccountList clears the container, which removes this card
+                                await accountsChanged(account.Username);
+                                // FillAccountList clears the container, which removes this card
                                 // and its button while the handler is still running. Nothing on
                                 // the card is used after this call.
-                                RefreshAccountList();
+                                FillAccountList(container, accountsChanged);
                                 MessageBox.Show($"Successfully added {account.Username} to managed accounts.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
                         }
