@@ -1,5 +1,6 @@
 extern alias app;
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -48,8 +49,32 @@ namespace GardeVio.Tests
         private static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
-        private static MainForm OpenTab()
+        private SynchronizationContext _testContext;
+        private bool _autoInstall;
+        private readonly WindowThread _windowThread = new WindowThread();
+
+        /// <summary>
+        /// The window thread's queue as Application.Run keeps it: what the click handlers post
+        /// after an await runs on this thread when the test pumps. (Mono's own WinForms context,
+        /// which each new control installs, posts to the thread that first used it, in a test
+        /// host maybe another test's.)
+        /// </summary>
+        private sealed class WindowThread : SynchronizationContext
         {
+            private readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> _posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
+            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue(Tuple.Create(d, state));
+            public void RunPosted()
+            {
+                while (_posted.TryDequeue(out var work)) work.Item1(work.Item2);
+            }
+        }
+
+        private MainForm OpenTab()
+        {
+            _testContext = SynchronizationContext.Current;
+            _autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+            SynchronizationContext.SetSynchronizationContext(_windowThread);
             var form = new MainForm();
             form.Show();
             Application.DoEvents();
@@ -74,10 +99,15 @@ namespace GardeVio.Tests
             Field<FlowLayoutPanel>(form, "_accountsContainer").Controls.OfType<Panel>()
                 .Single(p => p.Controls.OfType<Label>().Any(l => l.Text == _user));
 
-        private static void PumpUntil(Func<bool> done)
+        private void PumpUntil(Func<bool> done)
         {
             var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (!done() && DateTime.UtcNow < deadline) { Application.DoEvents(); Thread.Sleep(20); }
+            while (!done() && DateTime.UtcNow < deadline)
+            {
+                Application.DoEvents();
+                _windowThread.RunPosted();
+                Thread.Sleep(20);
+            }
             Assert.True(done(), "timed out");
         }
 
@@ -90,6 +120,7 @@ namespace GardeVio.Tests
         {
             string status = null;
             bool typed = false;
+            var before = Application.OpenForms.Cast<Form>().ToList();
             var driver = new System.Windows.Forms.Timer { Interval = 100 };
             driver.Tick += (s, e) =>
             {
@@ -107,7 +138,7 @@ namespace GardeVio.Tests
                 }
                 else
                 {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f != form);
+                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && !before.Contains(f));
                     if (box != null) Find<Button>(box, b => b.Text == "OK").PerformClick();
                 }
             };
@@ -117,7 +148,7 @@ namespace GardeVio.Tests
                 Find<Button>(Card(form), b => b.Text == "Add Account").PerformClick();
                 // The card is rebuilt after a save, or left as it was when the dialog was cancelled.
                 PumpUntil(() => status != null || Find<Button>(Card(form), b => b.Text == "Remove") != null);
-                PumpUntil(() => Application.OpenForms.Count == 1);
+                PumpUntil(() => Application.OpenForms.Cast<Form>().All(f => before.Contains(f)));
             }
             finally
             {
@@ -126,11 +157,13 @@ namespace GardeVio.Tests
             return status;
         }
 
-        private static void CloseForm(MainForm form)
+        private void CloseForm(MainForm form)
         {
             var tray = Field<NotifyIcon>(form, "trayIcon");
             tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
             form.Dispose();
+            SynchronizationContext.SetSynchronizationContext(_testContext);
+            WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
         }
 
         [Fact]
