@@ -1,6 +1,5 @@
 extern alias app;
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
@@ -49,32 +48,12 @@ namespace GardeVio.Tests
         private static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
-        private SynchronizationContext _testContext;
-        private bool _autoInstall;
-        private readonly WindowThread _windowThread = new WindowThread();
-
-        /// <summary>
-        /// The window thread's queue as Application.Run keeps it: what the click handlers post
-        /// after an await runs on this thread when the test pumps. (Mono's own WinForms context,
-        /// which each new control installs, posts to the thread that first used it, in a test
-        /// host maybe another test's.)
-        /// </summary>
-        private sealed class WindowThread : SynchronizationContext
-        {
-            private readonly ConcurrentQueue<Tuple<SendOrPostCallback, object>> _posted = new ConcurrentQueue<Tuple<SendOrPostCallback, object>>();
-            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue(Tuple.Create(d, state));
-            public void RunPosted()
-            {
-                while (_posted.TryDequeue(out var work)) work.Item1(work.Item2);
-            }
-        }
+        // The click handlers resume on the test thread, as on the app's UI thread.
+        private WizardTests.UiThread _uiThread;
 
         private MainForm OpenTab()
         {
-            _testContext = SynchronizationContext.Current;
-            _autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
-            WindowsFormsSynchronizationContext.AutoInstall = false;
-            SynchronizationContext.SetSynchronizationContext(_windowThread);
+            _uiThread = new WizardTests.UiThread();
             var form = new MainForm();
             form.Show();
             Application.DoEvents();
@@ -105,7 +84,6 @@ namespace GardeVio.Tests
             while (!done() && DateTime.UtcNow < deadline)
             {
                 Application.DoEvents();
-                _windowThread.RunPosted();
                 Thread.Sleep(20);
             }
             Assert.True(done(), "timed out");
@@ -162,8 +140,7 @@ namespace GardeVio.Tests
             var tray = Field<NotifyIcon>(form, "trayIcon");
             tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
             form.Dispose();
-            SynchronizationContext.SetSynchronizationContext(_testContext);
-            WindowsFormsSynchronizationContext.AutoInstall = _autoInstall;
+            _uiThread.Dispose();
         }
 
         [Fact]

@@ -208,7 +208,7 @@ namespace GardeVio.Tests
         /// puts one in place; so while this is current, new controls keep it, and it posts through
         /// a control made on this thread.
         /// </summary>
-        private sealed class UiThread : SynchronizationContext, IDisposable
+        internal sealed class UiThread : SynchronizationContext, IDisposable
         {
             private readonly SynchronizationContext _old = Current;
             private readonly bool _oldAutoInstall = WindowsFormsSynchronizationContext.AutoInstall;

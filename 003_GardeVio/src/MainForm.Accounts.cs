@@ -36,7 +36,6 @@ namespace GardeVio
             {
                 Location = new Point(20, 72),
                 Size = new Size(760, 440),
-                Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Bottom,
                 AutoScroll = true,
                 FlowDirection = FlowDirection.TopDown,
                 WrapContents = false,
