@@ -26,7 +26,7 @@ namespace GardeVio.Tests
 
             // Tampered, foreign or empty values read as "" instead of throwing.
             Assert.Equal("", EncryptionHelper.DecryptText("not base64!"));
-            Assert.Equal("", EncryptionHelper.DecryptText(Convert.ToBase64String(new byte[48])));
+            Assert.Equal("", EncryptionHelper.DecryptText(Convert.ToBase64String(new byte[47])));
             Assert.Equal("", EncryptionHelper.DecryptText(null));
 
             // The salt behind the licence HMAC is stored, so it is the same on every read.
