@@ -84,7 +84,7 @@ namespace GardeVio
                 CheckApplicationStatus();
                 RefreshDashboard();
             };
-            PlaceControls(controlsCard, chkAppEnabled, lblPremiumStatus, lblCredits);
+            PlaceControls(controlsCard, chkAppEnabled, lblCredits);
             monitoredEventsValueLabel.Location = new Point(360, 20);
             controlsCard.Controls.Add(monitoredEventsValueLabel);
 
