@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Globalization;
 using System.Linq;
 using System.Net;
@@ -11,8 +12,8 @@ using Newtonsoft.Json.Linq;
 namespace GardeVio
 {
     /// <summary>
-    /// Resolves the address to report for a sign-in and its rough location, trying a fixed list of
-    /// online services in order and falling back to local interface data.
+    /// Resolves the address to report for a sign-in and its rough location, trying a list of online
+    /// services in order (appSettings PublicIpLookupUrls and GeoLookupUrls) and falling back to local interface data.
     /// </summary>
     public class IpDetector
     {
@@ -41,7 +42,7 @@ namespace GardeVio
         /// Tried in this order; the first valid non-loopback reply wins, so earlier entries take
         /// precedence.
         /// </summary>
-        private readonly string[] _ipUrls = new[]
+        private readonly string[] _ipUrls = ConfigurationManager.AppSettings["PublicIpLookupUrls"]?.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries) ?? new[]
         {
             "https://api.ipify.org",
             "https://ipinfo.io/ip",
@@ -54,7 +55,7 @@ namespace GardeVio
         /// Each template takes the address at {0}. Field names differ per service, which is why
         /// parsing below tries several keys.
         /// </summary>
-        private readonly string[] _geoUrls = new[]
+        private readonly string[] _geoUrls = ConfigurationManager.AppSettings["GeoLookupUrls"]?.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries) ?? new[]
         {
             "https://ipinfo.io/{0}/json",
             "http://ip-api.com/json/{0}",

@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Configuration;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text;
@@ -11,6 +12,11 @@ namespace GardeVio
 {
     public class NetworkMonitor
     {
+        // Addresses checked and called, from the .exe.config appSettings (defaults: the public ones).
+        private static readonly string PingTarget = ConfigurationManager.AppSettings["PingTarget"] ?? "8.8.8.8";
+        private static readonly string ConnectivityTestUrl = ConfigurationManager.AppSettings["ConnectivityTestUrl"] ?? "https://www.msftconnecttest.com/connecttest.txt";
+        private static readonly string LocationLookupUrl = ConfigurationManager.AppSettings["LocationLookupUrl"] ?? "https://ip-api.com/json";
+
         /// <summary>
         /// Tries ICMP first and falls back to HTTP, because many networks drop ping but allow web
         /// traffic. The ping is synchronous and can block for up to 2 s before the HTTP step
@@ -32,15 +38,15 @@ namespace GardeVio
                 {
                     // 2000 ms ping timeout. A timeout or a refusal shows up as a non-Success
                     // status, not as an exception.
-                    var reply = ping.Send("8.8.8.8", 2000);
+                    var reply = ping.Send(PingTarget, 2000);
                     if (reply != null && reply.Status == IPStatus.Success)
                     {
-                        Logger.Log("Ping to 8.8.8.8 successful");
+                        Logger.Log($"Ping to {PingTarget} successful");
                         return true;
                     }
                     else
                     {
-                        Logger.Log($"Ping to 8.8.8.8 failed: {reply?.Status}");
+                        Logger.Log($"Ping to {PingTarget} failed: {reply?.Status}");
                     }
                 }
             }
@@ -88,7 +94,7 @@ namespace GardeVio
             {
                 // Blocks the caller for up to about 6 s in the worst case (2 s ping plus 4 s
                 // HTTP).
-                internet = CheckInternetAsync("https://www.msftconnecttest.com/connecttest.txt", 4000).GetAwaiter().GetResult();
+                internet = CheckInternetAsync(ConnectivityTestUrl, 4000).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -175,9 +181,9 @@ namespace GardeVio
                 {
                     try
                     {
-                        Logger.Log("Fetching location data from ip-api.com (HTTPS)...");
+                        Logger.Log($"Fetching location data from {LocationLookupUrl}...");
                         string locationJson = LicenseHttpClient.Instance
-                            .GetStringAsync("https://ip-api.com/json")
+                            .GetStringAsync(LocationLookupUrl)
                             .GetAwaiter().GetResult();
                         var locationData = JObject.Parse(locationJson);
                         // The service reports success or failure in its "status" field, so a 200
