@@ -91,6 +91,7 @@ namespace GardeVio
                 roundedCorners: true
             );
             aboutHeaderPanel.SetDoubleBuffered(true);
+            InitializeRerunSetupButton(aboutHeaderPanel);
 
             // Left card
             var appInfoCard = CreateModernCard(
@@ -438,7 +439,8 @@ namespace GardeVio
                 ),
                 AutoSize = true,
                 TextAlign = ContentAlignment.MiddleCenter,
-                BackColor = transparentColor
+                BackColor = transparentColor,
+                UseMnemonic = false
             };
             footerPanel.Controls.Add(footerLabel);
 

@@ -1,0 +1,136 @@
+extern alias app;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using app::GardeVio;
+using app::GardeVio.UI.Controls;
+using app::GardeVio.UI.Setup;
+using IpLookupStandIn;
+using Xunit;
+
+namespace GardeVio.Tests
+{
+    /// <summary>
+    /// Runs alone: a main window (one per user) and, for Reset State, the service's pipes, whose
+    /// names are the same for every service in this process.
+    /// </summary>
+    [CollectionDefinition("About", DisableParallelization = true)]
+    public class AboutCollection { }
+
+    /// <summary>The About tab (network status, Reset State) and Re-run Setup.</summary>
+    [Collection("About")]
+    public class AboutTests : IDisposable
+    {
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-about-" + Guid.NewGuid().ToString("N"));
+
+        public AboutTests()
+        {
+            foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
+            {
+                Directory.CreateDirectory(Path.Combine(_root, folder));
+                Environment.SetEnvironmentVariable(name, Path.Combine(_root, folder));
+            }
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_root, true); } catch { }
+        }
+
+        static IEnumerable<Control> All(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+        static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+
+        /// <summary>Opens the main window on its About tab, runs body, and exits through the tray.</summary>
+        static void OnAboutTab(Action<MainForm, Panel> body)
+        {
+            using (var form = new MainForm())
+            {
+                try
+                {
+                    form.Show();
+                    var about = Field<Panel>(form, "panelAbout");
+                    Field<List<(Button button, Panel panel)>>(form, "navItems").Single(i => i.panel == about).button.PerformClick();
+                    Application.DoEvents();
+                    body(form, about);
+                }
+                finally
+                {
+                    Field<NotifyIcon>(form, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+                }
+            }
+        }
+
+        [Fact]
+        public void AboutTab_ShowsThePublicIpTheLookupAnswers_WhenThePingTargetAnswers()
+        {
+            // tests/App.config: PingTarget 127.0.0.1, PublicIpLookupUrls at this stand-in.
+            using (var lookup = new IpLookupServer(47840, "198.51.100.23"))
+            {
+                lookup.Start();
+                OnAboutTab((form, about) =>
+                {
+                    var labels = All(about).OfType<Label>().Select(l => l.Text).ToList();
+                    Assert.Contains("198.51.100.23", labels);
+                    Assert.DoesNotContain("Internet Not Connected", labels);
+                });
+            }
+        }
+
+        [Fact]
+        public void ResetState_ReportsDone_WhenTheServiceAnswers()
+        {
+            // The service serves a user's pipe once the user has a settings file.
+            ServiceHostFixture.WriteSettings(Environment.UserName, new { IsPremium = false });
+            using (new ServiceHostFixture())
+                OnAboutTab((form, about) =>
+                {
+                    var reset = All(about).OfType<Button>().Single(b => b.Text == "Reset State");
+                    var status = reset.Parent.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Clear circuit breakers"));
+                    reset.PerformClick();
+                    var deadline = DateTime.UtcNow.AddSeconds(20);
+                    while (!reset.Enabled && DateTime.UtcNow < deadline) Application.DoEvents();
+                    Assert.StartsWith("✓ Reset complete", status.Text);
+                });
+        }
+
+        [Fact]
+        public void RerunSetup_SavesWhatTheWizardReturns()
+        {
+            OnAboutTab((form, about) =>
+            {
+                bool wizardSeen = false;
+                var driver = new Timer { Interval = 200 };
+                int ticks = 0;
+                driver.Tick += (s, e) =>
+                {
+                    if (++ticks > 150) { driver.Stop(); foreach (var f in Application.OpenForms.OfType<SetupWizardForm>().ToList()) f.Close(); return; }
+                    var wizard = Application.OpenForms.OfType<SetupWizardForm>().FirstOrDefault(f => f.Visible);
+                    if (wizard == null) return;
+                    driver.Stop();
+                    wizardSeen = true;
+                    void Press(string text) => All(wizard).OfType<Button>().First(b => b.Text == text).PerformClick();
+                    Press("Next");   // Welcome -> Plan
+                    Press("Next");   // Plan (Free) -> Channels
+                    All(wizard).OfType<ModernToggleSwitch>().First().Checked = false;   // no email
+                    Press("Next");   // -> Accounts
+                    Press("Next");   // -> Done
+                    Press("Finish");
+                };
+                driver.Start();
+                Field<Button>(form, "btnRerunSetup").PerformClick();
+                driver.Dispose();
+
+                Assert.True(wizardSeen, "the setup wizard did not open");
+                var saved = new SettingsManager().LoadSettings();
+                Assert.False(saved.EnableEmailNotification);
+                Assert.True(saved.IsSetupCompleted);
+            });
+        }
+    }
+}
