@@ -49,6 +49,8 @@ namespace GardeVio.Tests
         /// <summary>Opens the main window on its About tab, runs body, and exits through the tray.</summary>
         static void OnAboutTab(Action<MainForm, Panel> body)
         {
+            // The window's thread, as in the app: awaits in its handlers come back to it.
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (var form = new MainForm())
             {
                 try
