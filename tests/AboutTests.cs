@@ -13,15 +13,7 @@ using Xunit;
 
 namespace GardeVio.Tests
 {
-    /// <summary>
-    /// Runs alone: a main window (one per user) and, for Reset State, the service's pipes, whose
-    /// names are the same for every service in this process.
-    /// </summary>
-    [CollectionDefinition("About", DisableParallelization = true)]
-    public class AboutCollection { }
-
     /// <summary>The About tab (network status, Reset State) and Re-run Setup.</summary>
-    [Collection("About")]
     public class AboutTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-about-" + Guid.NewGuid().ToString("N"));
@@ -50,6 +42,7 @@ namespace GardeVio.Tests
         static void OnAboutTab(Action<MainForm, Panel> body)
         {
             // The window's thread, as in the app: awaits in its handlers come back to it.
+            var previous = System.Threading.SynchronizationContext.Current;
             System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (var form = new MainForm())
             {
@@ -64,6 +57,7 @@ namespace GardeVio.Tests
                 finally
                 {
                     Field<NotifyIcon>(form, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
                 }
             }
         }
