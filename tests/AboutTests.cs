@@ -41,9 +41,7 @@ namespace GardeVio.Tests
         /// <summary>Opens the main window on its About tab, runs body, and exits through the tray.</summary>
         static void OnAboutTab(Action<MainForm, Panel> body)
         {
-            // The window's thread, as in the app: awaits in its handlers come back to it.
             var previous = System.Threading.SynchronizationContext.Current;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             using (var form = new MainForm())
             {
                 try
@@ -88,9 +86,11 @@ namespace GardeVio.Tests
                 {
                     var reset = All(about).OfType<Button>().Single(b => b.Text == "Reset State");
                     var status = reset.Parent.Controls.OfType<Label>().Single(l => l.Text.StartsWith("Clear circuit breakers"));
+                    // Its reply comes back on a pool thread rather than through this thread's (shared) marshalling window.
+                    System.Threading.SynchronizationContext.SetSynchronizationContext(null);
                     reset.PerformClick();
                     var deadline = DateTime.UtcNow.AddSeconds(20);
-                    while (!reset.Enabled && DateTime.UtcNow < deadline) Application.DoEvents();
+                    while (!reset.Enabled && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(50);
                     Assert.StartsWith("✓ Reset complete", status.Text);
                 });
         }
