@@ -442,25 +442,7 @@ namespace GardeVio
             InitializeDashboardPanel();
             // The controls InitializeControls created sit on their tabs until those tabs get
             // their own builders.
-            PlaceControls(panelEmailSettings, chkEmailNotification, rbAuthOAuth, rbAuthSmtp, btnGoogleSignIn, btnOutlookSignIn,
-                btnSignOut, btnGoogleSignOut, btnOutlookSignOut, lblAuthStatus, btnSmtpGmail, btnSmtpOutlook, btnSmtpYahoo,
-                btnSmtpCustom, txtSmtpServer, txtSmtpPort, chkSsl, txtSenderEmail, txtSenderPassword, txtRecipientEmail,
-                txtEmailSubject, btnTestEmail, btnSaveSettings, btnCancelSettings);
-            chkEmailNotification.Text = "Email alerts";
-            rbAuthOAuth.Text = "Google sign-in";
-            rbAuthSmtp.Text = "SMTP";
-            btnGoogleSignIn.Text = "Sign in with Google";
-            btnOutlookSignIn.Text = "Sign in with Outlook";
-            btnSignOut.Text = btnGoogleSignOut.Text = btnOutlookSignOut.Text = "Sign out";
-            btnSmtpGmail.Text = "Gmail";
-            btnSmtpOutlook.Text = "Outlook";
-            btnSmtpYahoo.Text = "Yahoo";
-            btnSmtpCustom.Text = "Custom";
-            chkSsl.Text = "SSL/TLS";
-            txtSenderPassword.UseSystemPasswordChar = true;
-            btnTestEmail.Text = "Test Email";
-            btnSaveSettings.Text = "Save";
-            btnCancelSettings.Text = "Cancel";
+            InitializeEmailPanel();
 
             InitializeWhatsAppPanel();
 
@@ -776,19 +758,18 @@ namespace GardeVio
         private void UpdateAuthControls()
         {
             bool smtp = settings.AuthMethod == AuthMethod.Smtp;
+            // The radios show the saved method; their CheckedChanged shows its card.
             rbAuthSmtp.Checked = smtp;
             rbAuthOAuth.Checked = !smtp;
 
             bool googleSignedIn = !string.IsNullOrEmpty(settings.GoogleAccessToken) || !string.IsNullOrEmpty(settings.GoogleRefreshToken);
             bool outlookSignedIn = !string.IsNullOrEmpty(settings.OutlookAccessToken) || !string.IsNullOrEmpty(settings.OutlookRefreshToken);
-            btnGoogleSignIn.Visible = !smtp && !googleSignedIn;
-            btnGoogleSignOut.Visible = !smtp && googleSignedIn;
-            btnOutlookSignIn.Visible = !smtp && !outlookSignedIn;
-            btnOutlookSignOut.Visible = !smtp && outlookSignedIn;
-            btnSignOut.Visible = !smtp && (googleSignedIn || outlookSignedIn);
-
-            foreach (Control c in new Control[] { txtSmtpServer, txtSmtpPort, txtSenderPassword, chkSsl, btnSmtpGmail, btnSmtpOutlook, btnSmtpYahoo, btnSmtpCustom })
-                c.Enabled = smtp;
+            btnGoogleSignIn.Visible = !googleSignedIn;
+            btnGoogleSignOut.Visible = googleSignedIn;
+            // The code signs in with Google only; Outlook tokens, where settings hold them, can be signed out.
+            btnOutlookSignIn.Visible = false;
+            btnOutlookSignOut.Visible = outlookSignedIn;
+            btnSignOut.Visible = googleSignedIn && outlookSignedIn;
 
             if (smtp)
                 lblAuthStatus.Text = string.IsNullOrEmpty(settings.SenderEmail) ? "SMTP: not configured" : "SMTP: " + settings.SenderEmail;

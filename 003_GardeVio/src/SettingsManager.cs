@@ -36,20 +36,7 @@ namespace GardeVio
                     throw new ArgumentNullException(nameof(settings), "Settings object cannot be null");
                 }
 
-                if (!string.IsNullOrEmpty(settings.LicenseEmail) && !IsValidEmail(settings.LicenseEmail))
-                {
-                    Logger.Log($"Invalid LicenseEmail format: {settings.LicenseEmail}");
-                    throw new ArgumentException("Invalid email format for LicenseEmail.");
-                }
-                
-                if (settings.EnableEmailNotification && settings.AuthMethod == AuthMethod.Smtp)
-                {
-                    if (string.IsNullOrEmpty(settings.RecipientEmail) || !IsValidEmail(settings.RecipientEmail))
-                    {
-                        Logger.Log($"Invalid or missing RecipientEmail: {settings.RecipientEmail}");
-                        throw new ArgumentException("RecipientEmail is required and must be a valid email address.");
-                    }
-                }
+                Validate(settings);
 
                 EncryptSensitiveFields(settings);
 
@@ -90,6 +77,28 @@ namespace GardeVio
             {
                 Logger.Log($"Failed to save settings: {ex.Message}");
                 throw;
+            }
+        }
+
+        /// <summary>
+        /// The checks SaveSettings makes before writing; a failed one throws an ArgumentException
+        /// whose message is the one to show. The Email tab runs them on values it has not saved.
+        /// </summary>
+        public void Validate(AppSettings settings)
+        {
+            if (!string.IsNullOrEmpty(settings.LicenseEmail) && !IsValidEmail(settings.LicenseEmail))
+            {
+                Logger.Log($"Invalid LicenseEmail format: {settings.LicenseEmail}");
+                throw new ArgumentException("Invalid email format for LicenseEmail.");
+            }
+            
+            if (settings.EnableEmailNotification && settings.AuthMethod == AuthMethod.Smtp)
+            {
+                if (string.IsNullOrEmpty(settings.RecipientEmail) || !IsValidEmail(settings.RecipientEmail))
+                {
+                    Logger.Log($"Invalid or missing RecipientEmail: {settings.RecipientEmail}");
+                    throw new ArgumentException("RecipientEmail is required and must be a valid email address.");
+                }
             }
         }
 
@@ -254,7 +263,7 @@ namespace GardeVio
             }
         }
 
-        private AppSettings GetDefaultSettings()
+        internal AppSettings GetDefaultSettings()
         {
             var defaults = new AppSettings
             {

@@ -194,20 +194,27 @@ namespace GardeVio.UI.Setup.Pages
 
         private void ChkSsl_CheckedChanged(object? sender, EventArgs e)
         {
+            txtPort.Text = PortForSsl(txtPort.Text, chkSsl.Checked);
+        }
+
+        /// <summary>The port to show once SSL is ticked or cleared (the main window's Email tab uses it too).</summary>
+        internal static string PortForSsl(string port, bool ssl)
+        {
             // Auto-set common ports when user toggles SSL
-            if (chkSsl.Checked)
+            if (ssl)
             {
                 // Only the usual defaults are swapped, so a custom port the user typed is left
                 // alone. For example, 587 becomes 465 when SSL is ticked and 465 goes back to 587
                 // when it is cleared; 2525 stays as it is.
-                if (txtPort.Text == "587" || txtPort.Text == "25")
-                    txtPort.Text = "465";
+                if (port == "587" || port == "25")
+                    return "465";
             }
             else
             {
-                if (txtPort.Text == "465")
-                    txtPort.Text = "587";
+                if (port == "465")
+                    return "587";
             }
+            return port;
         }
 
         private Panel CreateSelectionCard(string title, string subtitle, Point loc, Action onClick)
@@ -451,27 +458,14 @@ namespace GardeVio.UI.Setup.Pages
             if (!Settings.EnableEmailNotification)
                 return true;
 
-            if (string.IsNullOrWhiteSpace(txtRecipientEmail.Text))
+            string problem = CheckEmailFields(Settings.AuthMethod, txtRecipientEmail.Text, txtEmail.Text, txtSmtpServer.Text);
+            if (problem != null)
             {
-                MessageBox.Show("Please enter a receiver email address.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                MessageBox.Show(problem, "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
             }
 
-            if (Settings.AuthMethod == AuthMethod.Smtp)
-            {
-                if (string.IsNullOrWhiteSpace(txtEmail.Text))
-                {
-                    MessageBox.Show("Please enter a sender email address.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return false;
-                }
-
-                if (string.IsNullOrWhiteSpace(txtSmtpServer.Text))
-                {
-                    MessageBox.Show("Please enter an SMTP server.", "Validation Error", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return false;
-                }
-            }
-            else // OAuth
+            if (Settings.AuthMethod != AuthMethod.Smtp) // OAuth
             {
                 // Check if signed in
                 if (string.IsNullOrEmpty(Settings.GoogleAccessToken))
@@ -483,6 +477,26 @@ namespace GardeVio.UI.Setup.Pages
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// The page's checks of the email fields (the main window's Email tab makes them too):
+        /// the message to show, or null when they pass.
+        /// </summary>
+        internal static string CheckEmailFields(AuthMethod method, string recipient, string sender, string server)
+        {
+            if (string.IsNullOrWhiteSpace(recipient))
+                return "Please enter a receiver email address.";
+
+            if (method == AuthMethod.Smtp)
+            {
+                if (string.IsNullOrWhiteSpace(sender))
+                    return "Please enter a sender email address.";
+
+                if (string.IsNullOrWhiteSpace(server))
+                    return "Please enter an SMTP server.";
+            }
+            return null;
         }
 
         public override void OnNext()
