@@ -42,10 +42,10 @@ namespace GardeVio.Tests
             try { Directory.Delete(_root, true); } catch { }
         }
 
-        private static T Field<T>(object owner, string name) =>
+        internal static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
-        private static void ExitThroughTray(MainForm form)
+        internal static void ExitThroughTray(MainForm form)
         {
             var tray = Field<NotifyIcon>(form, "trayIcon");
             tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
