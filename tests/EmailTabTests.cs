@@ -20,8 +20,12 @@ namespace GardeVio.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-emailtab-" + Guid.NewGuid().ToString("N"));
 
+        private readonly SynchronizationContext _context = SynchronizationContext.Current;
+
         public EmailTabTests()
         {
+            // As under Application.Run, the tab's awaits come back to the window's thread.
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             // settings.xml lives under ApplicationData (XDG_CONFIG_HOME here); the service file under ProgramData.
             foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
             {
@@ -42,6 +46,7 @@ namespace GardeVio.Tests
                 MainWindowTests.ExitThroughTray(_form);
                 _form.Dispose();
             }
+            SynchronizationContext.SetSynchronizationContext(_context);
             try { Directory.Delete(_root, true); } catch { }
         }
 
