@@ -24,8 +24,6 @@ namespace GardeVio.Tests
 
         public EmailTabTests()
         {
-            // As under Application.Run, the tab's awaits come back to the window's thread.
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             // settings.xml lives under ApplicationData (XDG_CONFIG_HOME here); the service file under ProgramData.
             foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
             {
@@ -48,6 +46,20 @@ namespace GardeVio.Tests
             }
             SynchronizationContext.SetSynchronizationContext(_context);
             try { Directory.Delete(_root, true); } catch { }
+        }
+
+        /// <summary>
+        /// Brings the tab's awaits back to the window's thread, as Application.Run's context does.
+        /// (Mono's WindowsFormsSynchronizationContext posts to the thread that first used it, which
+        /// may be an earlier test's.)
+        /// </summary>
+        private sealed class WindowContext : SynchronizationContext
+        {
+            private readonly Control _window;
+            public WindowContext(Control window) { _window = window; }
+            public override void Post(SendOrPostCallback d, object state) => _window.BeginInvoke(d, new[] { state });
+            public override void Send(SendOrPostCallback d, object state) => _window.Invoke(d, new[] { state });
+            public override SynchronizationContext CreateCopy() => this;
         }
 
         /// <summary>Answers every message box with OK, keeping its text.</summary>
@@ -106,6 +118,7 @@ namespace GardeVio.Tests
         private MainForm OpenEmailTab()
         {
             var form = _form = new MainForm();
+            SynchronizationContext.SetSynchronizationContext(new WindowContext(form));
             form.Show();
             Application.DoEvents();
             Get<Button>(form, "btnNavEmailSettings").PerformClick();
