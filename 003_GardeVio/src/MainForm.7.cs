@@ -440,9 +440,9 @@ namespace GardeVio
             RebuildNotificationPreferencesPanel();
 
             InitializeDashboardPanel();
+            InitializeEmailPanel();
             // The controls InitializeControls created sit on their tabs until those tabs get
             // their own builders.
-            InitializeEmailPanel();
 
             InitializeWhatsAppPanel();
 
