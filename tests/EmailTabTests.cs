@@ -20,8 +20,6 @@ namespace GardeVio.Tests
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "gv-emailtab-" + Guid.NewGuid().ToString("N"));
 
-        private readonly SynchronizationContext _context = SynchronizationContext.Current;
-
         public EmailTabTests()
         {
             // settings.xml lives under ApplicationData (XDG_CONFIG_HOME here); the service file under ProgramData.
@@ -35,6 +33,8 @@ namespace GardeVio.Tests
         }
 
         private MainForm _form;
+        // The tab's handlers resume on the test thread, as on the app's UI thread.
+        private WizardTests.UiThread _uiThread;
 
         public void Dispose()
         {
@@ -44,22 +44,8 @@ namespace GardeVio.Tests
                 MainWindowTests.ExitThroughTray(_form);
                 _form.Dispose();
             }
-            SynchronizationContext.SetSynchronizationContext(_context);
+            _uiThread?.Dispose();
             try { Directory.Delete(_root, true); } catch { }
-        }
-
-        /// <summary>
-        /// Brings the tab's awaits back to the window's thread, as Application.Run's context does.
-        /// (Mono's WindowsFormsSynchronizationContext posts to the thread that first used it, which
-        /// may be an earlier test's.)
-        /// </summary>
-        private sealed class WindowContext : SynchronizationContext
-        {
-            private readonly Control _window;
-            public WindowContext(Control window) { _window = window; }
-            public override void Post(SendOrPostCallback d, object state) => _window.BeginInvoke(d, new[] { state });
-            public override void Send(SendOrPostCallback d, object state) => _window.Invoke(d, new[] { state });
-            public override SynchronizationContext CreateCopy() => this;
         }
 
         /// <summary>Answers every message box with OK, keeping its text.</summary>
@@ -117,8 +103,8 @@ namespace GardeVio.Tests
 
         private MainForm OpenEmailTab()
         {
+            _uiThread = new WizardTests.UiThread();
             var form = _form = new MainForm();
-            SynchronizationContext.SetSynchronizationContext(new WindowContext(form));
             form.Show();
             Application.DoEvents();
             Get<Button>(form, "btnNavEmailSettings").PerformClick();
