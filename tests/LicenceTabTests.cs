@@ -278,7 +278,7 @@ namespace GardeVio.Tests
         }
 
         /// <summary>
-        /// Starts a stand-in on the port tests/App.config names; another worktree's test run may
+        /// Starts a stand-in on the port tests/App.config names; another test run on this machine may
         /// hold that port for a while, so this waits for it.
         /// </summary>
         private static void Start(Action start)
