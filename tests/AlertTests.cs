@@ -1,6 +1,5 @@
 extern alias app;
 using System;
-using System.Collections.Concurrent;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
@@ -48,30 +47,12 @@ namespace GardeVio.Tests
         private static T Field<T>(object owner, string name) =>
             (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
-        /// <summary>
-        /// Runs the window's await continuations on the test thread. (Mono's WinForms context,
-        /// which each new control installs unless AutoInstall is off, posts to the thread that
-        /// first made one, which may be another test's.)
-        /// </summary>
-        private sealed class TestThreadContext : SynchronizationContext
-        {
-            private readonly ConcurrentQueue<(SendOrPostCallback, object)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
-            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
-            public void RunPosted()
-            {
-                while (_posted.TryDequeue(out var item)) item.Item1(item.Item2);
-            }
-        }
-
-        private readonly TestThreadContext _context = new TestThreadContext();
-
         private bool PumpUntil(Func<bool> condition, int seconds)
         {
             var deadline = DateTime.UtcNow.AddSeconds(seconds);
             while (!condition() && DateTime.UtcNow < deadline)
             {
                 Application.DoEvents();
-                _context.RunPosted();
                 Thread.Sleep(50);
             }
             return condition();
@@ -128,13 +109,10 @@ namespace GardeVio.Tests
             global::GardeVioService.SettingsReader.InvalidateCache(_user);
 
             var host = new ServiceHost();
-            var previousContext = SynchronizationContext.Current;
-            bool autoInstall = WindowsFormsSynchronizationContext.AutoInstall;
             host.Begin();
             try
             {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                SynchronizationContext.SetSynchronizationContext(_context);
+                using (new WizardTests.UiThread())
                 using (var form = new MainForm())
                 {
                     form.Show();
@@ -152,8 +130,6 @@ namespace GardeVio.Tests
             }
             finally
             {
-                SynchronizationContext.SetSynchronizationContext(previousContext);
-                WindowsFormsSynchronizationContext.AutoInstall = autoInstall;
                 host.End();
             }
         }
