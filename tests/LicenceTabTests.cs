@@ -250,18 +250,14 @@ namespace GardeVio.Tests
         /// <summary>The main window, shown; disposing it exits through the tray.</summary>
         private sealed class Window : IDisposable
         {
+            // The window's await continuations resume on this thread (see WizardTests.UiThread).
+            private readonly WizardTests.UiThread _uiThread = new WizardTests.UiThread();
             public readonly MainForm Form = OpenMainForm();
-            public void Dispose() { Exit(Form); Form.Dispose(); }
+            public void Dispose() { Exit(Form); Form.Dispose(); _uiThread.Dispose(); }
         }
 
         private static MainForm OpenMainForm()
         {
-            // Mono's WindowsFormsSynchronizationContext posts every await's continuation through one
-            // control, made on the first thread that used it; another test class may have run on
-            // another thread, whose queue nobody pumps now. The control is made anew on this thread.
-            var invoker = new Control();
-            invoker.CreateControl();
-            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, invoker);
             var form = new MainForm();
             form.Show();
             Application.DoEvents();
