@@ -10,14 +10,14 @@ using System.IO;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
+using StandIns;
 
 namespace GoogleSignInStandIn
 {
     public sealed class SignInServer : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackHttpServer _http;
         private readonly string _account;
         private readonly ConcurrentDictionary<string, (string Challenge, string RedirectUri)> _codes = new ConcurrentDictionary<string, (string, string)>();
         private readonly ConcurrentDictionary<string, bool> _refreshTokens = new ConcurrentDictionary<string, bool>();
@@ -26,43 +26,19 @@ namespace GoogleSignInStandIn
         public SignInServer(int port, string account)
         {
             _account = account;
-            BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(BaseUrl);
+            _http = new LoopbackHttpServer(port, "sign-in stand-in", Handle, ctx => { ctx.Response.StatusCode = 500; ctx.Response.Close(); });
         }
 
-        public string BaseUrl { get; }
+        public string BaseUrl => _http.BaseUrl;
 
         /// <summary>Lets a refresh token stored before this server started be used (as a real account's would be).</summary>
         public void AcceptRefreshToken(string refreshToken) => _refreshTokens[refreshToken] = true;
 
         public bool IsValidAccessToken(string accessToken) => accessToken != null && _accessTokens.ContainsKey(accessToken);
 
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(Loop) { IsBackground = true, Name = "SignInServer" }.Start();
-        }
+        public void Start() => _http.Start();
 
-        public void Dispose()
-        {
-            try { _listener.Close(); } catch { }
-        }
-
-        private void Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch { return; }
-                try { Handle(ctx); }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("[sign-in stand-in] " + ex.Message);
-                    try { ctx.Response.StatusCode = 500; ctx.Response.Close(); } catch { }
-                }
-            }
-        }
+        public void Dispose() => _http.Dispose();
 
         private void Handle(HttpListenerContext ctx)
         {
@@ -70,16 +46,7 @@ namespace GoogleSignInStandIn
             // Parameters come in the query string or, for POST, the form body.
             var form = new NameValueCollection(ctx.Request.QueryString);
             if (ctx.Request.HttpMethod == "POST")
-            {
-                // Parsed here rather than with System.Web's HttpUtility: under Mono, loading System.Web
-                // swaps the process's configuration system, and the host's appSettings read empty after it.
-                foreach (string pair in new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd().Split('&'))
-                {
-                    int eq = pair.IndexOf('=');
-                    if (eq > 0)
-                        form.Add(Uri.UnescapeDataString(pair.Substring(0, eq).Replace('+', ' ')), Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' ')));
-                }
-            }
+                form.Add(LoopbackHttpServer.ParseForm(new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd()));
 
             if (path.EndsWith("/o/oauth2/v2/auth"))
             {

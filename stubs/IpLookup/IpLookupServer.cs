@@ -9,60 +9,47 @@ using System;
 using System.Net;
 using System.Text;
 using System.Threading;
+using StandIns;
 
 namespace IpLookupStandIn
 {
     public sealed class IpLookupServer : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackHttpServer _http;
         private readonly string _address;
 
         public IpLookupServer(int port, string address)
         {
             if (!IPAddress.TryParse(address, out _)) throw new ArgumentException("Not an IP address: " + address);
             _address = address;
-            BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(BaseUrl);
+            _http = new LoopbackHttpServer(port, "ip-lookup stand-in", Handle);
         }
 
-        public string BaseUrl { get; }
+        public string BaseUrl => _http.BaseUrl;
 
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(Loop) { IsBackground = true, Name = "IpLookupServer" }.Start();
-        }
+        public void Start() => _http.Start();
 
-        public void Dispose()
-        {
-            try { _listener.Close(); } catch { }
-        }
+        public void Dispose() => _http.Dispose();
 
-        private void Loop()
+        private void Handle(HttpListenerContext ctx)
         {
-            while (_listener.IsListening)
+            try
             {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch { return; }
-                try
-                {
-                    bool json = ctx.Request.Url.AbsolutePath.TrimEnd('/') == "/json";
-                    string body = json ? $"{{\"status\":\"success\",\"query\":\"{_address}\"}}" : _address + "\n";
-                    Console.WriteLine($"[ip-lookup stand-in] {ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath} from {ctx.Request.RemoteEndPoint} -> {_address}");
-                    byte[] bytes = Encoding.UTF8.GetBytes(body);
-                    ctx.Response.ContentType = json ? "application/json" : "text/plain";
-                    ctx.Response.ContentLength64 = bytes.Length;
-                    ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                }
-                catch (Exception ex)
-                {
-                    Console.WriteLine("[ip-lookup stand-in] " + ex.Message);
-                }
-                finally
-                {
-                    try { ctx.Response.Close(); } catch { }
-                }
+                bool json = ctx.Request.Url.AbsolutePath.TrimEnd('/') == "/json";
+                string body = json ? $"{{\"status\":\"success\",\"query\":\"{_address}\"}}" : _address + "\n";
+                Console.WriteLine($"[ip-lookup stand-in] {ctx.Request.HttpMethod} {ctx.Request.Url.AbsolutePath} from {ctx.Request.RemoteEndPoint} -> {_address}");
+                byte[] bytes = Encoding.UTF8.GetBytes(body);
+                ctx.Response.ContentType = json ? "application/json" : "text/plain";
+                ctx.Response.ContentLength64 = bytes.Length;
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine("[ip-lookup stand-in] " + ex.Message);
+            }
+            finally
+            {
+                try { ctx.Response.Close(); } catch { }
             }
         }
     }

@@ -11,53 +11,29 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
+using StandIns;
 
 namespace LicenseServerStandIn
 {
     public sealed class LicenseServer : IDisposable
     {
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackHttpServer _http;
         private readonly ConcurrentQueue<string> _requests = new ConcurrentQueue<string>();
 
         public LicenseServer(int port)
         {
-            BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(BaseUrl);
+            _http = new LoopbackHttpServer(port, "licence stand-in", Handle);
         }
 
-        public string BaseUrl { get; }
+        public string BaseUrl => _http.BaseUrl;
 
         /// <summary>The endpoint names asked so far (e.g. "license-activator.php"), oldest first.</summary>
         public IReadOnlyCollection<string> Requests => _requests.ToArray();
 
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(Loop) { IsBackground = true, Name = "LicenseServer" }.Start();
-        }
+        public void Start() => _http.Start();
 
-        public void Dispose()
-        {
-            try { _listener.Close(); } catch { }
-        }
-
-        private void Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch { return; }
-                try { Handle(ctx); }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("[licence stand-in] " + ex.Message);
-                    try { ctx.Response.Abort(); } catch { }
-                }
-            }
-        }
+        public void Dispose() => _http.Dispose();
 
         private void Handle(HttpListenerContext ctx)
         {
@@ -71,7 +47,7 @@ namespace LicenseServerStandIn
                 case "trial-activator.php":
                 case "service-sync-usage-stats.php":
                     // Form posts: key/email (encrypted), machine, hwid, usage deltas. None matches a licence here.
-                    Console.WriteLine($"[licence stand-in] {endpoint} from machine '{ParseForm(body)["machine"]}': License not found");
+                    Console.WriteLine($"[licence stand-in] {endpoint} from machine '{LoopbackHttpServer.ParseForm(body)["machine"]}': License not found");
                     Reply(ctx, 200, new { status = "invalid", message = "License not found" });
                     break;
 
@@ -88,19 +64,6 @@ namespace LicenseServerStandIn
                     Reply(ctx, 404, new { status = "invalid", message = "Unknown endpoint" });
                     break;
             }
-        }
-
-        // Not System.Web's HttpUtility: in a test host loading System.Web swaps the process's
-        // configuration system, and the app's appSettings (LicenseServerBaseUrl, ...) read empty.
-        internal static NameValueCollection ParseForm(string body)
-        {
-            var form = new NameValueCollection();
-            foreach (string pair in (body ?? "").Split(new[] { '&' }, StringSplitOptions.RemoveEmptyEntries))
-            {
-                int eq = pair.IndexOf('=');
-                form.Add(WebUtility.UrlDecode(eq < 0 ? pair : pair.Substring(0, eq)), WebUtility.UrlDecode(eq < 0 ? "" : pair.Substring(eq + 1)));
-            }
-            return form;
         }
 
         private static void Reply(HttpListenerContext ctx, int status, object body)

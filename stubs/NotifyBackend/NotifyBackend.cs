@@ -14,9 +14,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StandIns;
 
 namespace NotifyBackendStandIn
 {
@@ -37,18 +37,17 @@ namespace NotifyBackendStandIn
             [JsonProperty("device_type")] public string DeviceType;
         }
 
-        private readonly HttpListener _listener = new HttpListener();
+        private readonly LoopbackHttpServer _http;
         private readonly object _lock = new object();
         private readonly Dictionary<string, Session> _sessions = new Dictionary<string, Session>();
         private readonly Dictionary<string, List<Device>> _devices = new Dictionary<string, List<Device>>(StringComparer.OrdinalIgnoreCase);
 
         public NotifyBackend(int port)
         {
-            BaseUrl = $"http://127.0.0.1:{port}/";
-            _listener.Prefixes.Add(BaseUrl);
+            _http = new LoopbackHttpServer(port, "notify stand-in", Handle);
         }
 
-        public string BaseUrl { get; }
+        public string BaseUrl => _http.BaseUrl;
 
         /// <summary>The address the app's NotifyBackendUrl setting names.</summary>
         public string ServiceUrl => BaseUrl + "service-app-push-notification.php";
@@ -59,32 +58,9 @@ namespace NotifyBackendStandIn
             get { lock (_lock) return _sessions.Keys.ToList(); }
         }
 
-        public void Start()
-        {
-            _listener.Start();
-            new Thread(Loop) { IsBackground = true, Name = "NotifyBackend" }.Start();
-        }
+        public void Start() => _http.Start();
 
-        public void Dispose()
-        {
-            try { _listener.Close(); } catch { }
-        }
-
-        private void Loop()
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = _listener.GetContext(); }
-                catch { return; }
-                try { Handle(ctx); }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("[notify stand-in] " + ex.Message);
-                    try { ctx.Response.Abort(); } catch { }
-                }
-            }
-        }
+        public void Dispose() => _http.Dispose();
 
         private void Handle(HttpListenerContext ctx)
         {
