@@ -65,7 +65,7 @@ namespace GardeVio.Tests
                 Field<TextBox>(form, "txtLicenseEmail").Text = "buyer@example.com";
                 Field<TextBox>(form, "txtSerialKey").Text = "ABCD-1234-EFGH-5678";
 
-                var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
+                var boxes = WizardTests.AnsweringMessageBoxes(DialogResult.OK, () =>
                 {
                     Click(Field<Button>(form, "btnValidateKey"));
                     PumpUntil(() => Field<Label>(form, "lblPremiumStatus").Text.StartsWith("✗"));
@@ -93,7 +93,7 @@ namespace GardeVio.Tests
                 Field<TextBox>(form, "txtLicenseEmail").Text = "buyer@example.com";
                 var trial = Field<Button>(form, "btnActivateTrial");
 
-                var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
+                var boxes = WizardTests.AnsweringMessageBoxes(DialogResult.OK, () =>
                 {
                     Click(trial);
                     PumpUntil(() => trial.Enabled);
@@ -119,7 +119,7 @@ namespace GardeVio.Tests
 
                 Click(Field<Button>(form, "btnNavLicense"));
                 var linkFormSeen = false;
-                var boxes = AnsweringMessageBoxes(DialogResult.OK, () =>
+                var boxes = WizardTests.AnsweringMessageBoxes(DialogResult.OK, () =>
                 {
                     Click(Field<Button>(form, "btnRestorePurchases"));
                     PumpUntil(() => whatsApp.Enabled);
@@ -325,28 +325,6 @@ namespace GardeVio.Tests
                 Application.DoEvents();
                 Thread.Sleep(20);
             }
-        }
-
-        /// <summary>Runs the action, answering every message box it opens; returns the boxes' texts.</summary>
-        private static List<string> AnsweringMessageBoxes(DialogResult answer, Action action, Action onTick = null)
-        {
-            var texts = new List<string>();
-            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
-                    {
-                        texts.Add(box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(box) as string);
-                        box.DialogResult = answer;
-                    }
-                    onTick?.Invoke();
-                };
-                timer.Start();
-                action();
-                PumpUntil(() => Application.OpenForms.Cast<Form>().All(f => f.GetType().Name != "MessageBoxForm"), 5000);
-            }
-            return texts;
         }
     }
 }

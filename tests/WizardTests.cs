@@ -289,7 +289,7 @@ namespace GardeVio.Tests
                 .First().Box;
         }
 
-        private static void PumpUntil(Func<bool> done, int timeoutMs = 30000)
+        internal static void PumpUntil(Func<bool> done, int timeoutMs = 30000)
         {
             var sw = Stopwatch.StartNew();
             while (!done() && sw.ElapsedMilliseconds < timeoutMs)
@@ -300,7 +300,7 @@ namespace GardeVio.Tests
         }
 
         /// <summary>Runs the action, answering every message box it opens; returns the boxes' texts.</summary>
-        private static List<string> AnsweringMessageBoxes(DialogResult answer, Action action)
+        internal static List<string> AnsweringMessageBoxes(DialogResult answer, Action action, Action onTick = null)
         {
             var texts = new List<string>();
             using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
@@ -312,6 +312,7 @@ namespace GardeVio.Tests
                         texts.Add(box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(box) as string);
                         box.DialogResult = answer;
                     }
+                    onTick?.Invoke();
                 };
                 timer.Start();
                 action();
