@@ -441,9 +441,6 @@ namespace GardeVio
 
             InitializeDashboardPanel();
             InitializeEmailPanel();
-            // The controls InitializeControls created sit on their tabs until those tabs get
-            // their own builders.
-
             InitializeWhatsAppPanel();
 
             navItems = new List<(Button, Panel)>
