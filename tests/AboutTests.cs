@@ -3,13 +3,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using app::GardeVio;
 using app::GardeVio.UI.Controls;
 using app::GardeVio.UI.Setup;
 using IpLookupStandIn;
 using Xunit;
+using static GardeVio.Tests.MainWindowTests;
 
 namespace GardeVio.Tests
 {
@@ -35,9 +35,6 @@ namespace GardeVio.Tests
         static IEnumerable<Control> All(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
-        static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-
         /// <summary>Opens the main window on its About tab, runs body, and exits through the tray.</summary>
         static void OnAboutTab(Action<MainForm, Panel> body)
         {
@@ -54,7 +51,7 @@ namespace GardeVio.Tests
                 }
                 finally
                 {
-                    Field<NotifyIcon>(form, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+                    ExitThroughTray(form);
                     System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
                 }
             }

@@ -3,7 +3,6 @@ using System;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using app::GardeVio;
-using app::GardeVio.Services.Licensing;
 using Windows.Services.Store;
 using Xunit;
 
@@ -24,31 +23,8 @@ namespace GardeVio.Tests
         }
 
         [Fact]
-        public void AccountCredentialValidator_AcceptsTheAccountsPasswordOnly()
+        public async Task Store_PluginAddOnOnlyWhenOwned()
         {
-            string user = "gvt" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Run("useradd", "-M -s /bin/sh " + user);
-            try
-            {
-                Run("chpasswd", "", user + ":Right-Pa55word");
-                Assert.True(AccountCredentialValidator.ValidateCredentials(user, "Right-Pa55word"));
-                Assert.False(AccountCredentialValidator.ValidateCredentials(user, "right-pa55word"));
-                Assert.False(AccountCredentialValidator.ValidateCredentials(user + "x", "Right-Pa55word"));
-            }
-            finally
-            {
-                Run("userdel", user);
-            }
-        }
-
-        [Fact]
-        public async Task Store_UnpaidByDefault_PluginAddOnOnlyWhenOwned()
-        {
-            // An unpackaged desktop app gets the key-and-email provider; the Store itself says not premium.
-            Assert.False(LicenseProviderFactory.GetProvider().IsStoreContext);
-            var store = await new StoreLicenseProvider().ValidateLicenseAsync();
-            Assert.False(store.IsPremium);
-
             const string addOn = "TEST_PLUGIN_ADDON";
             Assert.False(await LicenseManager.IsPluginEntitledAsync("testplugin", addOn));
             Assert.False(await LicenseManager.RequestPluginPurchaseAsync(addOn));

@@ -4,12 +4,12 @@ using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using app::GardeVio;
 using netDumbster.smtp;
 using Xunit;
+using static GardeVio.Tests.MainWindowTests;
 
 namespace GardeVio.Tests
 {
@@ -43,9 +43,6 @@ namespace GardeVio.Tests
         {
             try { Directory.Delete(_root, true); } catch { }
         }
-
-        private static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
         private bool PumpUntil(Func<bool> condition, int seconds)
         {
@@ -89,9 +86,10 @@ namespace GardeVio.Tests
 
         /// <summary>
         /// Runs the service and the main window, writes a logon of this user to the event log and
-        /// pumps the window until its dashboard shows the login; returns the dashboard's text.
+        /// pumps the window until its dashboard shows the login, then runs then (if given) on the
+        /// window; returns the dashboard's text.
         /// </summary>
-        private string RunLogon(int smtpPort, bool emailOn, string ip)
+        private string RunLogon(int smtpPort, bool emailOn, string ip, Action<MainForm> then = null)
         {
             var mgr = new SettingsManager();
             var s = mgr.LoadSettings();
@@ -124,7 +122,8 @@ namespace GardeVio.Tests
                     var label = Field<Label>(form, "recentLoginValueLabel");
                     PumpUntil(() => label.Text != "None yet", 60);
                     string shown = label.Text;
-                    Field<NotifyIcon>(form, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
+                    then?.Invoke(form);
+                    ExitThroughTray(form);
                     return shown;
                 }
             }
@@ -134,7 +133,7 @@ namespace GardeVio.Tests
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -190,6 +189,22 @@ namespace GardeVio.Tests
                 Assert.Equal(0, smtp.ReceivedEmailCount);
                 Assert.Equal(new[] { (0L, "disabled") }, EmailColumns());
             }
+        }
+
+        [Fact]
+        public void StatisticsTab_CountsTheUsersEventsByType()
+        {
+            ListViewItem[] byType = null;
+            RunLogon(FreePort(), emailOn: false, ip: "192.0.2.9", form =>
+            {
+                Field<Button>(form, "btnNavStats").PerformClick();
+                var list = Field<ListView>(Field<Stats>(form, "statsControl"), "_byType");
+                PumpUntil(() => list.Items.Count > 0, 30);
+                byType = list.Items.Cast<ListViewItem>().ToArray();
+            });
+
+            var row = Assert.Single(byType);
+            Assert.Equal(new[] { "First Time Login", "1" }, row.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(c => c.Text));
         }
     }
 }

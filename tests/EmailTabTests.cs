@@ -111,15 +111,6 @@ namespace GardeVio.Tests
             return form;
         }
 
-        private static int FreePort()
-        {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         [Fact]
         public void SaveSmtp_ReachesSettingsXml_TheServiceFile_AndTheServicesReader()
         {
@@ -162,7 +153,7 @@ namespace GardeVio.Tests
         [Fact]
         public void TestEmail_ArrivesWithTheSubject_UnsavedUntilCancelReloads()
         {
-            int port = FreePort();
+            int port = AlertTests.FreePort();
             string subject = "Login AlertX test " + Guid.NewGuid().ToString("N");
             using (var smtp = SimpleSmtpServer.Start(port))
             using (var boxes = new MessageBoxes())
@@ -188,7 +179,7 @@ namespace GardeVio.Tests
         [Fact]
         public void WrongOrEmptyFields_ShowTheCodesMessages_AndNothingIsSavedOrSent()
         {
-            int port = FreePort();
+            int port = AlertTests.FreePort();
             using (var smtp = SimpleSmtpServer.Start(port))
             using (var boxes = new MessageBoxes())
             {

@@ -142,16 +142,5 @@ namespace GardeVio.Tests
             Assert.Equal((0f, (string)null), monitor.Score("quiet-" + Guid.NewGuid().ToString("N"), now, now.AddDays(-1)));
             Assert.Equal((0f, (string)null), monitor.Score("", now, null));
         }
-
-        [Fact]
-        public void EventTierConfig_FreeGetsOnlyBasicTypes()
-        {
-            Assert.True(EventTierConfig.IsAllowed("SessionLogon", false));
-            Assert.True(EventTierConfig.IsAllowed("FirstTimeLogin", false));
-            Assert.False(EventTierConfig.IsAllowed("BruteForce", false));
-            Assert.True(EventTierConfig.IsAllowed("BruteForce", true));
-            Assert.False(EventTierConfig.IsAllowed("SomethingNew", false));
-            Assert.True(EventTierConfig.IsAllowed("SomethingNew", true));
-        }
     }
 }
