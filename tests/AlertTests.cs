@@ -31,11 +31,7 @@ namespace GardeVio.Tests
 
         public AlertTests()
         {
-            foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
-            {
-                Directory.CreateDirectory(Path.Combine(_root, folder));
-                Environment.SetEnvironmentVariable(name, Path.Combine(_root, folder));
-            }
+            MainWindowTests.UseOwnFolders(_root);
             ServiceHostFixture.EnsureEnvironment();
         }
 

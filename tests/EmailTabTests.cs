@@ -22,29 +22,16 @@ namespace GardeVio.Tests
 
         public EmailTabTests()
         {
-            // settings.xml lives under ApplicationData (XDG_CONFIG_HOME here); the service file under ProgramData.
-            foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
-            {
-                Directory.CreateDirectory(Path.Combine(_root, folder));
-                Environment.SetEnvironmentVariable(name, Path.Combine(_root, folder));
-            }
+            MainWindowTests.UseOwnFolders(_root);
             // The service's reader starts without what earlier tests had it cache for this user.
             SettingsReader.InvalidateCache(Environment.UserName);
         }
 
-        private MainForm _form;
-        // The tab's handlers resume on the test thread, as on the app's UI thread.
-        private WizardTests.UiThread _uiThread;
+        private LicenceTabTests.Window _window;
 
         public void Dispose()
         {
-            // The window leaves through its tray menu, so the next test's window is the only one.
-            if (_form != null)
-            {
-                MainWindowTests.ExitThroughTray(_form);
-                _form.Dispose();
-            }
-            _uiThread?.Dispose();
+            _window?.Dispose();
             try { Directory.Delete(_root, true); } catch { }
         }
 
@@ -103,10 +90,8 @@ namespace GardeVio.Tests
 
         private MainForm OpenEmailTab()
         {
-            _uiThread = new WizardTests.UiThread();
-            var form = _form = new MainForm();
-            form.Show();
-            Application.DoEvents();
+            _window = new LicenceTabTests.Window();
+            var form = _window.Form;
             Get<Button>(form, "btnNavEmailSettings").PerformClick();
             return form;
         }

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using app::GardeVio;
@@ -18,6 +17,7 @@ using Newtonsoft.Json.Linq;
 using NotifyBackendStandIn;
 using Windows.Services.Store;
 using Xunit;
+using static GardeVio.Tests.MainWindowTests;
 
 namespace GardeVio.Tests
 {
@@ -34,11 +34,7 @@ namespace GardeVio.Tests
 
         public LicenceTabTests()
         {
-            foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
-            {
-                Directory.CreateDirectory(Path.Combine(_root, folder));
-                Environment.SetEnvironmentVariable(name, Path.Combine(_root, folder));
-            }
+            MainWindowTests.UseOwnFolders(_root);
             var settings = new SettingsManager().LoadSettings();
             settings.IsSetupCompleted = true;
             new SettingsManager().SaveSettings(settings);
@@ -248,12 +244,13 @@ namespace GardeVio.Tests
 
 
         /// <summary>The main window, shown; disposing it exits through the tray.</summary>
-        private sealed class Window : IDisposable
+        internal sealed class Window : IDisposable
         {
             // The window's await continuations resume on this thread (see WizardTests.UiThread).
             private readonly WizardTests.UiThread _uiThread = new WizardTests.UiThread();
             public readonly MainForm Form = OpenMainForm();
-            public void Dispose() { Exit(Form); Form.Dispose(); _uiThread.Dispose(); }
+            // Ends the window as the user does (tray, Exit), so the next test's window is the only one.
+            public void Dispose() { if (!Form.IsDisposed) MainWindowTests.ExitThroughTray(Form); Application.DoEvents(); Form.Dispose(); _uiThread.Dispose(); }
         }
 
         private static MainForm OpenMainForm()
@@ -262,15 +259,6 @@ namespace GardeVio.Tests
             form.Show();
             Application.DoEvents();
             return form;
-        }
-
-        /// <summary>Ends the window as the user does (tray, Exit), so the next test's window is the only one.</summary>
-        private static void Exit(MainForm form)
-        {
-            if (form.IsDisposed) return;
-            var tray = Field<NotifyIcon>(form, "trayIcon");
-            tray.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
-            Application.DoEvents();
         }
 
         /// <summary>
@@ -295,9 +283,6 @@ namespace GardeVio.Tests
             using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
                 return key?.GetValue("GardeVio");
         }
-
-        private static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
         private static void Click(Button button) => button.PerformClick();
 

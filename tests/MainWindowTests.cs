@@ -24,9 +24,14 @@ namespace GardeVio.Tests
 
         public MainWindowTests()
         {
-            // settings.xml lives under ApplicationData (XDG_CONFIG_HOME here); the service file under ProgramData.
-            SetEnv("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-            SetEnv("ProgramData", Path.Combine(_root, "programdata"));
+            UseOwnFolders(_root);
+        }
+
+        /// <summary>settings.xml lives under ApplicationData (XDG_CONFIG_HOME here), the service file under ProgramData: both under root.</summary>
+        internal static void UseOwnFolders(string root)
+        {
+            SetEnv("XDG_CONFIG_HOME", Path.Combine(root, "config"));
+            SetEnv("ProgramData", Path.Combine(root, "programdata"));
         }
 
         private static void SetEnv(string name, string value)
