@@ -1,3 +1,4 @@
+extern alias app;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -10,6 +11,7 @@ using GardeVioService;
 using Microsoft.Win32;
 using netDumbster.smtp;
 using Newtonsoft.Json;
+using Windows.Services.Store;
 using Xunit;
 
 namespace GardeVio.Tests
@@ -34,8 +36,34 @@ namespace GardeVio.Tests
         {
             EnsureEnvironment();
             WriteSettings(FreeUser, new { IsPremium = false });
-            WriteSettings(PremiumUser, new { IsPremium = true, BruteForceCount = 3, BruteForceWindowMinutes = 5 });
+            WriteAppPremiumSettings(PremiumUser);
             _host.Begin();
+        }
+
+        /// <summary>
+        /// The app's own settings file for a premium user (the Store stand-in made paid by this call only):
+        /// a save with a brute-force count of 3, which the app copies to user as to a watched account.
+        /// </summary>
+        static void WriteAppPremiumSettings(string user)
+        {
+            app::GardeVio.TrustedAccountsManager.AddAccount(user, user, false, "test");
+            StoreStandIn.Packaged = true;
+            StoreStandIn.GrantAddOn(app::GardeVio.LicenseManager.PremiumAddOnStoreId);
+            try
+            {
+                Assert.True(app::GardeVio.LicenseManager.CheckAndValidateLicenseAsync(forceValidation: true).GetAwaiter().GetResult().isValid);
+                var manager = new app::GardeVio.SettingsManager();
+                var settings = manager.LoadSettings();
+                settings.BruteForceCount = 3;
+                manager.SaveSettings(settings);
+            }
+            finally
+            {
+                app::GardeVio.TrustedAccountsManager.RemoveAccount(user);
+                StoreStandIn.Reset();
+                app::GardeVio.LicenseManager.SetPremiumActive(false);
+            }
+            SettingsReader.InvalidateCache(user);
         }
 
         internal static void EnsureEnvironment()
@@ -146,6 +174,20 @@ namespace GardeVio.Tests
             Assert.Equal(new[] { "FailedLogon", "FailedLogon", "BruteForce" }, events.Select(e => e.EventType));
             Assert.Equal("Wrong password", events[0].FailureReason);
             Assert.Equal("High", events[2].RiskLevel);
+        }
+
+        [Fact]
+        public void HandEditedPremiumFlag_GivesOnlyTheFreeTypes()
+        {
+            // "IsPremium": true typed into the file, without the app's signature (the app's own premium file: the test above).
+            string user = "gvedit" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            ServiceHostFixture.WriteSettings(user, new { IsPremium = true });
+            Failed(user);
+            Thread.Sleep(300);
+            Logon(user);
+
+            Assert.Equal(new[] { "FirstTimeLogin" }, WaitForEvents(user, 1).Select(e => e.EventType));
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\GardeVio\Users\" + user, false);
         }
 
         [Fact]

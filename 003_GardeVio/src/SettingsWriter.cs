@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Microsoft.Win32;
 
 namespace GardeVio
 {
@@ -105,7 +104,7 @@ namespace GardeVio
                 payload.OutlookRefreshTokenEncrypted = EncryptLocalMachine(settings.OutlookRefreshToken);
 
                 // HMAC signature binds license flags to this specific machine.
-                payload.LicenseHmac = ComputeSignature(isPremium, licenseSource, licenseExpiry);
+                payload.LicenseHmac = GardeVioService.SettingsReader.ComputeSignature(isPremium, licenseSource, licenseExpiry);
 
                 Directory.CreateDirectory(Path.GetDirectoryName(SettingsPath));
 
@@ -162,45 +161,7 @@ namespace GardeVio
             }
         }
 
-        private static string ComputeSignature(bool isPremium, string licenseSource, string licenseExpiry)
-        {
-            string machineGuid = GetMachineGuid();
-            string canonical = string.Join("\u001F",
-                isPremium ? "1" : "0",
-                licenseSource ?? "",
-                licenseExpiry ?? "",
-                machineGuid);
-            byte[] key = GetHmacKey(machineGuid);
-            using (var hmac = new HMACSHA256(key))
-            {
-                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(canonical));
-                return Convert.ToBase64String(hash);
-            }
-        }
-
         private static readonly byte[] DpapiEntropy = Encoding.UTF8.GetBytes("GardeVio_NotifSettings_LocalMachine_v1");
-
-        private static byte[] GetHmacKey(string machineGuid)
-        {
-            byte[] salt = Encoding.UTF8.GetBytes("GardeVio_Service_LicenseHmac_v1");
-            using (var pbkdf2 = new Rfc2898DeriveBytes(machineGuid, salt, 10000))
-            {
-                return pbkdf2.GetBytes(32);
-            }
-        }
-
-        private static string GetMachineGuid()
-        {
-            try
-            {
-                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                using (RegistryKey cryptoKey = key.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", false))
-                {
-                    return cryptoKey?.GetValue("MachineGuid") as string ?? "unknown";
-                }
-            }
-            catch { return "unknown"; }
-        }
 
         public static string EncryptLocalMachine(string plaintext)
         {

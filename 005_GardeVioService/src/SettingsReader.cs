@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using Microsoft.Win32;
 
 namespace GardeVioService
 {
@@ -221,6 +222,9 @@ namespace GardeVioService
                     Logger.Log($"[SettingsReader] Deserialization returned null for {username}");
                     return null;
                 }
+                // A premium flag without the app's signature for this machine counts as free.
+                if (settings.IsPremium && settings.LicenseHmac != ComputeSignature(true, settings.LicenseSource, settings.LicenseExpiry))
+                    settings.IsPremium = false;
 
                 // Each secret is decrypted independently, so one bad blob leaves only that field
                 // empty and the others still load.
@@ -253,6 +257,45 @@ namespace GardeVioService
                 Logger.Log($"[SettingsReader] Load failed for {username}: {ex.Message}");
                 return null;
             }
+        }
+
+        /// <summary>The app's signature over the licence flags, bound to this machine (SettingsWriter writes it as LicenseHmac).</summary>
+        internal static string ComputeSignature(bool isPremium, string licenseSource, string licenseExpiry)
+        {
+            string machineGuid = GetMachineGuid();
+            string canonical = string.Join("\u001F",
+                isPremium ? "1" : "0",
+                licenseSource ?? "",
+                licenseExpiry ?? "",
+                machineGuid);
+            byte[] key = GetHmacKey(machineGuid);
+            using (var hmac = new HMACSHA256(key))
+            {
+                byte[] hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(canonical));
+                return Convert.ToBase64String(hash);
+            }
+        }
+
+        private static byte[] GetHmacKey(string machineGuid)
+        {
+            byte[] salt = Encoding.UTF8.GetBytes("GardeVio_Service_LicenseHmac_v1");
+            using (var pbkdf2 = new Rfc2898DeriveBytes(machineGuid, salt, 10000))
+            {
+                return pbkdf2.GetBytes(32);
+            }
+        }
+
+        private static string GetMachineGuid()
+        {
+            try
+            {
+                using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                using (RegistryKey cryptoKey = key.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography", false))
+                {
+                    return cryptoKey?.GetValue("MachineGuid") as string ?? "unknown";
+                }
+            }
+            catch { return "unknown"; }
         }
 
         /// <summary>
