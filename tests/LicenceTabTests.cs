@@ -82,6 +82,39 @@ namespace GardeVio.Tests
         }
 
         [Fact]
+        public void Start_RevalidatesADueServerLicence_WhichTheServersRefusalClears()
+        {
+            // A serial key activated earlier (the stand-in refuses every activation), last checked 25 h ago.
+            var stored = new SettingsManager().LoadSettings();
+            stored.SerialKey = "ABCD-1234-EFGH-5678";
+            stored.LicenseEmail = "buyer@example.com";
+            new SettingsManager().SaveSettings(stored);
+            typeof(LicenseManager).GetMethod("SaveLicenseToRegistry", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[]
+            {
+                new LicenseValidationResult { IsValid = true, IsPremium = true, Source = "Server", ExpiryDateStr = DateTime.UtcNow.AddDays(300).ToString("O") },
+                stored.SerialKey, stored.LicenseEmail
+            });
+            LicenseManager.SetLastCheckDateTime(DateTime.UtcNow.AddHours(-25));
+            LicenseManager.ClearCache();
+            Assert.True(LicenseManager.IsPremiumActive());
+
+            using (var server = new LicenseServer(47834))
+            {
+                Start(server.Start);
+                using (var window = new Window())
+                {
+                    // The licence views are built anew, as after the Validate button.
+                    Func<string> status = () => Field<Label>(window.Form, "lblPremiumStatus").Text;
+                    PumpUntil(() => status() == "Premium: Not Activated");
+
+                    Assert.Contains("license-activator.php", server.Requests);
+                    Assert.False(LicenseManager.IsPremiumActive());
+                    Assert.Equal("Premium: Not Activated", status());
+                }
+            }
+        }
+
+        [Fact]
         public void Trial_RefusedByTheLicenceServer_ShowsTheServersReason_AndNoTrialStarts()
         {
             using (var server = new LicenseServer(47834))
@@ -109,6 +142,8 @@ namespace GardeVio.Tests
         [Fact]
         public void StoreMadePaid_RestoreUnlocksThePremiumToggles_AndTheSavedWhatsAppNumberReachesTheServiceFile()
         {
+            // The Store was asked (unpaid) less than 6 h ago, so the window's start does not ask it again.
+            LicenseManager.CheckAndValidateLicenseAsync().GetAwaiter().GetResult();
             StoreStandIn.Packaged = true;
             StoreStandIn.GrantAddOn(LicenseManager.PremiumAddOnStoreId);
             using (var window = new Window())

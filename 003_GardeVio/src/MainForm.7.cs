@@ -161,11 +161,23 @@ namespace GardeVio
             InitializeTray();
             LoadSettings();
             StartPluginLoading();
+            CheckLicenseAtStart();
 
             this.FormClosing += MainForm_FormClosing;
             this.FormClosed += (s, e) => ReleaseSingleInstance();
             StartInstanceListener(pipeCancellationSource.Token);
             InitializeAlerts();
+        }
+
+        /// <summary>
+        /// The licence's running check (Store every 6 h, server after 24 h, offline grace) with the saved key
+        /// and email, once per start off the UI thread; then the licence views, as the Validate button refreshes them.
+        /// </summary>
+        private async void CheckLicenseAtStart()
+        {
+            string key = settings.SerialKey, email = settings.LicenseEmail;
+            await Task.Run(() => LicenseManager.CheckAndValidateLicenseAsync(key, email, forceValidation: false));
+            if (!IsDisposed) RefreshLicenseViews();
         }
 
         /// <summary>
