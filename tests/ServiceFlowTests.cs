@@ -180,7 +180,7 @@ namespace GardeVio.Tests
         }
 
         [Fact]
-        public async Task UnackedEmailRow_IsEmailedByTheService_AckedOneIsNot()
+        public async Task UnackedEmailRow_IsEmailedByTheService_AckedOneOrOneOutsideTheEmailWindowIsNot()
         {
             var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -190,11 +190,14 @@ namespace GardeVio.Tests
             try
             {
                 string user = "gvmail" + Guid.NewGuid().ToString("N").Substring(0, 6);
-                ServiceHostFixture.WriteSettings(user, new
+                // The user's email window starts hours from now (a window may pass midnight).
+                void WriteSettings(int fromHours) => ServiceHostFixture.WriteSettings(user, new
                 {
                     EmailEnabled = true, SmtpServer = "127.0.0.1", SmtpPort = port, SmtpUseSsl = false,
-                    SenderEmail = "alerts@example.test", RecipientEmail = "owner@example.test"
+                    SenderEmail = "alerts@example.test", RecipientEmail = "owner@example.test",
+                    EmailStartTime = DateTime.Now.AddHours(fromHours).ToString("HH:mm:ss"), EmailEndTime = DateTime.Now.AddHours(fromHours + 2).ToString("HH:mm:ss")
                 });
+                WriteSettings(-1);
                 var stateDir = Path.Combine(Path.GetTempPath(), "gv-outbox-" + Guid.NewGuid().ToString("N"));
                 var outbox = new EventOutbox(stateDir, null);
                 var acked = new LoginEvent { EventType = "SessionLogon", Username = user, Timestamp = "2025-03-01T10:00:00.0000000Z" };
@@ -211,6 +214,12 @@ namespace GardeVio.Tests
                 Assert.Equal("owner@example.test", mail.ToAddresses[0].Address);
                 Assert.Equal(1, ChannelUsage.GetUnsynced(user, "email"));
                 Assert.Empty(outbox.GetPendingRows());
+
+                // Outside the window, the service does not email the event either.
+                WriteSettings(1);
+                Assert.True(outbox.TryWrite(new LoginEvent { EventType = "SessionLogon", Username = user, Timestamp = "2025-03-01T12:00:00.0000000Z" }, "PC", canRetry: true, isFleetSafeEvent: false));
+                await new OutboxEmailSender(outbox, TimeSpan.Zero, TimeSpan.FromSeconds(1)).SendDueAsync(CancellationToken.None);
+                Assert.Equal(1, smtp.ReceivedEmailCount);
                 Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\GardeVio\Users\" + user, false);
             }
             finally

@@ -110,7 +110,7 @@ namespace GardeVio
             bool premium = LicenseManager.IsPremiumActive() || LicenseManager.IsTrialActive();
             var userControls = AdminPolicyClientReader.GetUserLocalControls(Environment.UserName);
             var machineControls = AdminPolicyClientReader.GetEffectiveChannelControls(Environment.MachineName);
-            bool emailOn = s.EnableEmailNotification && userControls.Email && machineControls.Email && IsWithinEmailWindow(s, DateTime.Now.TimeOfDay);
+            bool emailOn = s.EnableEmailNotification && userControls.Email && machineControls.Email && GardeVioService.EventOutbox.IsWithinEmailWindow(s.EmailSchedulingEnabled, s.EmailStartTime, s.EmailEndTime, DateTime.Now.TimeOfDay);
 
             var enabledPlugins = s.EnabledPlugins ?? new List<string>();
             var plugins = premium && _pluginLoader != null
@@ -191,18 +191,6 @@ namespace GardeVio
 
             Logger.Log($"[Alerts] {evt.EventType} at {evt.Timestamp}: sent on [{string.Join(", ", channels)}].");
             if (channels.Count > 0) await SendAckForEventAsync(evt, channels);
-        }
-
-        /// <summary>
-        /// Whether email may go out at this time of day: always, unless scheduling is on with a
-        /// start different from the end (a window past midnight wraps).
-        /// </summary>
-        private static bool IsWithinEmailWindow(AppSettings s, TimeSpan now)
-        {
-            if (!s.EmailSchedulingEnabled || s.EmailStartTime == s.EmailEndTime) return true;
-            return s.EmailStartTime < s.EmailEndTime
-                ? now >= s.EmailStartTime && now < s.EmailEndTime
-                : now >= s.EmailStartTime || now < s.EmailEndTime;
         }
 
         private string BuildAlertEmailBody(LoginEvent evt, AppSettings s, bool premium)

@@ -104,7 +104,10 @@ namespace GardeVioService
                 var settings = SettingsReader.Load(evt.Username)?.Raw;
                 var machineControls = _policyReader?.GetEffectiveChannelControls(machine) ?? new ChannelControls();
                 var userControls = _policyReader?.GetUserLocalControls(evt.Username) ?? new ChannelControls();
-                bool email = settings != null && settings.EmailEnabled && machineControls.Email && userControls.Email;
+                TimeSpan.TryParse(settings?.EmailStartTime, out var start);
+                TimeSpan.TryParse(settings?.EmailEndTime, out var end);
+                bool email = settings != null && settings.EmailEnabled && machineControls.Email && userControls.Email
+                    && IsWithinEmailWindow(settings.EmailSchedulingEnabled, start, end, DateTime.Now.TimeOfDay);
                 bool push = settings != null && settings.PushEnabled && machineControls.Push && userControls.Push;
                 bool whatsApp = settings != null && settings.WhatsAppEnabled && machineControls.WhatsApp && userControls.WhatsApp;
                 bool premium = settings?.IsPremium ?? false;
@@ -178,6 +181,17 @@ namespace GardeVioService
                 Logger.Log($"[EventOutbox] TryWrite failed for {evt?.EventType}: {ex.Message}");
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Whether email may go out at this time of day: always, unless scheduling is on with a
+        /// start different from the end (a window past midnight wraps). The app's alerts and the
+        /// service's own email both keep to it.
+        /// </summary>
+        public static bool IsWithinEmailWindow(bool schedulingEnabled, TimeSpan start, TimeSpan end, TimeSpan now)
+        {
+            if (!schedulingEnabled || start == end) return true;
+            return start < end ? now >= start && now < end : now >= start || now < end;
         }
 
         private static string BuildEmailBody(LoginEvent evt, string machine)

@@ -73,7 +73,7 @@ namespace GardeVioService
         // ── Scheduling ─────────────────────────────────────────
         public bool EmailSchedulingEnabled { get; set; } = true;
         /// <summary>
-        /// With the default start and end both 00:00:00, the window has zero length.
+        /// With the default start and end both 00:00:00 there is no window: email goes out at any time.
         /// </summary>
         public string EmailStartTime { get; set; } = "00:00:00";
         public string EmailEndTime { get; set; } = "00:00:00";
