@@ -160,6 +160,23 @@ namespace GardeVio.Tests
         }
 
         [Fact]
+        public async Task SlackAlert_SkipsEventsBelowTheRiskLevelAndWithinTheCooldown_AndRecordsItsPost()
+        {
+            using (var server = StartWebhook())
+            {
+                string dir = Path.Combine(_root, "slack");
+                new SlackPluginConfig { WebhookUrl = server.BaseUrl + "services/T0001/B0001/stand1n", NotifyOnRiskLevel = "HighOnly", CooldownSeconds = 120 }.Save(dir);
+                var slack = new SlackPlugin();
+                slack.Initialize(dir, null);
+                Assert.False(await slack.SendAsync(new LoginEventDto { EventType = "SessionLogon", Username = "alice", RiskLevel = "Normal" }));
+                Assert.True(await slack.SendAsync(new LoginEventDto { EventType = "BruteForce", Username = "alice", RiskLevel = "High" }));
+                Assert.False(await slack.SendAsync(new LoginEventDto { EventType = "BruteForce", Username = "alice", RiskLevel = "High" }));
+                Assert.Single(server.Received);
+                Assert.InRange(SlackPluginConfig.Load(dir).LastNotificationSentUtc, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow);
+            }
+        }
+
+        [Fact]
         public async Task SlackSender_PostsTheEventsFields_AndRetriesA5xxOnce()
         {
             using (var server = StartWebhook())

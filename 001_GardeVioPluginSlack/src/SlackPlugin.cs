@@ -34,14 +34,20 @@ namespace GardeVio.Plugin.Slack
             _config = SlackPluginConfig.Load(pluginDataFolder);
         }
 
-        public Task<bool> SendAsync(LoginEventDto evt, CancellationToken cancellationToken = default)
+        public async Task<bool> SendAsync(LoginEventDto evt, CancellationToken cancellationToken = default)
         {
-            // Returns false without any network call when disabled or the webhook address is
-            // blank.
-            if (!IsConfigured)
-                return Task.FromResult(false);
+            // Returns false without any network call when disabled, the webhook address is
+            // blank, the event is below the chosen risk level or the last post is within the cooldown.
+            int risk = Array.IndexOf(new[] { "Normal", "Low", "Medium", "High" }, evt.RiskLevel);
+            if (!IsConfigured || _config.NotifyOnRiskLevel == "MediumAndAbove" && risk < 2 || _config.NotifyOnRiskLevel == "HighOnly" && risk < 3
+                || DateTime.UtcNow < _config.LastNotificationSentUtc.AddSeconds(_config.CooldownSeconds))
+                return false;
 
-            return _sender.SendAsync(_config.WebhookUrl, evt, cancellationToken);
+            if (!await _sender.SendAsync(_config.WebhookUrl, evt, cancellationToken).ConfigureAwait(false))
+                return false;
+            _config.LastNotificationSentUtc = DateTime.UtcNow;
+            _config.Save(_pluginFolder);
+            return true;
         }
 
         public Control GetSettingsPanel()
