@@ -181,7 +181,7 @@ namespace GardeVio.Tests
         }
 
         [Fact]
-        public void Disabling_StopsTheCopy_EnablingCopiesAgainAndTellsTheServicesPipe()
+        public void Disabling_TakesTheCopyAway_EnablingCopiesAgainAndTellsTheServicesPipe()
         {
             var form = OpenTab();
             var cts = new CancellationTokenSource();
@@ -196,11 +196,13 @@ namespace GardeVio.Tests
                     try { using (var c = new NamedPipeClientStream(".", pipe)) c.Connect(100); return true; }
                     catch { return false; }
                 });
-                string firstRecipient = SettingsReader.Load(_user).Raw.RecipientEmail;
+                Assert.NotNull(SettingsReader.Load(_user));
 
                 var toggle = Find<CheckBox>(Card(form), t => t.Enabled);
                 toggle.Checked = false;
-                PumpUntil(() => !TrustedAccountsManager.GetAll().Single(a => a.Username == _user).IsEnabled);
+                // The account's settings are taken away before the service, which still holds them, is told.
+                PumpUntil(() => SettingsReader.Load(_user) == null);
+                Assert.False(TrustedAccountsManager.GetAll().Single(a => a.Username == _user).IsEnabled);
 
                 // A settings change while the account is off reaches the owner's file only.
                 var manager = Field<SettingsManager>(form, "settingsManager");
@@ -208,10 +210,9 @@ namespace GardeVio.Tests
                 changed.RecipientEmail = "changed-" + _user + "@example.test";
                 manager.SaveSettings(changed);
                 Assert.Equal(changed.RecipientEmail, (string)JObject.Parse(File.ReadAllText(SettingsFile(Environment.UserName)))["RecipientEmail"]);
-                Assert.Equal(firstRecipient, (string)JObject.Parse(File.ReadAllText(SettingsFile(_user)))["RecipientEmail"]);
+                Assert.False(File.Exists(SettingsFile(_user)));
 
-                // Turned on again, the account gets the settings, and the service, which still
-                // holds the old ones, reloads them when its pipe is told.
+                // Turned on again, the account gets the settings as they are now.
                 toggle.Checked = true;
                 PumpUntil(() => SettingsReader.Load(_user).Raw.RecipientEmail == changed.RecipientEmail);
                 Assert.True(TrustedAccountsManager.GetAll().Single(a => a.Username == _user).IsEnabled);
