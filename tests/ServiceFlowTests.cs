@@ -59,7 +59,7 @@ namespace GardeVio.Tests
             }
             finally
             {
-                app::GardeVio.TrustedAccountsManager.RemoveAccount(user);
+                // The account stays watched: removing it would take its settings file away again.
                 StoreStandIn.Reset();
                 app::GardeVio.LicenseManager.SetPremiumActive(false);
             }
