@@ -20,11 +20,7 @@ namespace GardeVio.Tests
 
         public AboutTests()
         {
-            foreach (var (name, folder) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
-            {
-                Directory.CreateDirectory(Path.Combine(_root, folder));
-                Environment.SetEnvironmentVariable(name, Path.Combine(_root, folder));
-            }
+            UseOwnFolders(_root);
         }
 
         public void Dispose()

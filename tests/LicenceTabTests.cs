@@ -19,6 +19,7 @@ using NotifyBackendStandIn;
 using Windows.Services.Store;
 using Xunit;
 using static GardeVio.Tests.MainWindowTests;
+using static GardeVio.Tests.WizardTests;
 
 namespace GardeVio.Tests
 {
@@ -336,16 +337,6 @@ namespace GardeVio.Tests
                 for (int y = 0; y < a.Height; y += 5)
                     if (a.GetPixel(x, y).ToArgb() != b.GetPixel(x, y).ToArgb()) return false;
             return true;
-        }
-
-        private static void PumpUntil(Func<bool> done, int timeoutMs = 20000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < timeoutMs)
-            {
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
         }
     }
 }

@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using app::GardeVio;
@@ -11,6 +10,7 @@ using app::GardeVio.UI.Controls;
 using GardeVioService;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static GardeVio.Tests.MainWindowTests;
 
 namespace GardeVio.Tests
 {
@@ -29,8 +29,7 @@ namespace GardeVio.Tests
 
         public ManagedAccountsTests()
         {
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_root, "config"));
-            Environment.SetEnvironmentVariable("ProgramData", Path.Combine(_root, "programdata"));
+            UseOwnFolders(_root);
             AccountStoreWebcamTests.Run("useradd", "-M -s /bin/sh " + _user);
             AccountStoreWebcamTests.Run("chpasswd", "", _user + ":" + Password);
         }
@@ -44,9 +43,6 @@ namespace GardeVio.Tests
         }
 
         private string SettingsFile(string user) => Path.Combine(_root, "programdata", "GardeVio", "settings_" + user + ".json");
-
-        private static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
         // The click handlers resume on the test thread, as on the app's UI thread.
         private WizardTests.UiThread _uiThread;

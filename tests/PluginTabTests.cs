@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -14,6 +13,7 @@ using Newtonsoft.Json.Linq;
 using SlackWebhookStandIn;
 using Windows.Services.Store;
 using Xunit;
+using static GardeVio.Tests.MainWindowTests;
 
 namespace GardeVio.Tests
 {
@@ -31,20 +31,13 @@ namespace GardeVio.Tests
 
         public PluginTabTests()
         {
-            foreach (var (name, sub) in new[] { ("XDG_CONFIG_HOME", "config"), ("ProgramData", "programdata") })
-            {
-                Directory.CreateDirectory(Path.Combine(_root, sub));
-                Environment.SetEnvironmentVariable(name, Path.Combine(_root, sub));
-            }
+            UseOwnFolders(_root);
         }
 
         public void Dispose()
         {
             try { Directory.Delete(_root, true); } catch { }
         }
-
-        private static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
 
         private static void WaitFor(Func<bool> done, string what)
         {
