@@ -182,6 +182,21 @@ namespace GardeVio.Tests
         }
 
         [Fact]
+        public void SetupIniRoleAdmin_StartsTheFleetListenerAtThisStart()
+        {
+            string ini = Path.Combine(Path.GetDirectoryName(typeof(FleetAdminListener).Assembly.Location), "setup.ini");
+            ServiceTests.WithInstallRole(null, () =>
+            {
+                File.WriteAllText(ini, "Role=Admin");
+                ServiceHostFixture.EnsureEnvironment();
+                var host = new ServiceHostFixture.Host();
+                host.Begin();
+                try { WaitUntil(() => CanConnect(FleetAdminListener.Port), "the admin listener", 10).Wait(); }
+                finally { host.End(); File.Delete(ini); }
+            });
+        }
+
+        [Fact]
         public async Task Registration_NewMachineWaitsForApproval_BlockedMachineIsToldAndClears()
         {
             await AsClientOfAdmin(async (adminDb, clientDb, ct) =>

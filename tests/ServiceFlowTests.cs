@@ -20,7 +20,7 @@ namespace GardeVio.Tests
     /// </summary>
     public sealed class ServiceHostFixture : IDisposable
     {
-        private sealed class Host : global::GardeVioService.GardeVioService
+        internal sealed class Host : global::GardeVioService.GardeVioService
         {
             public void Begin() => OnStart(new string[0]);
             public void End() => OnStop();

@@ -37,9 +37,6 @@ namespace GardeVioService
 
         public void Start(CancellationToken cancellationToken)
         {
-            // setup.ini may be what makes this machine a client, so it is applied before the role check.
-            ApplySetupIni();
-
             // IMPORTANT: Only Client role does outbound registration.
             if (!AdminRoleDetector.IsClientRole())
             {
@@ -107,7 +104,8 @@ namespace GardeVioService
             }
         }
 
-        private static void ApplySetupIni()
+        /// <summary>Called by the service before it reads the role: setup.ini may be what sets it.</summary>
+        public static void ApplySetupIni()
         {
             try
             {

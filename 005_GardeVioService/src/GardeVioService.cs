@@ -53,6 +53,7 @@ namespace GardeVioService
         protected override void OnStart(string[] args)
         {
             Directory.CreateDirectory(StateDir);
+            FleetRegistrationService.ApplySetupIni();
             bool isAdmin = AdminRoleDetector.IsAdminRole();
             string role = isAdmin ? "Admin" : AdminRoleDetector.IsClientRole() ? "Client" : "Standalone";
             Logger.Log($"[GardeVioService] Starting (role: {role}, state: {StateDir}).");
