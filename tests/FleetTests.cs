@@ -182,6 +182,17 @@ namespace GardeVio.Tests
         }
 
         [Fact]
+        public async Task AdminsPolicy_NamesTheAdminMachine()
+        {
+            await AsClientOfAdmin(async (adminDb, clientDb, ct) =>
+            {
+                adminDb.SaveAdminPolicy(new AdminPolicy { RegistrationMode = RegistrationMode.AutoApprove });
+                await RegisterOnce(new FleetRegistrationService(null, null, new AdminPolicyReader(clientDb), clientDb));
+                Assert.Equal(Environment.MachineName, clientDb.LoadReceivedPolicy().AdminMachine);
+            });
+        }
+
+        [Fact]
         public void SetupIniRoleAdmin_StartsTheFleetListenerAtThisStart()
         {
             string ini = Path.Combine(Path.GetDirectoryName(typeof(FleetAdminListener).Assembly.Location), "setup.ini");

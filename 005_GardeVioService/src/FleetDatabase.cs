@@ -767,6 +767,8 @@ namespace GardeVioService
                 }
             }
 
+            // The admin's own name unless another was saved: clients fall back to it, its offline monitor needs it.
+            if (string.IsNullOrEmpty(policy.AdminMachine)) policy.AdminMachine = Environment.MachineName;
             return policy;
         }
 
