@@ -182,6 +182,20 @@ namespace GardeVio.Tests
         }
 
         [Fact]
+        public async Task EndpointInvitedByAddress_IsApprovedWhenItRegistersUnderItsName()
+        {
+            await AsClientOfAdmin(async (adminDb, clientDb, ct) =>
+            {
+                // As Add Endpoint records it; the machine then calls in from that address.
+                adminDb.SetMachineInvite("127.0.0.1", "127.0.0.1", "Default", 1, DateTime.UtcNow.ToString("o"));
+                await RegisterOnce(new FleetRegistrationService(null, null, new AdminPolicyReader(clientDb), clientDb));
+                Assert.Equal(MachineStatus.Approved, adminDb.GetMachineStatus(Environment.MachineName));
+                Assert.Equal(new[] { Environment.MachineName }, adminDb.GetAllMachines().ConvertAll(m => m.MachineId).ToArray());
+                Assert.NotNull(clientDb.LoadReceivedPolicy());
+            });
+        }
+
+        [Fact]
         public async Task AdminsPolicy_NamesTheAdminMachine()
         {
             await AsClientOfAdmin(async (adminDb, clientDb, ct) =>

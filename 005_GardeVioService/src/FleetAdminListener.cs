@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -97,7 +98,7 @@ namespace GardeVioService
                         return;
                     }
 
-                    string response = Answer(request);
+                    string response = Answer(request, ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString());
                     var writer = new StreamWriter(ssl, new UTF8Encoding(false)) { AutoFlush = true };
                     await writer.WriteLineAsync(NetworkEncryption.Encrypt(response));
                 }
@@ -111,9 +112,10 @@ namespace GardeVioService
         /// <summary>
         /// Registration and heartbeat alike: a blocked or removed machine is told so; a valid
         /// enrolment token approves the machine into the token's group; an invited machine that
-        /// calls in is approved; a machine seen for the first time gets the RegistrationMode's status.
+        /// calls in is approved, as is one whose address (reported or seen) was invited, whose invitation
+        /// row then goes; a machine seen for the first time gets the RegistrationMode's status.
         /// </summary>
-        private string Answer(string request)
+        private string Answer(string request, string remoteAddress)
         {
             var message = JObject.Parse(request);
             var payload = message.ToObject<FleetRegistrationPayload>();
@@ -123,6 +125,10 @@ namespace GardeVioService
             var existing = _fleetDb.GetMachine(machineId);
             if (existing?.Status == MachineStatus.Blocked) return Blocked;
             if (existing?.Status == MachineStatus.Removed) return Removed;
+
+            string invited = new[] { payload.IpAddress, remoteAddress }.FirstOrDefault(a => !string.IsNullOrEmpty(a) && a != machineId
+                && _fleetDb.GetMachineIpOrHostname(a) == a && _fleetDb.GetMachineStatus(a) is MachineStatus.Invited or MachineStatus.Unreachable);
+            if (invited != null) _fleetDb.DeleteMachine(invited);
 
             MachineStatus status;
             string token = (string)message["action"] == "enroll_token" ? (string)message["enroll_token"] : null;
@@ -138,13 +144,13 @@ namespace GardeVioService
                 status = MachineStatus.Approved;
                 payload.GroupName = tokenGroup;
             }
-            else if (existing == null)
+            else if (existing == null && invited == null)
             {
                 var mode = _fleetDb.GetAdminPolicy().RegistrationMode;
                 if (mode == RegistrationMode.AllowlistOnly) return NotAllowed;
                 status = mode == RegistrationMode.AutoApprove ? MachineStatus.Approved : MachineStatus.Pending;
             }
-            else if (existing.Status == MachineStatus.Invited || existing.Status == MachineStatus.Unreachable)
+            else if (invited != null || existing.Status == MachineStatus.Invited || existing.Status == MachineStatus.Unreachable)
                 status = MachineStatus.Approved;
             else
                 status = existing.Status;
