@@ -26,7 +26,7 @@ namespace GardeVio.Tests
     public class FleetTabTests : IDisposable
     {
         const string RegistryPath = @"SOFTWARE\GardeVio";
-        static readonly string[] FleetValues = { "InstallRole", "AdminMachine", "GroupName", "EnrollToken", "AdminMachineLocked" };
+        static readonly string[] FleetValues = { "InstallRole", "AdminMachine", "GroupName", "EnrollToken", "AdminMachineLocked", "FleetEventsForwardedUntil" };
         readonly string _root = Path.Combine(Path.GetTempPath(), "gv-fleettab-" + Guid.NewGuid().ToString("N"));
         readonly object[] _saved = new object[FleetValues.Length];
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -23,7 +24,7 @@ namespace GardeVio.Tests
     {
         const string RegistryPath = @"SOFTWARE\GardeVio";
         const string LanmanPath = @"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters";
-        static readonly string[] FleetValues = { "InstallRole", "AdminMachine", "GroupName", "EnrollToken", "AdminMachineLocked" };
+        static readonly string[] FleetValues = { "InstallRole", "AdminMachine", "GroupName", "EnrollToken", "AdminMachineLocked", "FleetEventsForwardedUntil" };
 
         static string TempDir()
         {
@@ -178,6 +179,25 @@ namespace GardeVio.Tests
                 Assert.Equal(token, GetValue("EnrollToken"));
                 Assert.Equal(new[] { "enroll_token_refused", "enroll_token_accepted" },
                     adminDb.GetAuditLogs().ConvertAll(e => e.Action).ToArray());
+            });
+        }
+
+        [Fact]
+        public async Task QueuedEvents_GoWithTheNextAcceptedRegistration_IntoFleetEventsOnce()
+        {
+            await AsClientOfAdmin(async (adminDb, clientDb, ct) =>
+            {
+                adminDb.SaveAdminPolicy(new AdminPolicy { RegistrationMode = RegistrationMode.AutoApprove });
+                var reader = new AdminPolicyReader(clientDb);
+                var outbox = new EventOutbox(TempDir(), reader);
+                foreach (var type in new[] { "FirstTimeLogin", "SessionLogon" })
+                    outbox.TryWrite(new LoginEvent { EventType = type, Username = "alice", Timestamp = DateTime.UtcNow.ToString("o") }, Environment.MachineName, canRetry: true, isFleetSafeEvent: false);
+                var client = new FleetRegistrationService(null, outbox, reader, clientDb);
+                await RegisterOnce(client);
+                await RegisterOnce(client);
+                var events = adminDb.GetFleetEvents(Environment.MachineName, DateTime.UtcNow.AddHours(-1));
+                string user = "alice@" + Environment.MachineName;
+                Assert.Equal(new[] { user + " FirstTimeLogin", user + " SessionLogon" }, events.Select(e => e.Username + " " + e.EventType).OrderBy(e => e));
             });
         }
 

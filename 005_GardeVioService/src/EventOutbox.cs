@@ -204,6 +204,11 @@ namespace GardeVioService
                                ORDER BY created_at", null);
         }
 
+        /// <summary>The events queued after <paramref name="after"/> up to <paramref name="until"/> ("o" UTC times), oldest first.</summary>
+        public List<LoginEvent> GetEventsQueuedBetween(string after, string until) =>
+            QueryRows("WHERE created_at > @a AND created_at <= @u ORDER BY created_at", cmd => { cmd.Parameters.AddWithValue("@a", after); cmd.Parameters.AddWithValue("@u", until); })
+                .ConvertAll(r => JsonConvert.DeserializeObject<LoginEvent>(r.EventJson));
+
         /// <summary>
         /// The newest <paramref name="count"/> events (oldest first) as the app's event pipe
         /// returns them; their rows are marked as delivered over the pipe.

@@ -160,7 +160,9 @@ namespace GardeVioService
             if (existing?.Status != status) _fleetDb.SetMachineStatus(machineId, status);
             if (tokenValid && existing != null) _fleetDb.SetMachineGroup(machineId, tokenGroup);
 
-            return status == MachineStatus.Pending ? Pending : _fleetDb.SerializePolicyForTransmission();
+            if (status == MachineStatus.Pending) return Pending;
+            payload.ForwardedEvents?.ForEach(e => _fleetDb.InsertFleetEvent(JObject.FromObject(e).ToObject<GardeVio.LoginEvent>(), machineId));
+            return _fleetDb.SerializePolicyForTransmission();
         }
     }
 }

@@ -456,6 +456,10 @@ namespace GardeVioService
                 string group = "Default";
                 try { using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryPath)) group = k?.GetValue("GroupName") as string ?? "Default"; } catch { }
 
+                // The events queued since the last registration the admin accepted go with this one.
+                string forwardUntil = DateTime.UtcNow.ToString("o"), forwardedUntil = null;
+                try { using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryPath)) forwardedUntil = k?.GetValue("FleetEventsForwardedUntil") as string; } catch { }
+
                 string ip = "";
                 try { ip = System.Net.Dns.GetHostEntry(System.Net.Dns.GetHostName()).AddressList[0].ToString(); } catch { }
 
@@ -467,7 +471,8 @@ namespace GardeVioService
                     IpAddress = ip,
                     GroupName = group,
                     ActiveUsers = activeUsers,
-                    PendingEvents = pendingCount
+                    PendingEvents = pendingCount,
+                    ForwardedEvents = _outbox?.GetEventsQueuedBetween(forwardedUntil ?? "", forwardUntil).Cast<object>().ToList()
                 };
 
                 string enrollToken = null;
@@ -477,7 +482,7 @@ namespace GardeVioService
                 object sendPayload = payload;
                 if (!string.IsNullOrEmpty(enrollToken))
                 {
-                    sendPayload = new { action = "enroll_token", enroll_token = enrollToken, machineId = payload.MachineId, serviceVersion = payload.ServiceVersion, os = payload.Os, ipAddress = payload.IpAddress, groupName = payload.GroupName, activeUsers = payload.ActiveUsers, pendingEvents = payload.PendingEvents };
+                    sendPayload = new { action = "enroll_token", enroll_token = enrollToken, machineId = payload.MachineId, serviceVersion = payload.ServiceVersion, os = payload.Os, ipAddress = payload.IpAddress, groupName = payload.GroupName, activeUsers = payload.ActiveUsers, pendingEvents = payload.PendingEvents, forwardedEvents = payload.ForwardedEvents };
                 }
 
                 using (var client = new System.Net.Sockets.TcpClient())
@@ -546,6 +551,7 @@ namespace GardeVioService
                                         _fleetDb.SaveReceivedPolicy(responseText);
                                         Logger.Log($"[FleetRegistrationService] Policy received and saved to fleet.db. Setting AdminMachineLocked = 1.");
                                         SetAdminMachineLocked(true);
+                                        SetRegistryValue("FleetEventsForwardedUntil", forwardUntil);
                                         // Clear enrollToken from registry after successful enrollment
                                         if (!string.IsNullOrEmpty(enrollToken))
                                         {
