@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -23,7 +24,7 @@ namespace GardeVio.Tests
     {
         const string RegistryPath = @"SOFTWARE\GardeVio";
         const string LanmanPath = @"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters";
-        static readonly string[] FleetValues = { "InstallRole", "AdminMachine", "GroupName", "EnrollToken", "AdminMachineLocked" };
+        static readonly string[] FleetValues = { "InstallRole", "AdminMachine", "GroupName", "EnrollToken", "AdminMachineLocked", "FleetEventsForwardedUntil" };
 
         static string TempDir()
         {
@@ -178,6 +179,65 @@ namespace GardeVio.Tests
                 Assert.Equal(token, GetValue("EnrollToken"));
                 Assert.Equal(new[] { "enroll_token_refused", "enroll_token_accepted" },
                     adminDb.GetAuditLogs().ConvertAll(e => e.Action).ToArray());
+            });
+        }
+
+        [Fact]
+        public async Task QueuedEvents_GoWithTheNextAcceptedRegistration_IntoFleetEventsOnce()
+        {
+            await AsClientOfAdmin(async (adminDb, clientDb, ct) =>
+            {
+                adminDb.SaveAdminPolicy(new AdminPolicy { RegistrationMode = RegistrationMode.AutoApprove });
+                var reader = new AdminPolicyReader(clientDb);
+                var outbox = new EventOutbox(TempDir(), reader);
+                foreach (var type in new[] { "FirstTimeLogin", "SessionLogon" })
+                    outbox.TryWrite(new LoginEvent { EventType = type, Username = "alice", Timestamp = DateTime.UtcNow.ToString("o") }, Environment.MachineName, canRetry: true, isFleetSafeEvent: false);
+                var client = new FleetRegistrationService(null, outbox, reader, clientDb);
+                await RegisterOnce(client);
+                await RegisterOnce(client);
+                var events = adminDb.GetFleetEvents(Environment.MachineName, DateTime.UtcNow.AddHours(-1));
+                string user = "alice@" + Environment.MachineName;
+                Assert.Equal(new[] { user + " FirstTimeLogin", user + " SessionLogon" }, events.Select(e => e.Username + " " + e.EventType).OrderBy(e => e));
+            });
+        }
+
+        [Fact]
+        public async Task EndpointInvitedByAddress_IsApprovedWhenItRegistersUnderItsName()
+        {
+            await AsClientOfAdmin(async (adminDb, clientDb, ct) =>
+            {
+                // As Add Endpoint records it; the machine then calls in from that address.
+                adminDb.SetMachineInvite("127.0.0.1", "127.0.0.1", "Default", 1, DateTime.UtcNow.ToString("o"));
+                await RegisterOnce(new FleetRegistrationService(null, null, new AdminPolicyReader(clientDb), clientDb));
+                Assert.Equal(MachineStatus.Approved, adminDb.GetMachineStatus(Environment.MachineName));
+                Assert.Equal(new[] { Environment.MachineName }, adminDb.GetAllMachines().ConvertAll(m => m.MachineId).ToArray());
+                Assert.NotNull(clientDb.LoadReceivedPolicy());
+            });
+        }
+
+        [Fact]
+        public async Task AdminsPolicy_NamesTheAdminMachine()
+        {
+            await AsClientOfAdmin(async (adminDb, clientDb, ct) =>
+            {
+                adminDb.SaveAdminPolicy(new AdminPolicy { RegistrationMode = RegistrationMode.AutoApprove });
+                await RegisterOnce(new FleetRegistrationService(null, null, new AdminPolicyReader(clientDb), clientDb));
+                Assert.Equal(Environment.MachineName, clientDb.LoadReceivedPolicy().AdminMachine);
+            });
+        }
+
+        [Fact]
+        public void SetupIniRoleAdmin_StartsTheFleetListenerAtThisStart()
+        {
+            string ini = Path.Combine(Path.GetDirectoryName(typeof(FleetAdminListener).Assembly.Location), "setup.ini");
+            ServiceTests.WithInstallRole(null, () =>
+            {
+                File.WriteAllText(ini, "Role=Admin");
+                ServiceHostFixture.EnsureEnvironment();
+                var host = new ServiceHostFixture.Host();
+                host.Begin();
+                try { WaitUntil(() => CanConnect(FleetAdminListener.Port), "the admin listener", 10).Wait(); }
+                finally { host.End(); File.Delete(ini); }
             });
         }
 
