@@ -14,6 +14,7 @@ using GardeVioService;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Xunit;
+using static GardeVio.Tests.MainWindowTests;
 
 namespace GardeVio.Tests
 {
@@ -71,9 +72,6 @@ namespace GardeVio.Tests
             using (var key = Registry.LocalMachine.CreateSubKey(RegistryPath)) key.SetValue(name, value);
         }
 
-        static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-
         /// <summary>Clicks a button as the user does: its section of the tab brought up first.</summary>
         static void Click(Control root, string text)
         {
@@ -99,9 +97,6 @@ namespace GardeVio.Tests
             Application.DoEvents();
             return form;
         }
-
-        static void Exit(MainForm form) =>
-            Field<NotifyIcon>(form, "trayIcon").ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Exit").PerformClick();
 
         /// <summary>One registration round of the client's service, off the window's thread.</summary>
         static void RegisterOnce(FleetRegistrationService client) =>
@@ -168,7 +163,7 @@ namespace GardeVio.Tests
                     Assert.Equal(new[] { "machine_blocked", "machine_approved" },
                         adminDb.GetAuditLogs().Select(a => a.Action).ToArray());
                 }
-                finally { Exit(form); form.Dispose(); }
+                finally { ExitThroughTray(form); form.Dispose(); }
             });
         }
 
@@ -186,7 +181,7 @@ namespace GardeVio.Tests
                     Click(adminForm, "Create Token");
                     token = (string)Field<DataGridView>(adminForm, "_dgvTokens").SelectedRows[0].Cells[0].Value;
                 }
-                finally { Exit(adminForm); adminForm.Dispose(); }
+                finally { ExitThroughTray(adminForm); adminForm.Dispose(); }
 
                 // The client machine: its own state, its role, its window.
                 SetValue("InstallRole", "Client");
@@ -211,7 +206,7 @@ namespace GardeVio.Tests
                     Field<Button>(clientForm, "btnNavFleetStatus").PerformClick();
                     Assert.Equal("Connected", Field<Label>(clientForm, "_lblFleetConnStatus").Text);
                 }
-                finally { Exit(clientForm); clientForm.Dispose(); }
+                finally { ExitThroughTray(clientForm); clientForm.Dispose(); }
             });
         }
 
@@ -249,7 +244,7 @@ namespace GardeVio.Tests
                 Assert.Contains("it@example.org", shown);
                 Assert.False(Field<CheckBox>(form, "chkEmailNotification").Enabled);
             }
-            finally { Exit(form); form.Dispose(); }
+            finally { ExitThroughTray(form); form.Dispose(); }
         }
     }
 }
