@@ -224,10 +224,7 @@ namespace GardeVio.Tests
         [Fact]
         public async Task UnackedEmailRow_IsEmailedByTheService_AckedOneOrOneOutsideTheEmailWindowIsNot()
         {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = AlertTests.FreePort();
             var smtp = SimpleSmtpServer.Start(port);
             try
             {
