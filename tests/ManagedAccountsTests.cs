@@ -212,6 +212,13 @@ namespace GardeVio.Tests
                 toggle.Checked = true;
                 PumpUntil(() => SettingsReader.Load(_user).Raw.RecipientEmail == changed.RecipientEmail);
                 Assert.True(TrustedAccountsManager.GetAll().Single(a => a.Username == _user).IsEnabled);
+
+                // A watch list that cannot be saved puts the switch back once.
+                string store = Path.Combine(_root, "programdata", "GardeVio", "trusted_accounts.json");
+                File.Delete(store);
+                Directory.CreateDirectory(store);
+                toggle.Checked = false;
+                Assert.True(toggle.Checked);
             }
             finally
             {

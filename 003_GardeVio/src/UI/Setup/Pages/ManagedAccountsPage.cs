@@ -96,7 +96,9 @@ namespace GardeVio.UI.Setup.Pages
             // Layout is suspended while the cards are rebuilt so the panel lays out once, not once
             // for every card added.
             container.SuspendLayout();
-            // Controls.Clear removes the old cards but does not dispose them.
+            // The old cards are disposed, then removed.
+            foreach (Control c in container.Controls.Cast<Control>().ToList())
+                c.Dispose();
             container.Controls.Clear();
 
             var localAccounts = ManagedAccountsHelper.GetLocalAccounts();
@@ -205,8 +207,11 @@ namespace GardeVio.UI.Setup.Pages
                     Checked = account.IsEnabled,
                     Location = new Point(470, 24)
                 };
+                bool reverting = false;
                 toggleNotify.CheckedChanged += async (s, e) =>
                 {
+                    // The switch's own revert below raises CheckedChanged again; that saves nothing.
+                    if (reverting) return;
                     // The service is told to reload only after the change has been saved. If it
                     // were told first, it could reload the old settings.
                     if (TrustedAccountsManager.ToggleAccount(account.Username, toggleNotify.Checked))
@@ -215,10 +220,9 @@ namespace GardeVio.UI.Setup.Pages
                     }
                     else
                     {
-                        // Setting Checked here raises CheckedChanged again, so ToggleAccount is
-                        // called a second time with the restored value. If that call also fails,
-                        // the switch flips back again.
+                        reverting = true;
                         toggleNotify.Checked = !toggleNotify.Checked; // revert visually
+                        reverting = false;
                     }
                 };
                 pnl.Controls.Add(toggleNotify);
@@ -271,9 +275,9 @@ namespace GardeVio.UI.Setup.Pages
                             if (TrustedAccountsManager.AddAccount(account.Username, account.DisplayName, false, currentUser))
                             {
                                 await accountsChanged(account.Username);
-                                // FillAccountList clears the container, which removes this card
-                                // and its button while the handler is still running. Nothing on
-                                // the card is used after this call.
+                                // FillAccountList disposes this card and its button while the
+                                // handler is still running. Nothing on the card is used after
+                                // this call.
                                 FillAccountList(container, accountsChanged);
                                 MessageBox.Show($"Successfully added {account.Username} to managed accounts.", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                             }
