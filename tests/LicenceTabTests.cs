@@ -203,7 +203,13 @@ namespace GardeVio.Tests
 
                 Assert.Equal(new[] { "SessionLogon" }, new SettingsManager().LoadSettings().EnabledEventTypes);
                 Assert.Equal(new[] { "SessionLogon" }, ServiceFile()["EnabledEventTypes"].ToObject<string[]>());
+
+                // With every card off, no event type is chosen, now and at the next start.
+                toggles.Single(t => t.typeId == "SessionLogon").toggle.Checked = false;
             }
+            using (var window = new Window())
+                Assert.All(Field<List<(CheckBox toggle, string typeId)>>(window.Form, "_eventTypeToggles"), t => Assert.False(t.toggle.Checked, t.typeId));
+            Assert.DoesNotContain("SessionLogon", ServiceFile()["EnabledEventTypes"].ToObject<string[]>());
         }
 
         [Fact]

@@ -25,7 +25,9 @@ namespace GardeVio
                 if (panelNotificationPreferences == null)
                     return;
 
-                // Clear existing controls
+                // Dispose, then clear existing controls
+                foreach (Control c in panelNotificationPreferences.Controls.Cast<Control>().ToList())
+                    c.Dispose();
                 panelNotificationPreferences.Controls.Clear();
 
                 // Unsubscribe existing resize handler if present
@@ -293,8 +295,7 @@ namespace GardeVio
 
                         if (!isEnabled)
                         {
-                            var tt = new ToolTip();
-                            tt.SetToolTip(toggle, "Upgrade to Premium to enable this event filter");
+                            toolTip.SetToolTip(toggle, "Upgrade to Premium to enable this event filter");
                         }
 
                         // The handler is attached only after Checked is set above, so building the
@@ -331,7 +332,7 @@ namespace GardeVio
 
         /// <summary>
         /// Persist the toggle states to settings.EnabledEventTypes. When no toggle is
-        /// checked, null is stored.
+        /// checked, a list naming no event type is stored.
         /// </summary>
         private void SaveEventTypeSettings()
         {
@@ -354,9 +355,9 @@ namespace GardeVio
                         selected.Add(tag);
                 }
 
-                // When no toggle is checked the list is stored as null, not empty. On the next
-                // build, null reads as "no filter", so every enabled card comes back checked.
-                settings.EnabledEventTypes = selected.Count > 0 ? selected : null;
+                // An empty list reads as "no filter" (settings.xml brings an unset list back empty),
+                // so when no toggle is checked the list names no event type instead.
+                settings.EnabledEventTypes = selected.Count > 0 ? selected : new List<string> { "None" };
 
                 settingsManager.SaveSettings(settings);
                 // Local settings are saved first, then written out with the current licence state,
@@ -493,8 +494,9 @@ namespace GardeVio
 
                 // Description
                 var descFont = _upgradeDescFont;
-                e.Graphics.DrawString("Advanced scheduling • Custom templates • Priority support",
-                                    descFont, new SolidBrush(Color.FromArgb(255, 255, 255, 200)), 45, 20);
+                using (var descBrush = new SolidBrush(Color.FromArgb(255, 255, 255, 200)))
+                    e.Graphics.DrawString("Advanced scheduling • Custom templates • Priority support",
+                                        descFont, descBrush, 45, 20);
 
                 // Upgrade button
                 var buttonRect = new Rectangle(520, 8, 100, SpinnerRadius);
