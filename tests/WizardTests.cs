@@ -11,6 +11,7 @@ using app::GardeVio;
 using app::GardeVio.UI.Setup;
 using app::GardeVio.UI.Setup.Pages;
 using GardeVioService;
+using GoogleSignInStandIn;
 using LicenseServerStandIn;
 using netDumbster.smtp;
 using Xunit;
@@ -104,6 +105,31 @@ namespace GardeVio.Tests
                 Assert.Equal("Login AlertX — Test Alert ✅", mail.Subject);
                 Assert.Equal("owner@example.com", mail.ToAddresses[0].Address);
                 Assert.Equal("alerts@example.com", mail.FromAddress.Address);
+            }
+        }
+
+        [Fact]
+        public void EmailStep_GoogleSignIn_TheSenderIsTheGoogleAccount_NotTheSmtpSenderTypedBefore()
+        {
+            // BrowserCommand (tests/App.config) runs the browser stand-in from the test folder.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var settings = new AppSettings();
+            using (new UiThread())
+            using (var signIn = new SignInServer(47832, "alice@example.com"))
+            using (var wizard = new SetupWizardForm(settings))
+            {
+                signIn.Start();
+                wizard.Show();
+                var page = ToEmailStep(wizard);
+                Field(page, "Sender Email").Text = "typed@example.com";
+                Click(All(page).OfType<Panel>().First(p => p.Location == new System.Drawing.Point(20, 20)));   // the OAuth card
+                Press(page, "Sign in with Google");
+                PumpUntil(() => settings.GoogleAccessToken != null, 60000);
+                Press(wizard, "Next");
+
+                Assert.IsType<ManagedAccountsPage>(Current(wizard));
+                Assert.Equal(AuthMethod.GoogleOAuth, settings.AuthMethod);
+                Assert.Equal("alice@example.com", settings.SenderEmail);
             }
         }
 

@@ -366,13 +366,12 @@ namespace GardeVio.UI.Setup.Pages
                 if (!string.IsNullOrEmpty(Settings.SmtpServer))
                     txtSmtpServer.Text = Settings.SmtpServer;
 
+                // Setting Checked fires ChkSsl_CheckedChanged, which may rewrite the port shown,
+                // so it comes before the stored port is loaded.
+                chkSsl.Checked = Settings.UseSsl;
+
                 if (Settings.SmtpPort > 0)
                     txtPort.Text = Settings.SmtpPort.ToString();
-
-                // Setting Checked fires ChkSsl_CheckedChanged, which may rewrite a stored port of
-                // 587, 25 or 465 after it was just loaded. For example, a stored port of 587 with
-                // UseSsl true ends up showing 465.
-                chkSsl.Checked = Settings.UseSsl;
             }
             else
             {
@@ -504,10 +503,12 @@ namespace GardeVio.UI.Setup.Pages
             if (!string.IsNullOrWhiteSpace(txtRecipientEmail.Text))
                 Settings.RecipientEmail = txtRecipientEmail.Text.Trim();
 
-            if (!string.IsNullOrWhiteSpace(txtEmail.Text))
+            // The SMTP fields, hidden in OAuth mode, are taken only in SMTP mode: in OAuth mode
+            // the sender is the signed-in account.
+            if (Settings.AuthMethod == AuthMethod.Smtp && !string.IsNullOrWhiteSpace(txtEmail.Text))
                 Settings.SenderEmail = txtEmail.Text.Trim();
 
-            if (!string.IsNullOrWhiteSpace(txtSmtpServer.Text))
+            if (Settings.AuthMethod == AuthMethod.Smtp && !string.IsNullOrWhiteSpace(txtSmtpServer.Text))
                 Settings.SmtpServer = txtSmtpServer.Text.Trim();
 
             // A port that does not parse, or is zero or below, leaves the stored port as it was.
