@@ -58,10 +58,13 @@ namespace GardeVio.Tests
         {
             // tests/App.config: PingTarget 127.0.0.1, PublicIpLookupUrls at this stand-in.
             using (var lookup = new IpLookupServer(47840, "198.51.100.23"))
+            using (new WizardTests.UiThread())
             {
                 lookup.Start();
                 OnAboutTab((form, about) =>
                 {
+                    // The address is looked up off the UI thread.
+                    WizardTests.PumpUntil(() => All(about).OfType<Label>().Any(l => l.Text == "198.51.100.23"));
                     var labels = All(about).OfType<Label>().Select(l => l.Text).ToList();
                     Assert.Contains("198.51.100.23", labels);
                     Assert.DoesNotContain("Internet Not Connected", labels);

@@ -266,9 +266,9 @@ namespace GardeVio
 
         public static bool IsValidIp(string ip)
         {
-            // Any string containing a colon passes, so compressed IPv6 is accepted without regex
-            // validation.
-            return !string.IsNullOrWhiteSpace(ip) && (_ipRegex.IsMatch(ip) || ip.Contains(":"));
+            // A string with a colon passes when it parses as an address, so compressed IPv6 is
+            // accepted without regex validation.
+            return !string.IsNullOrWhiteSpace(ip) && (_ipRegex.IsMatch(ip) || ip.Contains(":") && IPAddress.TryParse(ip, out _));
         }
 
         /// <summary>

@@ -44,7 +44,9 @@ namespace GardeVio
                         
                         using (var searcher = new PrincipalSearcher(filter))
                         {
-                            foreach (var user in searcher.FindAll())
+                            using (var results = searcher.FindAll())
+                            foreach (var user in results)
+                            using (user)
                             {
                                 // .NET 4.x framework safety check for user principal
                                 var userPrincipal = user as UserPrincipal;

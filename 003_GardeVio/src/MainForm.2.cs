@@ -615,6 +615,7 @@ namespace GardeVio
             };
 
             card.Controls.AddRange(new Control[] { lblLockIcon, lblTitle, lblBody });
+            overlay.Disposed += (s, e) => { lblLockIcon.Font.Dispose(); lblTitle.Font.Dispose(); lblBody.Font.Dispose(); };
             // Keeps the 500x250 card centred on every resize, with at least 20px from the top. On
             // a 700x200 overlay it lands at (100, 20).
             overlay.Resize += (s, e) => card.Location = new Point((overlay.Width - card.Width) / 2, Math.Max(20, (overlay.Height - card.Height) / 2));

@@ -300,9 +300,9 @@ namespace GardeVio
                                 Logger.Log("No last shutdown time found (first run or reset)");
                                 return null;
                             }
-                            // A null format provider means the current culture is used for
-                            // parsing, while the value was written with the invariant "o" format.
-                            if (DateTime.TryParse(response, null, DateTimeStyles.RoundtripKind, out var parsedTime))
+                            // The value was written with the invariant "o" format, so it is parsed
+                            // with the invariant culture.
+                            if (DateTime.TryParse(response, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var parsedTime))
                             {
                                 Logger.Log($"Retrieved last shutdown time: {parsedTime}");
                                 return parsedTime;
@@ -389,6 +389,8 @@ namespace GardeVio
                 if (fullScreenLoader != null)
                 {
                     fullScreenLoader.Paint -= FullScreenLoader_Paint;
+                    foreach (Control c in fullScreenLoader.Controls.Cast<Control>().ToList())
+                        c.Dispose();
                     fullScreenLoader.Controls.Clear();
                     fullScreenLoader.Dispose();
                 }
@@ -456,6 +458,7 @@ namespace GardeVio
                 resizePath.AddArc(0, this.Height - cornerRadius * 2, cornerRadius * 2, cornerRadius * 2, 90, 90);
                 resizePath.CloseAllFigures();
                 this.Region = new Region(resizePath);
+                resizePath.Dispose();
             };
         }
 

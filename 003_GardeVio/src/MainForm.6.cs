@@ -390,7 +390,7 @@ namespace GardeVio
             internetCard.SetDoubleBuffered(true);
             var lblInternet = new Label
             {
-                Text = networkMonitor.IsNetworkAvailable() ? new IpDetector().GetPublicIp(null) : "Internet Not Connected",
+                Text = networkMonitor.IsNetworkAvailable() ? "Checking…" : "Internet Not Connected",
                 Font = captionFont,
                 ForeColor = lightColorActive,
                 Location = new Point(10, 70),
@@ -398,6 +398,10 @@ namespace GardeVio
                 BackColor = transparentColor
             };
             internetCard.Controls.Add(lblInternet);
+            // The public address is looked up off the UI thread and shown when it comes.
+            if (lblInternet.Text == "Checking…")
+                ShowPublicIp();
+            async void ShowPublicIp() => lblInternet.Text = await Task.Run(() => new IpDetector().GetPublicIp(null));
 
             // System Uptime
             var uptimeCard = CreateMetricCard(new Point(175, 320), new Size(145, 120), "TIME", dangerColor);

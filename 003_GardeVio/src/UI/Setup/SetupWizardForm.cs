@@ -226,12 +226,14 @@ namespace GardeVio.UI.Setup
         
         private void RebuildPageList()
         {
-            // Pages after Channels are discarded and recreated, so going back to Channels and
+            // Pages after Channels are disposed and recreated, so going back to Channels and
             // forward again drops any input entered on those later pages.
             int channelsIndex = pages.FindIndex(p => p is NotificationChannelsPage);
             if (channelsIndex != -1 && channelsIndex < pages.Count - 1)
             {
-                // Remove everything after channels page
+                // Dispose and remove everything after channels page
+                for (int i = channelsIndex + 1; i < pages.Count; i++)
+                    pages[i].Dispose();
                     pages.RemoveRange(channelsIndex + 1, pages.Count - (channelsIndex + 1));
             }
                 
