@@ -118,8 +118,8 @@ namespace GardeVio.Tests
                 adminDb.SaveAdminPolicy(new AdminPolicy { RegistrationMode = RegistrationMode.AutoApprove, PolicyVersion = "1", HeartbeatIntervalMinutes = 30 });
                 var reader = new AdminPolicyReader(clientDb);
                 var client = new FleetRegistrationService(null, null, reader, clientDb);
-                bool hadGuestAuth;
-                using (var key = Registry.LocalMachine.OpenSubKey(LanmanPath)) hadGuestAuth = key?.GetValue("AllowInsecureGuestAuth") != null;
+                object guestAuth;
+                using (var key = Registry.LocalMachine.OpenSubKey(LanmanPath)) guestAuth = key?.GetValue("AllowInsecureGuestAuth");
                 client.Start(ct);
                 try
                 {
@@ -130,6 +130,8 @@ namespace GardeVio.Tests
                     Assert.Equal("1", received.PolicyVersion);
                     Assert.Equal(adminDb.GetPolicySetting("AdminCertFingerprint"), received.AdminCertFingerprint);
                     Assert.Equal(1, GetValue("AdminMachineLocked"));
+                    // The machine's Windows file-sharing settings are left as they were.
+                    using (var key = Registry.LocalMachine.OpenSubKey(LanmanPath)) Assert.Equal(guestAuth, key?.GetValue("AllowInsecureGuestAuth"));
 
                     // The admin changes the policy and asks the client to fetch it now, not in 30 minutes.
                     adminDb.SetPolicySetting("PolicyVersion", "2");
@@ -145,9 +147,6 @@ namespace GardeVio.Tests
                 finally
                 {
                     client.Stop();
-                    // Start also sets a Windows file-sharing value; this machine's registry had none.
-                    if (!hadGuestAuth)
-                        using (var key = Registry.LocalMachine.OpenSubKey(LanmanPath, true)) { key?.DeleteValue("AllowInsecureGuestAuth", false); key?.Flush(); }
                 }
             });
         }

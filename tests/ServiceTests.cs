@@ -141,6 +141,14 @@ namespace GardeVio.Tests
             Assert.Equal("Account was inactive for 20 days", dormant.reason);
             Assert.Equal((0f, (string)null), monitor.Score("quiet-" + Guid.NewGuid().ToString("N"), now, now.AddDays(-1)));
             Assert.Equal((0f, (string)null), monitor.Score("", now, null));
+
+            // Live sign-ins scored before the stored history arrives are not counted again from it.
+            string liveUser = "live-" + Guid.NewGuid().ToString("N");
+            for (int i = 0; i < 3; i++)
+                monitor.Score(liveUser, now.AddMinutes(i), null);
+            var history = new[] { now.AddMinutes(-5), now, now.AddMinutes(1), now.AddMinutes(2) };
+            Assert.Equal((0f, (string)null), monitor.Score(liveUser, now.AddMinutes(3), now.AddMinutes(2), history));
+            Assert.StartsWith("Login frequency spike (6x", monitor.Score(liveUser, now.AddMinutes(4), now.AddMinutes(3)).reason);
         }
     }
 }

@@ -49,8 +49,6 @@ namespace GardeVioService
                 Logger.Log("[FleetRegistrationService] WARNING: FleetNetworkKey not configured. Fleet communication will fail.");
             }
 
-            ConfigureClientRegistry();
-
             _cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             _loopTask = Task.Run(() => RunLoop(_cts.Token), _cts.Token);
             _enrollmentListenerTask = Task.Run(() => RunEnrollmentListener(_cts.Token), _cts.Token);

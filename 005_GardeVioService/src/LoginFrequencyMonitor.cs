@@ -48,13 +48,19 @@ namespace GardeVioService
                 // the count past the threshold.
                 if (!_hydrated.ContainsKey(username) && historicalTimestamps != null)
                 {
+                    var live = queue.ToList();
                     foreach (var ts in historicalTimestamps)
                     {
                         // Only history strictly before this sign-in and within the hour is seeded,
-                        // so a duplicate of the current timestamp is not counted twice.
-                        if (loginTime - ts <= BurstWindow && ts < loginTime)
+                        // and none a live call has queued, so no sign-in is counted twice.
+                        if (loginTime - ts <= BurstWindow && ts < loginTime && !live.Contains(ts))
                             queue.Enqueue(ts);
                     }
+                    // Seeded history may be older than the live sign-ins; the cleanup below peeks
+                    // at the oldest, so the queue is put back in time order.
+                    var ordered = queue.OrderBy(t => t).ToList();
+                    queue.Clear();
+                    ordered.ForEach(queue.Enqueue);
                     // Set even when the history is empty, so later calls never seed again for this
                     // user.
                     _hydrated[username] = true;
