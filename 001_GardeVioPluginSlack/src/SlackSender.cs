@@ -76,10 +76,10 @@ namespace GardeVio.Plugin.Slack
                             return false;   // Client error on webhook – do not retry
                     }
                 }
-                catch (OperationCanceledException)
+                catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
-                    // Cancellation is rethrown instead of retried so the caller's token and the
-                    // test timeout stop the loop.
+                    // The caller's cancellation is rethrown instead of retried so the caller's
+                    // token and the test timeout stop the loop; the client's own timeout is retried.
                     throw;
                 }
                 catch (Exception)
