@@ -60,7 +60,6 @@ namespace GardeVio.Tests
                     PumpUntil(() => status.Text != "");
                 });
 
-                File.AppendAllText("/tmp/wiz-debug.txt", System.Configuration.ConfigurationManager.AppSettings["LicenseServerBaseUrl"] + " | " + System.Configuration.ConfigurationManager.AppSettings["GoogleClientId"] + " | " + AppDomain.CurrentDomain.SetupInformation.ConfigurationFile + " | " + LicenseHttpClient.Instance.BaseAddress + "\n");
                 Assert.True(server.Requests.Contains("license-activator.php"), status.Text + " / " + string.Join("; ", boxes));
                 Assert.Equal("✗ Invalid", status.Text);
                 Assert.Equal(new[] { "Validation failed: License not found" }, boxes);
