@@ -63,28 +63,6 @@ namespace GardeVioService
             Logger.Log("[FleetRegistrationService] Offline monitor loop started.");
         }
 
-        private static void ConfigureClientRegistry()
-        {
-            try
-            {
-                using (var serverKey = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanWorkstation\Parameters"))
-                {
-                    if (serverKey != null)
-                    {
-                        var val = serverKey.GetValue("AllowInsecureGuestAuth");
-                        if (val == null || !(val is int) || (int)val != 1)
-                        {
-                            serverKey.SetValue("AllowInsecureGuestAuth", 1, RegistryValueKind.DWord);
-                        }
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Logger.Log($"[FleetRegistrationService] Failed to configure AllowInsecureGuestAuth: {ex.Message}");
-            }
-        }
-
         public void Stop()
         {
             try
