@@ -68,8 +68,6 @@ namespace GardeVio.Plugin.Slack
                         if (response.IsSuccessStatusCode)
                             return true;
 
-                        var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-
                         // Status codes below 500 (such as 400 or 404) mean the request itself was
                         // refused, so retrying would not help.
                         if ((int)response.StatusCode < 500)
