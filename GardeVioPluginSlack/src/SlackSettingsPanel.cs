@@ -298,7 +298,7 @@ namespace GardeVio.Plugin.Slack
             int w = Width;
             // The URL field spans the width minus twice the padding, but never narrower than 100
             // pixels.
-            int rightEdge = w - PAD * 2;
+            int urlWidth = w - PAD * 2;
 
             if (_chkEnabled != null)
                 _chkEnabled.Location = new Point(w - PAD - _chkEnabled.Width, PAD);
@@ -316,7 +316,7 @@ namespace GardeVio.Plugin.Slack
             }
 
             if (_urlContainer != null)
-                _urlContainer.Width = Math.Max(rightEdge, 100);
+                _urlContainer.Width = Math.Max(urlWidth, 100);
 
             if (_lblUrlGroup != null && _btnHelp != null)
                 _btnHelp.Location = new Point(_lblUrlGroup.Right + 3, _lblUrlGroup.Top);
