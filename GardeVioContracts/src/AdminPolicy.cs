@@ -4,12 +4,12 @@ using System.Collections.Generic;
 namespace GardeVio.Contracts
 {
     /// <summary>
-    /// Enhanced Master Policy File.
+    /// Master policy file.
     /// Supports Multi-Admin, Strict Invite Lifecycle, Group Overrides, and Plugin Controls.
     /// </summary>
     public class AdminPolicy
     {
-        // ── Core Goveranence ──────────────────────────────
+        // ── Core Governance ──────────────────────────────
         public bool ManagedMode { get; set; } = false;
         public string PolicyVersion { get; set; }
         public string AdminMachine { get; set; }
