@@ -4,7 +4,7 @@ using System;
 using GardeVio.Contracts;
 
 /// <summary>
-/// Phase 4.B.2 / Fleet Config: In-memory reader for the centralized policy.
+/// In-memory reader for the centralized policy.
 ///
 /// This class provides fast, in-memory access to the policy for channel veto checks and gating.
 ///

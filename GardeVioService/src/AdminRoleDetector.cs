@@ -4,7 +4,7 @@ using System;
 using Microsoft.Win32;
 
 /// <summary>
-/// Phase 4: Detects the role of the GardeVio installation.
+/// Detects the role of the GardeVio installation.
 /// 
 /// Roles:
 ///   1. Standalone — neither HKLM\Software\GardeVio\InstallRole nor AdminMachine is set. Default mode.
