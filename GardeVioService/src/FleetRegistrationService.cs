@@ -410,7 +410,7 @@ namespace GardeVioService
         {
             try
             {
-                Logger.Log($"[FleetRegistrationService] Connecting to Admin TCP on {adminMachine}:28028");
+                Logger.Log($"[FleetRegistrationService] Connecting to Admin TCP on {adminMachine}:{FleetAdminListener.Port}");
 
                 // Gather active users
                 var activeUsers = new List<string>();
@@ -463,7 +463,7 @@ namespace GardeVioService
 
                 using (var client = new System.Net.Sockets.TcpClient())
                 {
-                    var connectTask = client.ConnectAsync(adminMachine, 28028);
+                    var connectTask = client.ConnectAsync(adminMachine, FleetAdminListener.Port);
                     if (await Task.WhenAny(connectTask, Task.Delay(5000)) != connectTask)
                         throw new TimeoutException("Connection to Admin Node TCP port timed out.");
 
