@@ -276,8 +276,7 @@ namespace GardeVioService
                 {
                     FleetRegistrationPayload reg;
                     registryDict.TryGetValue(kv.Key, out reg);
-                    var rec = kv.Value;
-                    UpsertMachineFromMigration(kv.Key, rec, reg);
+                    UpsertMachineFromMigration(kv.Key, kv.Value, reg);
                 }
             }
             else if (registry?.Machines != null)
@@ -879,7 +878,6 @@ namespace GardeVioService
                     }
 
                     // 2. Get group-level channel controls
-                    string groupCoJson = null;
                     using (var cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = "SELECT channel_overrides FROM groups WHERE group_name=@g";

@@ -452,7 +452,7 @@ namespace GardeVioService
                 };
 
                 string enrollToken = null;
-                try { using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryPath)) { var tok = k?.GetValue("EnrollToken"); enrollToken = tok as string; } } catch { }
+                try { using (var k = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(RegistryPath)) enrollToken = k?.GetValue("EnrollToken") as string; } catch { }
 
                 // Wrap payload with enrollToken if present
                 object sendPayload = payload;
