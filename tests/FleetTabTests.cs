@@ -199,7 +199,7 @@ namespace GardeVio.Tests
                     var machine = adminDb.GetMachine(Environment.MachineName);
                     Assert.Equal(MachineStatus.Approved, machine.Status);
                     Assert.Equal("Lab", machine.GroupName);
-                    var used = adminDb.GetActiveTokens().Single(t => t.Token == token);
+                    var used = adminDb.GetAllTokens().Single(t => t.Token == token);
                     Assert.True(used.Used);
                     Assert.Equal(Environment.MachineName, used.UsedBy);
 

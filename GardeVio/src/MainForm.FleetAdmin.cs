@@ -258,7 +258,7 @@ namespace GardeVio
             try
             {
                 _dgvTokens.Rows.Clear();
-                foreach (var t in OpenFleetDatabase().GetActiveTokens())
+                foreach (var t in OpenFleetDatabase().GetAllTokens())
                     _dgvTokens.Rows.Add(t.Token, t.GroupName, FleetTime(t.CreatedAt), FleetTime(t.ExpiresAt), t.Used ? "Yes" : "No", t.UsedBy);
             }
             catch (Exception ex)

@@ -1249,10 +1249,10 @@ namespace GardeVioService
         }
 
         /// <summary>
-        /// Despite the name, this returns every stored token, including used and expired ones,
+        /// Every stored token, including used and expired ones,
         /// newest first.
         /// </summary>
-        public List<EnrollmentToken> GetActiveTokens()
+        public List<EnrollmentToken> GetAllTokens()
         {
             var list = new List<EnrollmentToken>();
             if (!_isAdminRole) return list;
