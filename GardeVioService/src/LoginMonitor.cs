@@ -70,9 +70,9 @@ namespace GardeVioService
             }
         }
 
-        private List<LoginEvent> ToLoginEvents(int id, string source, string[] s, DateTime time)
+        private List<LoginEvent> ToLoginEvents(int id, string source, string[] replacementStrings, DateTime time)
         {
-            string Field(int i) => i < s.Length && s[i] != "-" ? s[i] : null;
+            string Field(int i) => i < replacementStrings.Length && replacementStrings[i] != "-" ? replacementStrings[i] : null;
             var result = new List<LoginEvent>();
             LoginEvent New(string type, string user) => new LoginEvent
             {
