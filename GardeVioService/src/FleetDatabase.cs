@@ -276,8 +276,7 @@ namespace GardeVioService
                 {
                     FleetRegistrationPayload reg;
                     registryDict.TryGetValue(kv.Key, out reg);
-                    var rec = kv.Value;
-                    UpsertMachineFromMigration(kv.Key, rec, reg);
+                    UpsertMachineFromMigration(kv.Key, kv.Value, reg);
                 }
             }
             else if (registry?.Machines != null)
@@ -879,7 +878,6 @@ namespace GardeVioService
                     }
 
                     // 2. Get group-level channel controls
-                    string groupCoJson = null;
                     using (var cmd = conn.CreateCommand())
                     {
                         cmd.CommandText = "SELECT channel_overrides FROM groups WHERE group_name=@g";
@@ -1251,10 +1249,10 @@ namespace GardeVioService
         }
 
         /// <summary>
-        /// Despite the name, this returns every stored token, including used and expired ones,
+        /// Every stored token, including used and expired ones,
         /// newest first.
         /// </summary>
-        public List<EnrollmentToken> GetActiveTokens()
+        public List<EnrollmentToken> GetAllTokens()
         {
             var list = new List<EnrollmentToken>();
             if (!_isAdminRole) return list;
