@@ -32,6 +32,11 @@ using System.Text.RegularExpressions;
 
 namespace GardeVio
 {
+    /// <summary>
+    /// The calls to the service over its pipe (events, acks, the last shutdown time), the accent
+    /// palette, and the form's own setup: Dispose, InitializeComponent, the title bar, the
+    /// status and icon panels.
+    /// </summary>
     public partial class MainForm : Form
     {
         /// <summary>

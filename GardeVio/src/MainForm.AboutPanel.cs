@@ -23,7 +23,8 @@ using GardeVio.UI;
 namespace GardeVio
 {
     /// <summary>
-    /// Main login monitoring and configuration form
+    /// The About tab (the app, licence and system cards, logging and notification health), and
+    /// the Stats tab.
     /// </summary>
     public partial class MainForm : Form
     {

@@ -15,6 +15,10 @@ using EventTierConfig = GardeVioService.EventTierConfig;
 
 namespace GardeVio
 {
+    /// <summary>
+    /// LoadSettings, which fills every control from the stored settings, and the admin policy's
+    /// lockdown of the channels it disallows.
+    /// </summary>
     public partial class MainForm : Form
     {
         /// <summary>

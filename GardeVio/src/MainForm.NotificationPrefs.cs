@@ -15,6 +15,10 @@ using EventTierConfig = GardeVioService.EventTierConfig;
 
 namespace GardeVio
 {
+    /// <summary>
+    /// The notification preferences tab (event types, time window, upgrade notice), then the
+    /// licence tab's panel and the cards for its states.
+    /// </summary>
     public partial class MainForm : Form
     {
         private void RebuildNotificationPreferencesPanel()
