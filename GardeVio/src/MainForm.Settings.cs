@@ -508,20 +508,20 @@ namespace GardeVio
                         tabControlPanel.Height = maxBottom;
 
                         // Resize the containers up to the one that hosts the tab header
-                        if (tabControlPanel.Parent is Panel parent1)
+                        if (tabControlPanel.Parent is Panel tabHost)
                         {
-                            parent1.Height = maxBottom;
-                            if (parent1.Parent is Panel parent2)
+                            tabHost.Height = maxBottom;
+                            if (tabHost.Parent is Panel inner)
                             {
-                                // Look for the 50px header among parent2's controls
-                                var headerPanel = parent2.Controls.Cast<Control>().FirstOrDefault(c => c.Height == 50);
-                                int headerHeight = headerPanel != null ? headerPanel.Height : 50;
-                                parent2.Height = headerHeight + parent1.Height;
-                                if (parent2.Parent != null)
+                                // Look for the 50px header among inner's controls
+                                var tabHeader = inner.Controls.Cast<Control>().FirstOrDefault(c => c.Height == 50);
+                                int headerHeight = tabHeader != null ? tabHeader.Height : 50;
+                                inner.Height = headerHeight + tabHost.Height;
+                                if (inner.Parent != null)
                                 {
-                                    parent2.Parent.Height = parent2.Height;
-                                    if (parent2.Parent.Parent != null)
-                                        parent2.Parent.Parent.Height = parent2.Height + 30;
+                                    inner.Parent.Height = inner.Height;
+                                    if (inner.Parent.Parent != null)
+                                        inner.Parent.Parent.Height = inner.Height + 30;
                                 }
                             }
                         }
