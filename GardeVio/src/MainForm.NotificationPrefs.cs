@@ -503,7 +503,7 @@ namespace GardeVio
                                         descFont, descBrush, 45, 20);
 
                 // Upgrade button
-                var buttonRect = new Rectangle(520, 8, 100, SpinnerRadius);
+                var buttonRect = new Rectangle(520, 8, 100, 24);
                 using (var buttonBrush = new SolidBrush(Color.FromArgb(255, 255, 255, 200)))
                 {
                     e.Graphics.FillRoundedRectangle(buttonBrush, buttonRect, 4);

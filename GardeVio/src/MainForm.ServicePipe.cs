@@ -544,7 +544,7 @@ namespace GardeVio
                     ColorBlend blend = new ColorBlend();
                     blend.Colors = new Color[] {
                         Color.FromArgb(15, 23, 42),
-                        Color.FromArgb(AUTO_TABLE_THRESHOLD, 30, 48),
+                        Color.FromArgb(20, 30, 48),
                         Color.FromArgb(30, 41, 59)
                     };
                     blend.Positions = new float[] { 0.0f, 0.6f, 1.0f };
@@ -568,7 +568,7 @@ namespace GardeVio
 
             Panel iconPanel = CreateIconPanel(
                 location: new Point(6, 6),
-                size: new Size(AUTO_TABLE_THRESHOLD, AUTO_TABLE_THRESHOLD),
+                size: new Size(20, 20),
                 iconKey: "login-alertx",
                 iconColor: whiteColor,
                 bgColor: transparentColor,
