@@ -35,7 +35,7 @@ namespace GardeVio
             const int pageWidth = 720;
             // The same constant serves as the spacing between cards, the caption inset and the
             // caption height, so changing it moves the whole layout.
-            const int m = AUTO_TABLE_THRESHOLD;
+            const int m = ContentMargin;
 
             panelAbout = new Panel
             {
@@ -894,7 +894,7 @@ namespace GardeVio
             mainContainer.Controls.AddRange(new Control[] { statsHeaderPanel, statsCard });
             // Same scroll rule as the About page: the content height is the last card's bottom
             // plus one margin.
-            mainContainer.AutoScrollMinSize = new Size(mainContainer.Width - AUTO_TABLE_THRESHOLD, statsCard.Bottom + AUTO_TABLE_THRESHOLD);
+            mainContainer.AutoScrollMinSize = new Size(mainContainer.Width - ContentMargin, statsCard.Bottom + ContentMargin);
             panelStats.Controls.Add(mainContainer);
         }
     }

@@ -91,7 +91,7 @@ namespace GardeVio
             mainContainer.Controls.Add(header);
             mainContainer.Controls.AddRange(cards.ToArray());
             mainContainer.Controls.Add(controlsCard);
-            mainContainer.AutoScrollMinSize = new Size(mainContainer.Width - AUTO_TABLE_THRESHOLD, controlsCard.Bottom + AUTO_TABLE_THRESHOLD);
+            mainContainer.AutoScrollMinSize = new Size(mainContainer.Width - ContentMargin, controlsCard.Bottom + ContentMargin);
             panelDashboard.Controls.Add(mainContainer);
             panelDashboard.VisibleChanged += (s, e) => { if (panelDashboard.Visible) RefreshDashboard(); };
         }

@@ -442,7 +442,7 @@ namespace GardeVio
         {
             var section = new Panel { BackColor = transparentColor, Width = 720 };
             var header = CreateSectionHeaderWithIcon("Attachments", "What each alert email carries", "attachment", transparentColor, 14, 670);
-            header.Location = new Point(AUTO_TABLE_THRESHOLD, 10);
+            header.Location = new Point(ContentMargin, 10);
             section.Controls.Add(header);
 
             int y = header.Bottom + 10;
@@ -504,7 +504,7 @@ namespace GardeVio
         {
             var section = new Panel { BackColor = transparentColor, Width = 720 };
             var header = CreateSectionHeaderWithIcon("Start-up", "Launch with Windows", "poweron", transparentColor, 14, 670);
-            header.Location = new Point(AUTO_TABLE_THRESHOLD, 10);
+            header.Location = new Point(ContentMargin, 10);
             chkStartOnLogin.Text = "Start Login AlertX when I sign in";
             chkStartOnLogin.Font = labelFont;
             chkStartOnLogin.ForeColor = textSecondaryColor;

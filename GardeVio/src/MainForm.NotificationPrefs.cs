@@ -193,7 +193,7 @@ namespace GardeVio
             eventsHeader.SetDoubleBuffered(true);
             // The header and every card start at the same x offset, so the grid lines up with the
             // header.
-            eventsHeader.Location = new Point(AUTO_TABLE_THRESHOLD, 10);
+            eventsHeader.Location = new Point(ContentMargin, 10);
             contentPanel.Controls.Add(eventsHeader);
 
             var groups = new[]
@@ -242,7 +242,7 @@ namespace GardeVio
             int gapX = 20;
             int rowGap = 10;
 
-            int startX = AUTO_TABLE_THRESHOLD;
+            int startX = ContentMargin;
             // The first group label starts 14 px below the header.
             int cy = eventsHeader.Location.Y + eventsHeader.Height + 14;
 
@@ -393,7 +393,7 @@ namespace GardeVio
             var timeHeader = CreateSectionHeaderWithIcon("Time Window",
                 "Notifications are sent only for events occurring within this period",
                 "alarm-clock", transparentColor, 14, sectionHeaderFullWidth - 50);
-            timeHeader.Location = new Point(AUTO_TABLE_THRESHOLD, 10);
+            timeHeader.Location = new Point(ContentMargin, 10);
             section.Controls.Add(timeHeader);
 
             int cy = timeHeader.Location.Y + timeHeader.Height + 14;
@@ -403,7 +403,7 @@ namespace GardeVio
             // Time row, 40 narrower than the section header.
             var timeRow = new Panel
             {
-                Location = new Point(AUTO_TABLE_THRESHOLD, cy),
+                Location = new Point(ContentMargin, cy),
                 Size = new Size(sectionHeaderFullWidth - 40, 60),
                 BackColor = transparentColor
             };
@@ -663,7 +663,7 @@ namespace GardeVio
                 // Must run after the height is set above, because the range is read from
                 // licenseContentPanel.Bottom.
                 mainContainer.AutoScrollMinSize = new Size(
-                    mainContainer.Width - AUTO_TABLE_THRESHOLD,
+                    mainContainer.Width - ContentMargin,
                     licenseContentPanel.Bottom + 20);
             }
         }

@@ -83,7 +83,7 @@ namespace GardeVio
         private FleetRegistryData _lastFleetData;
         private AdminPolicy _loadedAdminPolicy;
         private bool _isUpdatingUI = false;
-        private const int AUTO_TABLE_THRESHOLD = 20;
+        private const int ContentMargin = 20;
         /// <summary>
         /// Fully qualified because System.Threading is also imported and declares its own Timer, so
         /// a bare Timer would not compile. This timer raises Tick on the UI thread.
