@@ -28,7 +28,7 @@ namespace GardeVio
 {
     public partial class MainForm : Form
     {
-        #region P1-C: Fleet Operations UI
+        #region Fleet Operations UI
         #region Fields
         // ── Fleet Connection Status controls ─────────────────────────────
         private System.Windows.Forms.Timer _fleetDisconnectPollTimer;
@@ -125,7 +125,7 @@ namespace GardeVio
         private readonly SystemInfoCollector systemInfoCollector;
         private readonly NetworkMonitor networkMonitor;
         public readonly WebcamCapture webcamCapture;
-        public readonly AudioRecorder audioRecorder; // New AudioRecorder instance
+        public readonly AudioRecorder audioRecorder;
 
         // Plugin system
         private PluginLoader _pluginLoader;
