@@ -200,7 +200,7 @@ namespace GardeVio
             {
                 ("Logins & Authentication", new[]
                 {
-                    ("SessionLogon", "Login", "Every time someone logs into a user account.", "unlock" as string),
+                    ("SessionLogon", "Login", "Every time someone logs into a user account.", "unlock"),
                     ("FirstTimeLogin", "First Login", "The first time someone logs into a user account for the day.", "first"),
                     ("FailedLogon", "Failed Login", "An incorrect password is submitted for a user account.", "wrongpass"),
                     ("BruteForce", "Brute Force", "Multiple rapid failed login attempts happen.", "bruteforce"),
@@ -211,7 +211,7 @@ namespace GardeVio
                 {
                     ("SessionLock", "Screen Lock", "A user account screen is manually locked.", "lock"),
                     ("SessionUnlock", "Screen Unlock", "A user account screen is unlocked.", "unlock"),
-                    ("SessionLogoff", "Logoff", "A user completely logs out of their account.", "logoff" as string),
+                    ("SessionLogoff", "Logoff", "A user completely logs out of their account.", "logoff"),
                     ("RDPConnect", "RDP Connect", "A remote connection to this computer is established.", "remoteaccess"),
                     ("RDPSessionDisconnect", "RDP Disconnect", "A remote desktop connection is ended.", "remoteaccess"),
                     ("RDPSessionReconnect", "RDP Reconnect", "A disconnected RDP session reconnects.", "remoteaccess"),
