@@ -450,8 +450,6 @@ namespace GardeVio
             footerPanel.Controls.Add(footerLabel);
 
             // Debug Logging card
-            var debugSettingsManager = settingsManager;
-
             var debugCard = CreateModernCard(
                 pos: new Point(10, appInfoCard.Bottom + m),
                 size: new Size(pageWidth / 2 - m, 150),
@@ -590,9 +588,9 @@ namespace GardeVio
                   {
                       // Settings are reloaded right before saving so the other fields are written
                       // back as currently stored, and only the debug flag changes.
-                      var settings = debugSettingsManager.LoadSettings();
+                      var settings = settingsManager.LoadSettings();
                       settings.EnableDebugLogging = enabled;
-                      debugSettingsManager.SaveSettings(settings);
+                      settingsManager.SaveSettings(settings);
                       // If debug turned on, ensure we roll first log so file opens cleanly
                       if (enabled)
                       {
