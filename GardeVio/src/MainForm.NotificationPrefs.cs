@@ -489,18 +489,15 @@ namespace GardeVio
                 }
 
                 // Lightning icon
-                var iconFont = _upgradeIconFont;
-                e.Graphics.DrawString("⚡", iconFont, Brushes.White, 15, 8);
+                e.Graphics.DrawString("⚡", _upgradeIconFont, Brushes.White, 15, 8);
 
                 // Title
-                var titleFont = _upgradeTitleFont;
-                e.Graphics.DrawString("Unlock Premium Features", titleFont, Brushes.White, 45, 6);
+                e.Graphics.DrawString("Unlock Premium Features", _upgradeTitleFont, Brushes.White, 45, 6);
 
                 // Description
-                var descFont = _upgradeDescFont;
                 using (var descBrush = new SolidBrush(Color.FromArgb(255, 255, 255, 200)))
                     e.Graphics.DrawString("Advanced scheduling • Custom templates • Priority support",
-                                        descFont, descBrush, 45, 20);
+                                        _upgradeDescFont, descBrush, 45, 20);
 
                 // Upgrade button
                 var buttonRect = new Rectangle(520, 8, 100, 24);
@@ -509,16 +506,15 @@ namespace GardeVio
                     e.Graphics.FillRoundedRectangle(buttonBrush, buttonRect, 4);
                 }
 
-                var buttonFont = _upgradeButtonFont;
                 var buttonText = "Upgrade Now";
-                var textSize = e.Graphics.MeasureString(buttonText, buttonFont);
+                var textSize = e.Graphics.MeasureString(buttonText, _upgradeButtonFont);
                 // The button text is centred from its measured size, which can be fractional.
                 var textX = buttonRect.X + (buttonRect.Width - textSize.Width) / 2;
                 var textY = buttonRect.Y + (buttonRect.Height - textSize.Height) / 2;
 
                 using (var textBrush = new SolidBrush(Color.FromArgb(217, 119, 6)))
                 {
-                    e.Graphics.DrawString(buttonText, buttonFont, textBrush, textX, textY);
+                    e.Graphics.DrawString(buttonText, _upgradeButtonFont, textBrush, textX, textY);
                 }
             };
 
