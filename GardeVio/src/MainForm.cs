@@ -28,7 +28,7 @@ namespace GardeVio
 {
     public partial class MainForm : Form
     {
-        #region P1-C: Fleet Operations UI
+        #region Fleet Operations UI
         #region Fields
         // ── Fleet Connection Status controls ─────────────────────────────
         private System.Windows.Forms.Timer _fleetDisconnectPollTimer;
@@ -83,7 +83,7 @@ namespace GardeVio
         private FleetRegistryData _lastFleetData;
         private AdminPolicy _loadedAdminPolicy;
         private bool _isUpdatingUI = false;
-        private const int AUTO_TABLE_THRESHOLD = 20;
+        private const int ContentMargin = 20;
         /// <summary>
         /// Fully qualified because System.Threading is also imported and declares its own Timer, so
         /// a bare Timer would not compile. This timer raises Tick on the UI thread.
@@ -125,7 +125,7 @@ namespace GardeVio
         private readonly SystemInfoCollector systemInfoCollector;
         private readonly NetworkMonitor networkMonitor;
         public readonly WebcamCapture webcamCapture;
-        public readonly AudioRecorder audioRecorder; // New AudioRecorder instance
+        public readonly AudioRecorder audioRecorder;
 
         // Plugin system
         private PluginLoader _pluginLoader;

@@ -23,7 +23,8 @@ using GardeVio.UI;
 namespace GardeVio
 {
     /// <summary>
-    /// Main login monitoring and configuration form
+    /// The About tab (the app, licence and system cards, logging and notification health), and
+    /// the Stats tab.
     /// </summary>
     public partial class MainForm : Form
     {
@@ -34,7 +35,7 @@ namespace GardeVio
             const int pageWidth = 720;
             // The same constant serves as the spacing between cards, the caption inset and the
             // caption height, so changing it moves the whole layout.
-            const int m = AUTO_TABLE_THRESHOLD;
+            const int m = ContentMargin;
 
             panelAbout = new Panel
             {
@@ -449,8 +450,6 @@ namespace GardeVio
             footerPanel.Controls.Add(footerLabel);
 
             // Debug Logging card
-            var debugSettingsManager = settingsManager;
-
             var debugCard = CreateModernCard(
                 pos: new Point(10, appInfoCard.Bottom + m),
                 size: new Size(pageWidth / 2 - m, 150),
@@ -589,9 +588,9 @@ namespace GardeVio
                   {
                       // Settings are reloaded right before saving so the other fields are written
                       // back as currently stored, and only the debug flag changes.
-                      var settings = debugSettingsManager.LoadSettings();
+                      var settings = settingsManager.LoadSettings();
                       settings.EnableDebugLogging = enabled;
-                      debugSettingsManager.SaveSettings(settings);
+                      settingsManager.SaveSettings(settings);
                       // If debug turned on, ensure we roll first log so file opens cleanly
                       if (enabled)
                       {
@@ -893,7 +892,7 @@ namespace GardeVio
             mainContainer.Controls.AddRange(new Control[] { statsHeaderPanel, statsCard });
             // Same scroll rule as the About page: the content height is the last card's bottom
             // plus one margin.
-            mainContainer.AutoScrollMinSize = new Size(mainContainer.Width - AUTO_TABLE_THRESHOLD, statsCard.Bottom + AUTO_TABLE_THRESHOLD);
+            mainContainer.AutoScrollMinSize = new Size(mainContainer.Width - ContentMargin, statsCard.Bottom + ContentMargin);
             panelStats.Controls.Add(mainContainer);
         }
     }

@@ -15,6 +15,10 @@ using EventTierConfig = GardeVioService.EventTierConfig;
 
 namespace GardeVio
 {
+    /// <summary>
+    /// The notification preferences tab (event types, time window, upgrade notice), then the
+    /// licence tab's panel and the cards for its states.
+    /// </summary>
     public partial class MainForm : Form
     {
         private void RebuildNotificationPreferencesPanel()
@@ -189,14 +193,14 @@ namespace GardeVio
             eventsHeader.SetDoubleBuffered(true);
             // The header and every card start at the same x offset, so the grid lines up with the
             // header.
-            eventsHeader.Location = new Point(AUTO_TABLE_THRESHOLD, 10);
+            eventsHeader.Location = new Point(ContentMargin, 10);
             contentPanel.Controls.Add(eventsHeader);
 
             var groups = new[]
             {
                 ("Logins & Authentication", new[]
                 {
-                    ("SessionLogon", "Login", "Every time someone logs into a user account.", "unlock" as string),
+                    ("SessionLogon", "Login", "Every time someone logs into a user account.", "unlock"),
                     ("FirstTimeLogin", "First Login", "The first time someone logs into a user account for the day.", "first"),
                     ("FailedLogon", "Failed Login", "An incorrect password is submitted for a user account.", "wrongpass"),
                     ("BruteForce", "Brute Force", "Multiple rapid failed login attempts happen.", "bruteforce"),
@@ -207,7 +211,7 @@ namespace GardeVio
                 {
                     ("SessionLock", "Screen Lock", "A user account screen is manually locked.", "lock"),
                     ("SessionUnlock", "Screen Unlock", "A user account screen is unlocked.", "unlock"),
-                    ("SessionLogoff", "Logoff", "A user completely logs out of their account.", "logoff" as string),
+                    ("SessionLogoff", "Logoff", "A user completely logs out of their account.", "logoff"),
                     ("RDPConnect", "RDP Connect", "A remote connection to this computer is established.", "remoteaccess"),
                     ("RDPSessionDisconnect", "RDP Disconnect", "A remote desktop connection is ended.", "remoteaccess"),
                     ("RDPSessionReconnect", "RDP Reconnect", "A disconnected RDP session reconnects.", "remoteaccess"),
@@ -238,7 +242,7 @@ namespace GardeVio
             int gapX = 20;
             int rowGap = 10;
 
-            int startX = AUTO_TABLE_THRESHOLD;
+            int startX = ContentMargin;
             // The first group label starts 14 px below the header.
             int cy = eventsHeader.Location.Y + eventsHeader.Height + 14;
 
@@ -389,7 +393,7 @@ namespace GardeVio
             var timeHeader = CreateSectionHeaderWithIcon("Time Window",
                 "Notifications are sent only for events occurring within this period",
                 "alarm-clock", transparentColor, 14, sectionHeaderFullWidth - 50);
-            timeHeader.Location = new Point(AUTO_TABLE_THRESHOLD, 10);
+            timeHeader.Location = new Point(ContentMargin, 10);
             section.Controls.Add(timeHeader);
 
             int cy = timeHeader.Location.Y + timeHeader.Height + 14;
@@ -399,7 +403,7 @@ namespace GardeVio
             // Time row, 40 narrower than the section header.
             var timeRow = new Panel
             {
-                Location = new Point(AUTO_TABLE_THRESHOLD, cy),
+                Location = new Point(ContentMargin, cy),
                 Size = new Size(sectionHeaderFullWidth - 40, 60),
                 BackColor = transparentColor
             };
@@ -485,36 +489,32 @@ namespace GardeVio
                 }
 
                 // Lightning icon
-                var iconFont = _upgradeIconFont;
-                e.Graphics.DrawString("⚡", iconFont, Brushes.White, 15, 8);
+                e.Graphics.DrawString("⚡", _upgradeIconFont, Brushes.White, 15, 8);
 
                 // Title
-                var titleFont = _upgradeTitleFont;
-                e.Graphics.DrawString("Unlock Premium Features", titleFont, Brushes.White, 45, 6);
+                e.Graphics.DrawString("Unlock Premium Features", _upgradeTitleFont, Brushes.White, 45, 6);
 
                 // Description
-                var descFont = _upgradeDescFont;
                 using (var descBrush = new SolidBrush(Color.FromArgb(255, 255, 255, 200)))
                     e.Graphics.DrawString("Advanced scheduling • Custom templates • Priority support",
-                                        descFont, descBrush, 45, 20);
+                                        _upgradeDescFont, descBrush, 45, 20);
 
                 // Upgrade button
-                var buttonRect = new Rectangle(520, 8, 100, SpinnerRadius);
+                var buttonRect = new Rectangle(520, 8, 100, 24);
                 using (var buttonBrush = new SolidBrush(Color.FromArgb(255, 255, 255, 200)))
                 {
                     e.Graphics.FillRoundedRectangle(buttonBrush, buttonRect, 4);
                 }
 
-                var buttonFont = _upgradeButtonFont;
                 var buttonText = "Upgrade Now";
-                var textSize = e.Graphics.MeasureString(buttonText, buttonFont);
+                var textSize = e.Graphics.MeasureString(buttonText, _upgradeButtonFont);
                 // The button text is centred from its measured size, which can be fractional.
                 var textX = buttonRect.X + (buttonRect.Width - textSize.Width) / 2;
                 var textY = buttonRect.Y + (buttonRect.Height - textSize.Height) / 2;
 
                 using (var textBrush = new SolidBrush(Color.FromArgb(217, 119, 6)))
                 {
-                    e.Graphics.DrawString(buttonText, buttonFont, textBrush, textX, textY);
+                    e.Graphics.DrawString(buttonText, _upgradeButtonFont, textBrush, textX, textY);
                 }
             };
 
@@ -659,7 +659,7 @@ namespace GardeVio
                 // Must run after the height is set above, because the range is read from
                 // licenseContentPanel.Bottom.
                 mainContainer.AutoScrollMinSize = new Size(
-                    mainContainer.Width - AUTO_TABLE_THRESHOLD,
+                    mainContainer.Width - ContentMargin,
                     licenseContentPanel.Bottom + 20);
             }
         }
